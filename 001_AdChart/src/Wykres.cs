@@ -319,6 +319,17 @@ namespace AdChart
 
 			mp_windowState.LoadStateEvent += new PersistWindowState.WindowStateDelegate(LoadStatePr);
 			mp_windowState.SaveStateEvent += new PersistWindowState.WindowStateDelegate(SaveStatePr);
+
+			// Mono: przycisk drukowania w podglądzie (Tag 0) sam nie drukuje, a podgląd zostawia
+			// w dokumencie swój PrintController.
+			foreach (Control oBar in oPreview.Controls)
+				if (oBar is ToolBar)
+					((ToolBar)oBar).ButtonClick += (s, e) =>
+					{
+						if (!0.Equals(e.Button.Tag)) return;
+						oPrintDocument.PrintController = new System.Drawing.Printing.StandardPrintController();
+						oPrintDocument.Print();
+					};
 		}
 
 		private void LoadState(object sender, RegistryKey key)
