@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -19,6 +20,30 @@ namespace Security.Tests
 			return o.GetType().GetMethod(cNazwa, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(o, aArg);
 		}
 
+		public static string Katalog(string cProgram)
+		{
+			return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", cProgram, "src", "bin", "Release"));
+		}
+
+		/// <summary>Runs a program of the product under mono in its own folder; returns its exit code.</summary>
+		public static Process Start(string cProgram, string cExe, params string[] aArg)
+		{
+			ProcessStartInfo oInfo = new ProcessStartInfo("mono", cExe + " " + string.Join(" ", aArg.Select(a => "\"" + a + "\"")));
+			oInfo.WorkingDirectory = Katalog(cProgram);
+			oInfo.UseShellExecute = false;
+			oInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
+			return Process.Start(oInfo);
+		}
+
+		public static int Uruchom(string cProgram, string cExe, params string[] aArg)
+		{
+			using (Process oProc = Start(cProgram, cExe, aArg))
+			{
+				if (!oProc.WaitForExit(90000)) oProc.Kill();
+				return oProc.ExitCode;
+			}
+		}
+
 		public static string Plik(string cTekst)
 		{
 			string cPlik = Path.GetTempFileName();
@@ -26,14 +51,15 @@ namespace Security.Tests
 			return cPlik;
 		}
 
-		/// <summary>Runs the action; every modal window that opens meanwhile is handed to oOkno (its title and the form) and closed.</summary>
+		/// <summary>Runs the action; every window that opens meanwhile is handed to oOkno (its title and the form) and closed.</summary>
 		public static List<string> ZOknami(Action oAkcja, Action<Form> oOkno = null)
 		{
 			List<string> aTytuly = new List<string>();
+			List<Form> aByly = Application.OpenForms.Cast<Form>().ToList();
 			Timer oTimer = new Timer { Interval = 200 };
 			oTimer.Tick += (s, e) =>
 			{
-				foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+				foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Visible && !aByly.Contains(f)).ToList())
 				{
 					aTytuly.Add(f.Text);
 					if (oOkno != null) oOkno(f);

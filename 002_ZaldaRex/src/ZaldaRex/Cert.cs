@@ -71,8 +71,8 @@ namespace ZaldaRex
 			string alias = null;
 
 			// Create a new certificate store, which will access a certificate file
-			Pkcs12Store store = new Pkcs12Store(new FileStream(Path, FileMode.Open, FileAccess.Read), 
-				this.password.ToCharArray());
+			Pkcs12Store store = new Pkcs12StoreBuilder().Build();
+			store.Load(new FileStream(Path, FileMode.Open, FileAccess.Read), this.password.ToCharArray());
 
 			// Note that we choose the  certificate that has a key associated.
 			foreach (string al in store.Aliases)

@@ -25,7 +25,7 @@ namespace ZaldaRex
             try
             {
                 IpcClientChannel chan = new IpcClientChannel();
-                ChannelServices.RegisterChannel(chan, true);
+                ChannelServices.RegisterChannel(chan, Util.lSecure);
                 MsgServer obj = (MsgServer)Activator.GetObject(typeof(MsgServer), "ipc://" + Util.GetIpcChannel() + "/LlPrint");
 
                 Util.SaveLog("Client sendcmd : " + Util.cMode + ":" + Util.cParam);
@@ -60,7 +60,7 @@ namespace ZaldaRex
             try
             {
                 IpcClientChannel chan = new IpcClientChannel();
-                ChannelServices.RegisterChannel(chan, true);
+                ChannelServices.RegisterChannel(chan, Util.lSecure);
                 LlServer obj = (LlServer)Activator.GetObject(typeof(LlServer), "ipc://" + Util.GetIpcChannel() + "/LlPrint");
 
                 Util.SaveLog("Client sendcmd #2 : " + Util.cMode + ":" + Util.cParam);

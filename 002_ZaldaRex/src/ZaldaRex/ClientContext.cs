@@ -23,7 +23,7 @@ namespace ZaldaRex
             try
             {
                 IpcClientChannel chan = new IpcClientChannel();
-                ChannelServices.RegisterChannel(chan, true);
+                ChannelServices.RegisterChannel(chan, Util.lSecure);
                 // After this registration, new LlServer() returns a proxy to the service rather
                 // than a local object.
                 RemotingConfiguration.RegisterWellKnownClientType(typeof(LlServer), "ipc://" + Util.GetIpcChannel() + "/LlPrint");

@@ -159,7 +159,7 @@ namespace ZaldaRex
 
                // No CRL, OCSP or timestamp is embedded. An estimated size of 0 lets iText compute
                // the space reserved for the signature.
-               MakeSignature.SignDetached(sap, absig, chain, null, null, null, 0, CryptoStandard.CMS);
+               MakeSignature.SignDetached(sap, absig, chain, null, null, null, 0, CryptoStandard.Cms);
            }
            catch (Exception ex)
            {
@@ -227,7 +227,9 @@ namespace ZaldaRex
                myFormat = System.Drawing.Imaging.ImageFormat.Tiff;
            }
 
-           iTextSharp.text.Image pic = iTextSharp.text.Image.GetInstance(img, myFormat);
+           System.IO.MemoryStream oObraz = new System.IO.MemoryStream();
+           img.Save(oObraz, myFormat);
+           iTextSharp.text.Image pic = iTextSharp.text.Image.GetInstance(oObraz.ToArray());
 
            // De je to potvrzeno:
            // http://www.developpez.net/forums/d1082642/autres-langages/autres-api/debuter-itext/signature-visuelle-via-mon-image-png/
@@ -276,7 +278,7 @@ namespace ZaldaRex
        }
        catch
        { }
-       MakeSignature.SignDetached(sap, absig, chain, null, null, null, 0, CryptoStandard.CMS);
+       MakeSignature.SignDetached(sap, absig, chain, null, null, null, 0, CryptoStandard.Cms);
 
        stp.Close();
    }

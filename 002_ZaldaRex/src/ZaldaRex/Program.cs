@@ -148,7 +148,7 @@ namespace ZaldaRex
             process.Start();
             System.Threading.Thread.Sleep(3000);
             IpcClientChannel clientChannel = new IpcClientChannel();
-            ChannelServices.RegisterChannel(clientChannel, true);
+            ChannelServices.RegisterChannel(clientChannel, Util.lSecure);
             IBroadcaster broadcaster = (IBroadcaster)Activator.GetObject( typeof( IBroadcaster ), "ipc://" + Util.GetIpcChannel() + "/EventServer" );
             MessageBroadcaster messageBroadcaster = new MessageBroadcaster();
             Common.Message message = new Common.Message("message :" + Util.cParam);

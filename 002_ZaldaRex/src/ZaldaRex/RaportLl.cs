@@ -28,7 +28,7 @@ namespace ZaldaRex
         public NotifyIcon trayIcon;
         private X509Certificate2 cert;
         private ZaldaRex.Okna.Certyfikat Certyfikat;
-        private Cert certusb;
+        private Chilkat.Cert certusb;
         private bool LastOk;
 
         private void DefineFun(ref combit.ListLabel19.ListLabel oLl)
@@ -1088,7 +1088,7 @@ namespace ZaldaRex
                     {
                         if (Certyfikat.UsbKey)
                         {
-                            certusb = new Cert();
+                            certusb = new Chilkat.Cert();
                         }
                         else if (Certyfikat.CertUsb != null)
                         {
@@ -1235,7 +1235,7 @@ namespace ZaldaRex
             return cRetVal;
         }
 
-        private string GetSerialNum(Cert cert)
+        private string GetSerialNum(Chilkat.Cert cert)
         {
             string cRetVal = "";
             try
@@ -1249,7 +1249,7 @@ namespace ZaldaRex
             return cRetVal;
         }
 
-        private string CertName(Cert cert)
+        private string CertName(Chilkat.Cert cert)
         {
             string cRetVal = "";
             string cForm = "dd.MM.yyyy";

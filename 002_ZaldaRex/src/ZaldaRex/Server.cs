@@ -9,7 +9,7 @@ namespace ZaldaRex
         {
             Util.lServer = true;
             Util.SaveLog("Start Gartevik LlServer #1 ipc://" + Util.GetIpcChannel() + "/LlPrint");
-            System.Runtime.Remoting.Channels.ChannelServices.RegisterChannel(new System.Runtime.Remoting.Channels.Ipc.IpcServerChannel( Util.GetIpcChannel() ), true);
+            System.Runtime.Remoting.Channels.ChannelServices.RegisterChannel(new System.Runtime.Remoting.Channels.Ipc.IpcServerChannel( Util.GetIpcChannel() ), Util.lSecure);
             System.Runtime.Remoting.RemotingConfiguration.RegisterWellKnownServiceType(typeof(LlServer), "LlPrint", System.Runtime.Remoting.WellKnownObjectMode.Singleton);
             LlServer oLlServer = new LlServer();
             oLlServer.Cmd("StartLl");

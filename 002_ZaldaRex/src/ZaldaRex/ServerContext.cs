@@ -36,7 +36,7 @@ namespace ZaldaRex {
             Util.SaveLog("Start Gartevik LlServer #2 ipc://" + Util.GetIpcChannel() + "/LlPrint");
             // The channel is registered before the service type, and both before the timer starts,
             // so the timer is already polling when the first client call lands.
-            ChannelServices.RegisterChannel(new IpcServerChannel(Util.GetIpcChannel()),true);
+            ChannelServices.RegisterChannel(new IpcServerChannel(Util.GetIpcChannel()),Util.lSecure);
             RemotingConfiguration.RegisterWellKnownServiceType(typeof(MsgServer),
                                     "LlPrint",
                                     WellKnownObjectMode.Singleton);
@@ -74,6 +74,7 @@ namespace ZaldaRex {
                 oTimer.Dispose();    
                 Util.SaveLog("End Server Ll");
                 ExitThread();
+                Application.Exit(); // Mono: ExitThread z wątku timera nie kończy pętli komunikatów
                 return;
             }
             // Pending commands take priority over job dispatch. The else branch runs only on ticks

@@ -34,7 +34,7 @@ namespace ZaldaRex
             Util.lServer = true;
             Util.SaveLog("Start Gartevik LlServer ipc://" + Util.GetIpcChannel() + "/LlPrint");
             IpcServerChannel oChann = new IpcServerChannel(Util.GetIpcChannel());
-            ChannelServices.RegisterChannel(oChann, true);
+            ChannelServices.RegisterChannel(oChann, Util.lSecure);
             RemotingConfiguration.RegisterWellKnownServiceType(typeof(LlServer), "LlPrint", WellKnownObjectMode.Singleton);
             oServer = new LlServer();
             oServer.Cmd("StartLl");

@@ -1,0 +1,55 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace ZaldaRex
+{
+    /// <summary>
+    /// Okno testowe: odczyt pliku raportu do listy (ReadXmlList, ReadXml1) i wydruk z opisem poleceń w liście.
+    /// </summary>
+    public class OknoTest : Form
+    {
+        private string cParam;
+        private string cMode;
+        private TextBox oFile;
+        private ListBox oList;
+
+        public OknoTest(string cParam, string cMode)
+        {
+            this.cParam = cParam;
+            this.cMode = cMode;
+            oFile = new TextBox { Text = cParam, Location = new Point(12, 12), Width = 460, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
+            oList = new ListBox { Location = new Point(12, 40), Size = new Size(460, 280), Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right, HorizontalScrollbar = true };
+            Button oRead = new Button { Text = "Czytaj XML", Location = new Point(12, 330), Width = 90, Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
+            Button oRead1 = new Button { Text = "Elementy XML", Location = new Point(108, 330), Width = 90, Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
+            Button oPrint = new Button { Text = "Drukuj", Location = new Point(204, 330), Width = 90, Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
+            Button oClose = new Button { Text = "Zamknij", Location = new Point(382, 330), Width = 90, Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
+            oRead.Click += (s, e) => Run(() => { oList.Items.Clear(); new RaportXml(oFile.Text).ReadXmlList(ref oList); });
+            oRead1.Click += (s, e) => Run(() => { oList.Items.Clear(); new RaportXml(oFile.Text).ReadXml1(ref oList); });
+            oPrint.Click += (s, e) => Run(() =>
+            {
+                oList.Items.Clear();
+                RaportLl oRap = new RaportLl(this.cMode, oFile.Text);
+                oRap.oObj = oList;
+                oRap.DoIt(true);
+                oList.Items.Add(oRap.lErr ? "Błąd wydruku : " + oRap.cErr : "Wydruk zakończony");
+            });
+            oClose.Click += (s, e) => Close();
+            Controls.AddRange(new Control[] { oFile, oList, oRead, oRead1, oPrint, oClose });
+            ClientSize = new Size(484, 365);
+            Text = "ZaldaRex - test [" + cMode + "]";
+        }
+
+        private void Run(Action oAkcja)
+        {
+            try
+            {
+                oAkcja();
+            }
+            catch (Exception e)
+            {
+                oList.Items.Add("Błąd : " + e.Message);
+            }
+        }
+    }
+}
