@@ -44,6 +44,15 @@ namespace Security.Tests
 			}
 		}
 
+		/// <summary>A small PNG file.</summary>
+		public static string Png()
+		{
+			string cPlik = Path.GetTempFileName() + ".png";
+			using (System.Drawing.Bitmap oBmp = new System.Drawing.Bitmap(8, 8))
+				oBmp.Save(cPlik, System.Drawing.Imaging.ImageFormat.Png);
+			return cPlik;
+		}
+
 		public static string Plik(string cTekst)
 		{
 			string cPlik = Path.GetTempFileName();

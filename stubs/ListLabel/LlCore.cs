@@ -1,10 +1,15 @@
 // Stand-in for combit List & Label 19: the print job of the Core API and its plain output.
+// The project file is a text file; each line prints with {Name} replaced by a variable's or field's
+// value and {Function(arg)} by a designer function's result (arg: a name or a literal). A line that
+// names a field prints once per row. A missing project file prints every variable and field.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Printing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace combit.ListLabel19
@@ -13,18 +18,19 @@ namespace combit.ListLabel19
 	{
 		public const int LL_WRN_REPEAT_DATA = -998;
 		private const int nWierszyNaStronie = 30;
+		private static readonly Regex rPole = new Regex(@"\{([^{}()]+)(?:\(([^{}()]*)\))?\}");
 
 		private class Strona
 		{
-			public List<KeyValuePair<string, string>> aZmienne = new List<KeyValuePair<string, string>>();
-			public List<string[]> aWiersze = new List<string[]>();
+			public Dictionary<string, string> aZmienne;
+			public List<Dictionary<string, string>> aWiersze = new List<Dictionary<string, string>>();
 		}
 
 		private readonly ListLabel oLl;
 		private readonly Dictionary<int, string> aOpcje = new Dictionary<int, string>();
 		private readonly Dictionary<string, string> aZmienne = new Dictionary<string, string>();
 		private readonly Dictionary<string, string> aPola = new Dictionary<string, string>();
-		private readonly List<string> aKolumny = new List<string>();
+		private readonly HashSet<string> aObrazy = new HashSet<string>();
 		private readonly HashSet<string> aWylaczone = new HashSet<string>();
 		private readonly Dictionary<string, string> aEksport = new Dictionary<string, string>();
 		private List<Strona> aStrony = new List<Strona>();
@@ -35,33 +41,41 @@ namespace combit.ListLabel19
 
 		public int Handle { get; private set; }
 
-		/// <summary>The box text and percentage last set while printing.</summary>
-		public string BoxText { get; private set; }
-
 		public void LlSetOption(LlOption option, int value) { aOpcje[(int)option] = value.ToString(); }
 		public void LlPrintSetOptionString(int index, string value) { aOpcje[index] = value; }
 		public void LlSetPrinterDefaultsDir(string path) { }
 		public void LlPreviewSetTempPath(string path) { }
 		public void LlDefineVariableStart() { aZmienne.Clear(); }
-		public void LlDefineFieldStart() { aPola.Clear(); aKolumny.Clear(); }
-		public void LlDefineChartFieldStart() { aPola.Clear(); aKolumny.Clear(); }
-		public bool LlPrintIsVariableUsed(string name) { return !aWylaczone.Contains(name); }
-		public bool LlPrintIsFieldUsed(string name) { return !aWylaczone.Contains(name); }
+		public void LlDefineFieldStart() { aPola.Clear(); }
+		public void LlDefineChartFieldStart() { aPola.Clear(); }
 		public void LlDefineSortOrder(string var, string name) { }
 		public void LlPrintDeclareChartRow(LlDeclareChartRow row) { }
 		public void LlPrintEnableObject(string name, bool enable) { if (enable) aWylaczone.Remove(name); else aWylaczone.Add(name); }
 		public void LlSetPrinterInPrinterFile(LlProject project, string projectFile, string printer) { cDrukarka = printer; }
-		public void LlPrintSetBoxText(string text, int percent) { BoxText = text + " " + percent + "%"; }
+		public void LlPrintSetBoxText(string text, int percent) { }
 		public void LlPrintResetProjectState() { aStrony = new List<Strona>(); }
 		public void LlPreviewDeleteFiles(string projectFile, string path) { }
-
 		public void LlXSetParameter(LlExtensionType type, string group, string key, string value) { aEksport[key] = value; }
 
-		public void LlDefineVariableExt(string name, string value, LlFieldType type) { aZmienne[name] = value; }
+		/// <summary>Whether the project file names the variable (every name is used without a project file).</summary>
+		public bool LlPrintIsVariableUsed(string name)
+		{
+			return !File.Exists(cProjekt) || Wzory().Any(l => rPole.Matches(l).Cast<Match>().Any(m => m.Groups[1].Value == name || m.Groups[2].Value == name));
+		}
+
+		public bool LlPrintIsFieldUsed(string name)
+		{
+			return LlPrintIsVariableUsed(name);
+		}
+
+		public void LlDefineVariableExt(string name, string value, LlFieldType type)
+		{
+			aZmienne[name] = value;
+			if (type == LlFieldType.Drawing) aObrazy.Add(name); else aObrazy.Remove(name);
+		}
 
 		public void LlDefineFieldExt(string name, string value, LlFieldType type)
 		{
-			if (!aKolumny.Contains(name)) aKolumny.Add(name);
 			aPola[name] = value;
 		}
 
@@ -77,9 +91,7 @@ namespace combit.ListLabel19
 		/// <summary>Starts a page with the variables as they are now.</summary>
 		public int LlPrint()
 		{
-			Strona oStrona = new Strona();
-			oStrona.aZmienne.AddRange(aZmienne.Where(v => !aWylaczone.Contains(v.Key)));
-			aStrony.Add(oStrona);
+			aStrony.Add(new Strona { aZmienne = new Dictionary<string, string>(aZmienne) });
 			oLl.NowaStrona(aStrony.Count);
 			return 0;
 		}
@@ -91,7 +103,7 @@ namespace combit.ListLabel19
 			Strona oStrona = aStrony[aStrony.Count - 1];
 			if (oStrona.aWiersze.Count >= nWierszyNaStronie)
 				return LL_WRN_REPEAT_DATA;
-			oStrona.aWiersze.Add(aKolumny.Where(k => !aWylaczone.Contains(k)).Select(k => aPola[k]).ToArray());
+			oStrona.aWiersze.Add(new Dictionary<string, string>(aPola));
 			return 0;
 		}
 
@@ -116,8 +128,10 @@ namespace combit.ListLabel19
 			return 0;
 		}
 
+		/// <summary>Shows the pages of a preview job (a job printed elsewhere has no preview).</summary>
 		public void LlPreviewDisplay(string projectFile, string path, IntPtr parent)
 		{
+			if (eTryb != LlPrintMode.Preview) return;
 			using (PrintDocument oDok = Dokument())
 			using (PrintPreviewDialog oPodglad = new PrintPreviewDialog())
 			{
@@ -127,20 +141,24 @@ namespace combit.ListLabel19
 			}
 		}
 
-		/// <summary>The designer: the project's variables, fields and functions; a function can be evaluated.</summary>
+		/// <summary>The designer: the project file, the defined names and functions; a function can be evaluated.</summary>
 		public int LlDefineLayout(IntPtr parent, string title, LlProject project, string projectFile)
 		{
+			cProjekt = projectFile;
 			using (Form oOkno = new Form())
 			{
 				oOkno.Text = title + " - " + projectFile;
-				oOkno.Size = new Size(520, 420);
-				ListBox oLista = new ListBox { Dock = DockStyle.Fill };
-				oLista.Items.AddRange(aZmienne.Select(v => "Zmienna: " + v.Key).Concat(aKolumny.Select(k => "Pole: " + k))
+				oOkno.Size = new Size(560, 460);
+				TextBox oPlik = new TextBox { Name = "oPlik", Dock = DockStyle.Top, Height = 160, Multiline = true, ScrollBars = ScrollBars.Both,
+					Text = string.Join(Environment.NewLine, Wzory()) };
+				ListBox oLista = new ListBox { Name = "oLista", Dock = DockStyle.Fill };
+				oLista.Items.AddRange(aZmienne.Keys.Select(v => "Zmienna: " + v).Concat(aPola.Keys.Select(k => "Pole: " + k))
 					.Concat(oLl.DesignerFunctions.Select(f => "Funkcja: " + f.GroupName + "." + f.FunctionName + " - " + f.Description)).ToArray());
 				TextBox oWzor = new TextBox { Dock = DockStyle.Bottom, Name = "oWzor" };
 				Label oWynik = new Label { Dock = DockStyle.Bottom, Name = "oWynik", Height = 20 };
-				oWzor.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) oWynik.Text = Oblicz(oWzor.Text); };
+				oWzor.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) oWynik.Text = Wypelnij(oWzor.Text, aZmienne); };
 				oOkno.Controls.Add(oLista);
+				oOkno.Controls.Add(oPlik);
 				oOkno.Controls.Add(oWzor);
 				oOkno.Controls.Add(oWynik);
 				oOkno.ShowDialog();
@@ -148,18 +166,56 @@ namespace combit.ListLabel19
 			return 0;
 		}
 
-		/// <summary>Evaluates "Function(argument)" with the designer functions.</summary>
-		internal string Oblicz(string cWzor)
+		/// <summary>The lines of the project file; without one, a line per variable and a table of the fields.</summary>
+		private List<string> Wzory()
 		{
-			int nNaw = cWzor.IndexOf('(');
-			string cNazwa = (nNaw < 0 ? cWzor : cWzor.Substring(0, nNaw)).Trim();
-			string cArg = nNaw < 0 ? "" : cWzor.Substring(nNaw + 1).TrimEnd(' ', ')').Trim('"');
-			DesignerFunction oFun = oLl.DesignerFunctions.FirstOrDefault(f => f.FunctionName == cNazwa);
-			if (oFun == null) return "Nieznana funkcja: " + cNazwa;
-			object oParam = cArg;
-			if (oFun.Parameter1.Type == LlParamType.Double && cArg != "")
-				oParam = Convert.ToDouble(cArg, System.Globalization.CultureInfo.InvariantCulture);
-			return Convert.ToString(oFun.Evaluate(oParam));
+			if (File.Exists(cProjekt))
+				return File.ReadAllLines(cProjekt).ToList();
+			List<string> aPolaStr = aPola.Keys.Concat(aStrony.SelectMany(s => s.aWiersze).SelectMany(w => w.Keys)).Distinct().ToList();
+			List<string> aWzory = aZmienne.Keys.Select(v => aObrazy.Contains(v) ? "{" + v + "}" : v + ": {" + v + "}").ToList();
+			if (aPolaStr.Count > 0)
+			{
+				aWzory.Add(string.Join(" | ", aPolaStr));
+				aWzory.Add(string.Join(" | ", aPolaStr.Select(p => "{" + p + "}")));
+			}
+			return aWzory;
+		}
+
+		/// <summary>Replaces {Name} and {Function(arg)} in a line.</summary>
+		private string Wypelnij(string cLinia, Dictionary<string, string> aWart)
+		{
+			return rPole.Replace(cLinia, m =>
+			{
+				string cNazwa = m.Groups[1].Value.Trim();
+				if (!m.Groups[2].Success)
+					return aWylaczone.Contains(cNazwa) ? "" : aWart.ContainsKey(cNazwa) ? aWart[cNazwa] : m.Value;
+				DesignerFunction oFun = oLl.DesignerFunctions.FirstOrDefault(f => f.FunctionName == cNazwa);
+				if (oFun == null) return m.Value;
+				string cArg = m.Groups[2].Value.Trim();
+				object oParam = aWart.ContainsKey(cArg) ? aWart[cArg] : cArg.Trim('"');
+				if (oFun.Parameter1.Type == LlParamType.Double && Convert.ToString(oParam) != "")
+					oParam = Convert.ToDouble(Convert.ToString(oParam).Replace(',', '.'), CultureInfo.InvariantCulture);
+				return Convert.ToString(oFun.Evaluate(oParam), CultureInfo.InvariantCulture);
+			});
+		}
+
+		/// <summary>A page as lines: text, or the path of an image of a drawing variable.</summary>
+		private List<string> Linie(Strona oStrona, out HashSet<int> aObrazyNr)
+		{
+			List<string> aLinie = new List<string>();
+			aObrazyNr = new HashSet<int>();
+			foreach (string cWzor in Wzory())
+			{
+				List<string> aNazwy = rPole.Matches(cWzor).Cast<Match>().SelectMany(m => new[] { m.Groups[1].Value, m.Groups[2].Value }).ToList();
+				if (aNazwy.Any(n => aObrazy.Contains(n) && !aWylaczone.Contains(n)))
+					aObrazyNr.Add(aLinie.Count);
+				if (oStrona.aWiersze.Any(w => aNazwy.Any(w.ContainsKey)))
+					foreach (Dictionary<string, string> aWiersz in oStrona.aWiersze)
+						aLinie.Add(Wypelnij(cWzor, aWiersz.Concat(oStrona.aZmienne.Where(v => !aWiersz.ContainsKey(v.Key))).ToDictionary(v => v.Key, v => v.Value)));
+				else if (!aNazwy.Any(aPola.ContainsKey) || oStrona.aWiersze.Count > 0)
+					aLinie.Add(Wypelnij(cWzor, oStrona.aZmienne));
+			}
+			return aLinie;
 		}
 
 		private string Plik()
@@ -177,35 +233,23 @@ namespace combit.ListLabel19
 			oDok.BeginPrint += (s, e) => nStrona = 0;
 			oDok.PrintPage += (s, e) =>
 			{
-				Strona oStrona = aStrony[nStrona];
+				HashSet<int> aObrazyNr;
+				List<string> aLinie = Linie(aStrony[nStrona], out aObrazyNr);
 				using (Font f = new Font(FontFamily.GenericSansSerif, 9f))
 				{
 					float y = e.MarginBounds.Top;
-					foreach (KeyValuePair<string, string> v in oStrona.aZmienne)
-					{
-						if (File.Exists(v.Value) && v.Value.EndsWith(".png"))
-							using (Image oObraz = Image.FromFile(v.Value))
+					for (int i = 0; i < aLinie.Count; i++)
+						if (aObrazyNr.Contains(i) && File.Exists(aLinie[i]))
+							using (Image oObraz = Image.FromFile(aLinie[i]))
 							{
 								e.Graphics.DrawImage(oObraz, e.MarginBounds.Left, y);
 								y += oObraz.Height;
 							}
 						else
 						{
-							e.Graphics.DrawString(v.Key + ": " + v.Value, f, Brushes.Black, e.MarginBounds.Left, y);
+							e.Graphics.DrawString(aLinie[i], f, Brushes.Black, e.MarginBounds.Left, y);
 							y += f.Height;
 						}
-					}
-					y += f.Height;
-					List<string> aKol = aKolumny.Where(k => !aWylaczone.Contains(k)).ToList();
-					float nSzer = aKol.Count == 0 ? 0 : e.MarginBounds.Width / (float)aKol.Count;
-					for (int i = 0; i < aKol.Count; i++)
-						e.Graphics.DrawString(aKol[i], f, Brushes.Black, e.MarginBounds.Left + i * nSzer, y);
-					foreach (string[] aWiersz in oStrona.aWiersze)
-					{
-						y += f.Height;
-						for (int i = 0; i < aWiersz.Length; i++)
-							e.Graphics.DrawString(aWiersz[i], f, Brushes.Black, e.MarginBounds.Left + i * nSzer, y);
-					}
 				}
 				e.HasMorePages = ++nStrona < aStrony.Count;
 			};
@@ -227,22 +271,13 @@ namespace combit.ListLabel19
 				foreach (Strona oStrona in aStrony)
 				{
 					oDok.NewPage();
-					foreach (KeyValuePair<string, string> v in oStrona.aZmienne)
-					{
-						if (File.Exists(v.Value) && v.Value.EndsWith(".png"))
-							oDok.Add(iTextSharp.text.Image.GetInstance(File.ReadAllBytes(v.Value)));
+					HashSet<int> aObrazyNr;
+					List<string> aLinie = Linie(oStrona, out aObrazyNr);
+					for (int i = 0; i < aLinie.Count; i++)
+						if (aObrazyNr.Contains(i) && File.Exists(aLinie[i]))
+							oDok.Add(iTextSharp.text.Image.GetInstance(File.ReadAllBytes(aLinie[i])));
 						else
-							oDok.Add(new iTextSharp.text.Paragraph(v.Key + ": " + v.Value, oFont));
-					}
-					List<string> aKol = aKolumny.Where(k => !aWylaczone.Contains(k)).ToList();
-					if (aKol.Count > 0)
-					{
-						iTextSharp.text.pdf.PdfPTable oTab = new iTextSharp.text.pdf.PdfPTable(aKol.Count);
-						foreach (string k in aKol) oTab.AddCell(new iTextSharp.text.Phrase(k, oFont));
-						foreach (string[] aWiersz in oStrona.aWiersze)
-							foreach (string c in aWiersz) oTab.AddCell(new iTextSharp.text.Phrase(c ?? "", oFont));
-						oDok.Add(oTab);
-					}
+							oDok.Add(new iTextSharp.text.Paragraph(aLinie[i] == "" ? " " : aLinie[i], oFont));
 				}
 				oDok.Close();
 			}
