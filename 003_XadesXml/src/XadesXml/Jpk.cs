@@ -4,7 +4,7 @@ using System.Net;
 using System.IO;
 using System.Xml;
 
-using Clipper.Xades;
+using Microsoft.Xades;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Auth;
 using Microsoft.WindowsAzure.Storage.Blob;

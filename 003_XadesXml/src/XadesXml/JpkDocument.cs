@@ -5,7 +5,7 @@ using System.Xml.Linq;
 using System.Xml.Schema;
 using System.IO;
 using System.Linq;
-using Clipper.Xades;
+using Microsoft.Xades;
 using System.Security.Cryptography;
 using System.Net;
 using System.Text;

@@ -15,7 +15,6 @@ using System.Data;
 using System.Windows;
 using System.Windows.Forms;
 using Newtonsoft.Json;
-using XadesNetLib;
 using System.Security.Cryptography.Xml;
 using System.Xml.Xsl;
 using Ionic.Zip;

@@ -238,7 +238,7 @@ namespace XadesXml
 
         /// <summary>
         /// The wait runs on the calling thread. The exit code is set before Application.Exit, and
-        /// the final Kill ends the process even if other threads are still running.
+        /// the final Environment.Exit ends the process with it even if other threads are still running.
         /// </summary>
         public static void CloseApp(int nSec, Form oForm)
         {
@@ -251,7 +251,7 @@ namespace XadesXml
             }
             Environment.ExitCode = Program.nRetCode;
             Application.Exit();
-            Process.GetCurrentProcess().Kill();
+            Environment.Exit(Program.nRetCode);
         }
 
 

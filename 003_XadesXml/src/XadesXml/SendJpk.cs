@@ -1,5 +1,6 @@
-using AsItc.Xades;
+using Microsoft.Xades;
 using Chilkat;
+using StringBuilder = System.Text.StringBuilder;
 using System;
 using System.Collections;
 using System.Collections.Generic;

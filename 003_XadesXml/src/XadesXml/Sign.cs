@@ -592,7 +592,7 @@ namespace XadesXml
             doc.PreserveWhitespace = true;
             doc.Load(xml);
 
-            var signedXml = new Xades.XAdESSignedXml();
+            var signedXml = new XadesSignedXml();
             signedXml.Signature.Id = "SignatureId";
 
             var qualifyingProps = GetCert(certificate);

@@ -1,4 +1,4 @@
-using Clipper.Xades;
+using Microsoft.Xades;
 using SignEmb;
 using System;
 using System.Deployment.Internal.CodeSigning;
@@ -35,7 +35,7 @@ namespace XadesXml
             /////////////////////////
             Reference reference = new Reference();
             System.Security.Cryptography.RSACryptoServiceProvider key = (System.Security.Cryptography.RSACryptoServiceProvider)Certificate.PrivateKey;
-            Clipper.Xades.XadesSignedXml document = new Clipper.Xades.XadesSignedXml();
+            Microsoft.Xades.XadesSignedXml document = new Microsoft.Xades.XadesSignedXml();
 
             document.Signature.Id = "";
 
@@ -65,9 +65,9 @@ namespace XadesXml
                 ////////////////////////////////
                 ///Add Xades Bes XadesObject////
                 ////////////////////////////////
-                Clipper.Xades.XadesObject xadesObject = new Clipper.Xades.XadesObject();
+                Microsoft.Xades.XadesObject xadesObject = new Microsoft.Xades.XadesObject();
                 xadesObject.Id = "objectId";
-                Clipper.Xades.Cert cert = new Clipper.Xades.Cert();
+                Microsoft.Xades.Cert cert = new Microsoft.Xades.Cert();
                 cert.IssuerSerial.X509IssuerName = Certificate.IssuerName.Name;
                 cert.IssuerSerial.X509SerialNumber = Certificate.SerialNumber;
                 HashAlgorithm hashAlgorithm = new SHA1CryptoServiceProvider();
@@ -80,7 +80,7 @@ namespace XadesXml
                 xadesObject.QualifyingProperties.SignedProperties.SignedSignatureProperties.SigningCertificate.CertCollection.Add(cert);
                 
                 //Treść będzie typu text/xml
-                Clipper.Xades.DataObjectFormat dataObject = new Clipper.Xades.DataObjectFormat();
+                Microsoft.Xades.DataObjectFormat dataObject = new Microsoft.Xades.DataObjectFormat();
                 dataObject.ObjectReferenceAttribute = "#r-id-1";
                 dataObject.MimeType = "text/xml";
                 xadesObject.QualifyingProperties.SignedProperties.SignedDataObjectProperties.DataObjectFormatCollection.Add(dataObject);
@@ -129,7 +129,7 @@ namespace XadesXml
             // Whitespace is kept before loading because the digest covers the text as loaded;
             // dropping it would change what gets signed.
             xml.LoadXml(cXml);
-            Clipper.Xades.XadesSignedXml document = new Clipper.Xades.XadesSignedXml(xml);
+            Microsoft.Xades.XadesSignedXml document = new Microsoft.Xades.XadesSignedXml(xml);
             // The enveloped-signature transform added below removes the Signature element appended
             // at the end from the digest, so the signature can sit inside the document it signs.
             document.Signature.Id = reference.Uri = "";
@@ -167,9 +167,9 @@ namespace XadesXml
                 ////////////////////////////////
                 ///Add Xades Bes XadesObject////
                 ////////////////////////////////
-                Clipper.Xades.XadesObject xadesObject = new Clipper.Xades.XadesObject();
+                Microsoft.Xades.XadesObject xadesObject = new Microsoft.Xades.XadesObject();
                 xadesObject.Id = "objectId";
-                Clipper.Xades.Cert cert = new Clipper.Xades.Cert();
+                Microsoft.Xades.Cert cert = new Microsoft.Xades.Cert();
                 cert.IssuerSerial.X509IssuerName = Certificate.IssuerName.Name;
                 if (lParseHex)
                 {
@@ -203,7 +203,7 @@ namespace XadesXml
                 xadesObject.QualifyingProperties.SignedProperties.SignedSignatureProperties.SigningCertificate.CertCollection.Add(cert);
 
                 //Treść będzie typu text/xml
-                Clipper.Xades.DataObjectFormat dataObject = new Clipper.Xades.DataObjectFormat();
+                Microsoft.Xades.DataObjectFormat dataObject = new Microsoft.Xades.DataObjectFormat();
                 dataObject.ObjectReferenceAttribute = "#r-id-1";
                 dataObject.MimeType = "text/xml";
                 xadesObject.QualifyingProperties.SignedProperties.SignedDataObjectProperties.DataObjectFormatCollection.Add(dataObject);

@@ -1,4 +1,4 @@
-using DssNet.Xades;
+using Microsoft.Xades;
 using System;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -12,7 +12,7 @@ using System.Deployment.Internal.CodeSigning;
 
 namespace XadesXml {
 /// <summary>
-/// Builds XAdES signatures over XML documents with DssNet.Xades. LastMessage keeps the last error
+/// Builds XAdES signatures over XML documents with Microsoft.Xades. LastMessage keeps the last error
 /// text set by SignXmlRef.
 /// </summary>
 public static class SignDss

@@ -2,7 +2,7 @@ using System;
 using System.Windows.Forms;
 using System.Xml;
 using XadesXml;
-using Rdp.Xades;
+using Microsoft.Xades;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
 using System.Security.Cryptography.X509Certificates;
@@ -276,7 +276,7 @@ namespace XadesXml
                 // differ, ComputeSignature cannot resolve the reference.
                 reference.Uri = "#ObjectId-1";
                 // The reference Type marks the target as a ds:Object.
-                reference.Type = System.Security.Cryptography.Xml.SignedXml.XmlDsigObjectType;
+                reference.Type = "http://www.w3.org/2000/09/xmldsig#Object";
 
                 DataObject dataObject = new DataObject();                                  //dodanie chronionego załącznika - całej formatki
                 XmlDocument _Doc = new XmlDocument();
@@ -327,10 +327,10 @@ namespace XadesXml
                 {
                     XmlDocument xdoc = new XmlDocument() { PreserveWhitespace = true };    //sprawdzenie poprawności podpisu
                     xdoc.Load(SignedFileName);
-                    // Verification here uses the AsItc.Xades implementation rather than the
-                    // Rdp.Xades class that did the signing.
-                    AsItc.Xades.XadesSignedXml xd = new AsItc.Xades.XadesSignedXml(xdoc);
-                    AsItc.Xades.XadesCheckSignatureMasks Masks = AsItc.Xades.XadesCheckSignatureMasks.None;
+                    // Verification here uses the Microsoft.Xades implementation rather than the
+                    // Microsoft.Xades class that did the signing.
+                    Microsoft.Xades.XadesSignedXml xd = new Microsoft.Xades.XadesSignedXml(xdoc);
+                    Microsoft.Xades.XadesCheckSignatureMasks Masks = Microsoft.Xades.XadesCheckSignatureMasks.None;
                     bool Result = false;
                     Result = xd.XadesCheckSignature(Masks);
                     Console.WriteLine("CheckSignature: " + Result);
@@ -359,7 +359,7 @@ namespace XadesXml
                 XadesSignedXml SignedXml = new XadesSignedXml();
                 Reference reference = new Reference();
                 reference.Uri = "#ObjectId-1";
-                reference.Type = System.Security.Cryptography.Xml.SignedXml.XmlDsigObjectType;
+                reference.Type = "http://www.w3.org/2000/09/xmldsig#Object";
 
                 DataObject dataObject = new DataObject();                                  //dodanie chronionego załącznika - całej formatki
                 XmlDocument _DocIn = new XmlDocument();
@@ -410,8 +410,8 @@ namespace XadesXml
                     // GetXml is serialized again for the check, so the check sees the same text as
                     // the returned document.
                     xdoc.LoadXml(SignedXml.GetXml().OuterXml);
-                    AsItc.Xades.XadesSignedXml xd = new AsItc.Xades.XadesSignedXml(xdoc);
-                    AsItc.Xades.XadesCheckSignatureMasks Masks = AsItc.Xades.XadesCheckSignatureMasks.None;
+                    Microsoft.Xades.XadesSignedXml xd = new Microsoft.Xades.XadesSignedXml(xdoc);
+                    Microsoft.Xades.XadesCheckSignatureMasks Masks = Microsoft.Xades.XadesCheckSignatureMasks.None;
                     bool Result = false;
                     Result = xd.XadesCheckSignature(Masks);
                     Console.WriteLine("CheckSignature: " + Result);
@@ -435,7 +435,7 @@ namespace XadesXml
                 XadesSignedXml SignedXml = new XadesSignedXml();
                 Reference reference = new Reference();
                 reference.Uri = "#ObjectId-1";
-                reference.Type = System.Security.Cryptography.Xml.SignedXml.XmlDsigObjectType;
+                reference.Type = "http://www.w3.org/2000/09/xmldsig#Object";
 
                 DataObject dataObject = new DataObject();                                  //dodanie chronionego załącznika - całej formatki
                 XmlDocument _Doc = new XmlDocument();
@@ -499,7 +499,7 @@ namespace XadesXml
                 XadesSignedXml SignedXml = new XadesSignedXml();
                 Reference reference = new Reference();
                 reference.Uri = "#ObjectId-1";
-                reference.Type = System.Security.Cryptography.Xml.SignedXml.XmlDsigObjectType;
+                reference.Type = "http://www.w3.org/2000/09/xmldsig#Object";
 
                 DataObject dataObject = new DataObject();                                  //dodanie chronionego załącznika - całej formatki
                 XmlDocument _DocIn = new XmlDocument();
@@ -759,7 +759,7 @@ namespace XadesXml
 
                 string cDocTag = "Document-";
                 reference.Uri = "#" + cDocTag + "1";
-                reference.Type = SignedXml.XmlDsigObjectType;
+                reference.Type = "http://www.w3.org/2000/09/xmldsig#Object";
 
                 System.Security.Cryptography.Xml.DataObject dataObject = new System.Security.Cryptography.Xml.DataObject();
                 XmlDocument _Doc = new XmlDocument(); ;
