@@ -18,6 +18,7 @@ namespace ZaldaRex
         {
             this.cParam = cParam;
             this.cMode = cMode;
+            ClientSize = new Size(484, 365);
             oFile = new TextBox { Text = cParam, Location = new Point(12, 12), Width = 460, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
             oList = new ListBox { Location = new Point(12, 40), Size = new Size(460, 280), Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right, HorizontalScrollbar = true };
             Button oRead = new Button { Text = "Czytaj XML", Location = new Point(12, 330), Width = 90, Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
@@ -36,7 +37,6 @@ namespace ZaldaRex
             });
             oClose.Click += (s, e) => Close();
             Controls.AddRange(new Control[] { oFile, oList, oRead, oRead1, oPrint, oClose });
-            ClientSize = new Size(484, 365);
             Text = "ZaldaRex - test [" + cMode + "]";
         }
 

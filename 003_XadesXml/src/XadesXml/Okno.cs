@@ -29,6 +29,7 @@ namespace XadesXml
             this.cFile = cFile;
             this.cOut = cOut;
             this.lToken = lToken;
+            ClientSize = new Size(584, 375);
 
             Soap.oCert = new ListBox { Location = new Point(12, 28), Size = new Size(560, 95), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, HorizontalScrollbar = true };
             Soap.oList = new ListBox { Location = new Point(12, 130), Size = new Size(560, 200), Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right, HorizontalScrollbar = true };
@@ -36,7 +37,6 @@ namespace XadesXml
             Soap.oSign = new Button { Text = "Podpisz", Location = new Point(472, 338), Size = new Size(100, 26), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
             Soap.oSign.Click += oSign_Click;
             Controls.AddRange(new Control[] { new Label { Text = "Certyfikat :", Location = new Point(12, 8), AutoSize = true }, Soap.oCert, Soap.oList, Soap.oInfo1, Soap.oSign });
-            ClientSize = new Size(584, 375);
             Text = "XadesXml - " + cType;
 
             Soap.cAdres = cSend;
@@ -74,8 +74,8 @@ namespace XadesXml
                 case "CERT": oPraca = Podpis(() => Sign.SignFile(cSend + cFile, cSend + cOut)); break;
                 case "CERTEMB": oPraca = Podpis(() => { Sign.SignFileEmb(cSend + cFile, cSend + cOut); return File.Exists(cSend + cOut); }); break;
                 case "CERTOUT": oPraca = Podpis(() => Sign.SignFileOut(cSend + cFile, cSend + cOut)); break;
-                case "SIGNXML": oPraca = Podpis(() => PodpiszXml(XadesFormat.XadesSpr)); break;
-                case "SIGNXADES": oPraca = Podpis(() => PodpiszXml(XadesFormat.XadesBes)); break;
+                case "SIGNXML": oPraca = Podpis(() => PodpiszXml(oCert => SignEmb.signXadesBes(File.ReadAllText(cSend), oCert, XadesFormat.XadesBes))); break;
+                case "SIGNXADES": oPraca = Podpis(() => PodpiszXml(oCert => SignBes.signXadesBes(File.ReadAllText(cSend), oCert, true, false))); break;
                 case "SENDJPK": oPraca = SendJpk.oJpkWorker; break;
                 case "SENDSPR": oPraca = eSprSend.oSprWorker; break;
                 case "GET": Bez(SendJpk.oGetUpoPitWorker, OknoProc.UpoWorkerCompleted); break;
@@ -115,14 +115,14 @@ namespace XadesXml
         }
 
         /// <summary>
-        /// SignXml / SignXades: podpis osadzony pliku cSend zapisany do cFile.
+        /// SignXml / SignXades: podpis osadzony pliku cSend (SignDss / SignBes) zapisany do cFile.
         /// </summary>
-        private bool PodpiszXml(XadesFormat eFormat)
+        private bool PodpiszXml(Func<System.Security.Cryptography.X509Certificates.X509Certificate2, System.Xml.XmlDocument> fPodpis)
         {
             var oCert = CertProc.GetCertificate(Soap.oCert.SelectedItem.ToString());
             OknoProc.SaveCert(oCert);
             Soap.AddTxt("Podpisywanie pliku : " + cSend);
-            SignEmb.signXadesBes(File.ReadAllText(cSend), oCert, eFormat).Save(cFile);
+            fPodpis(oCert).Save(cFile);
             Soap.AddTxt("Zapisano podpisany plik : " + cFile);
             return true;
         }

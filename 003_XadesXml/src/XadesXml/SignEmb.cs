@@ -156,7 +156,7 @@ namespace XadesXml
                 new Microsoft.Xades.DataObjectFormat { ObjectReferenceAttribute = "#" + oObiekt.Id, MimeType = "application/octet-stream", Encoding = "http://www.w3.org/2000/09/xmldsig#base64" });
             oSigned.AddXadesObject(oXades, "http://www.w3.org/2001/04/xmlenc#sha256");
             oSigned.ComputeSignature();
-            XmlDocument oWynik = new XmlDocument();
+            XmlDocument oWynik = new XmlDocument { PreserveWhitespace = true };
             oWynik.AppendChild(oWynik.ImportNode(oSigned.GetXml(), true));
             oWynik.Save(cFileOut);
             Util.SaveLog("SignPriv : podpisano binarnie " + cFile + " -> " + cFileOut);

@@ -1,0 +1,123 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Xml;
+using Xunit;
+
+namespace Security.Tests
+{
+	public class XadesXmlTests
+	{
+		public static readonly string cKat = Pomoc.Katalog("003_XadesXml");
+		public const string cDek = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<Deklaracja xmlns=\"http://crd.gov.pl/wzor/2023/12/29/13064/\"><Naglowek><Rok>2026</Rok></Naglowek><Kwota>123</Kwota></Deklaracja>\n";
+
+		public static string Katalog()
+		{
+			string cDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) + "/";
+			Directory.CreateDirectory(cDir);
+			File.WriteAllText(cDir + "dek.xml", cDek);
+			return cDir;
+		}
+
+		public static string Log()
+		{
+			string cLog = Path.Combine(cKat, "XadesXml.Log");
+			return File.Exists(cLog) ? File.ReadAllText(cLog) : "";
+		}
+
+		/// <summary>The signature check of the program (VerifyXml.SignOk) on a file.</summary>
+		public static string Podpis(string cPlik)
+		{
+			XmlDocument oDoc = new XmlDocument { PreserveWhitespace = true };
+			oDoc.Load(cPlik);
+			Type t = Assembly.LoadFrom(Path.Combine(cKat, "XadesXml.exe")).GetType("XadesXml.VerifyXml");
+			return t.GetMethod("SignOk").Invoke(null, new object[] { oDoc, "http://www.w3.org/2000/09/xmldsig#" }).ToString();
+		}
+
+		/// <summary>Starts the program with its window and presses its button (Podpisz / Zamknij) when oKiedy says so.</summary>
+		public static int Okno(Func<bool> oKiedy, params string[] aArg)
+		{
+			using (Process oProc = Pomoc.Start("003_XadesXml", "XadesXml.exe", aArg))
+			{
+				string cOkno = "";
+				for (int i = 0; i < 150 && cOkno == "" && !oProc.HasExited; i++)
+				{
+					Thread.Sleep(200);
+					cOkno = Xdotool("search --name \"XadesXml - " + aArg[0] + "\"").Trim();
+				}
+				for (int i = 0; i < 150 && !oKiedy(); i++)
+					Thread.Sleep(200);
+				if (cOkno != "" && !oProc.HasExited)
+					Xdotool("mousemove --window " + cOkno.Split('\n')[0] + " 522 351 click 1");
+				if (!oProc.WaitForExit(60000)) oProc.Kill();
+				return oProc.ExitCode;
+			}
+		}
+
+		private static string Xdotool(string cArg)
+		{
+			ProcessStartInfo oInfo = new ProcessStartInfo("xdotool", cArg) { UseShellExecute = false, RedirectStandardOutput = true };
+			using (Process oProc = Process.Start(oInfo))
+			{
+				string cOut = oProc.StandardOutput.ReadToEnd();
+				oProc.WaitForExit();
+				return cOut;
+			}
+		}
+
+		[Fact]
+		public void ListaCertyfikatow()
+		{
+			string cPlik = Path.GetTempFileName();
+			Assert.Equal(0, Pomoc.Uruchom("003_XadesXml", "XadesXml.exe", "GetCert", cPlik));
+			XmlDocument oDoc = new XmlDocument();
+			oDoc.Load(cPlik);
+			Assert.Contains("CN=Jan Testowy", ((XmlElement)oDoc.SelectSingleNode("/Certificate/Cert")).GetAttribute("Subject"));
+		}
+
+		[Fact]
+		public void PodpisBezOkna()
+		{
+			string cDir = Katalog();
+			File.WriteAllBytes(cDir + "dane.bin", new byte[] { 1, 2, 3, 250 });
+			Assert.Equal(0, Pomoc.Uruchom("003_XadesXml", "XadesXml.exe", "CertPriv", cDir, "dek.xml", "dek_sig.xml"));
+			Assert.Equal(0, Pomoc.Uruchom("003_XadesXml", "XadesXml.exe", "CertBin", cDir, "dane.bin", "dane_sig.xml"));
+			Assert.Equal("Ok", Podpis(cDir + "dek_sig.xml"));
+			Assert.Equal("Ok", Podpis(cDir + "dane_sig.xml"));
+			Assert.Contains(">AQID+g==<", File.ReadAllText(cDir + "dane_sig.xml"));
+			File.WriteAllText(cDir + "dek_zly.xml", File.ReadAllText(cDir + "dek_sig.xml").Replace("<Kwota>123<", "<Kwota>124<"));
+			Assert.Equal("Fail", Podpis(cDir + "dek_zly.xml"));
+		}
+
+		[Theory]
+		[InlineData("Cert")]
+		[InlineData("CertEmb")]
+		[InlineData("CertOut")]
+		[InlineData("SignXml")]
+		[InlineData("SignXades")]
+		public void PodpisWOknie(string cPolecenie)
+		{
+			string cDir = Katalog();
+			bool lPlik = cPolecenie.StartsWith("Sign");
+			int nKod = lPlik ? Okno(() => true, cPolecenie, cDir + "dek.xml", cDir + "wynik.xml") : Okno(() => true, cPolecenie, cDir, "dek.xml", "wynik.xml");
+			Assert.Equal(0, nKod);
+			Assert.Equal("Ok", Podpis(cDir + "wynik.xml"));
+		}
+
+		[Fact]
+		public void WeryfikacjaWOknie()
+		{
+			string cDir = Katalog();
+			Assert.Equal(0, Pomoc.Uruchom("003_XadesXml", "XadesXml.exe", "CertPriv", cDir, "dek.xml", "dek_sig.xml"));
+			int nLog = Log().Length;
+			Okno(() => Log().Length > nLog && Log().Substring(nLog).Contains("Podpis"), "CheckXml", cDir + "dek_sig.xml");
+			Assert.Contains("Podpis prawidłowy : " + cDir + "dek_sig.xml", Log().Substring(nLog));
+			File.WriteAllText(cDir + "dek_zly.xml", File.ReadAllText(cDir + "dek_sig.xml").Replace("<Kwota>123<", "<Kwota>124<"));
+			nLog = Log().Length;
+			Okno(() => Log().Length > nLog && Log().Substring(nLog).Contains("Podpis"), "CheckXml", cDir + "dek_zly.xml");
+			Assert.Contains("Podpis nieprawidłowy (Fail)", Log().Substring(nLog));
+		}
+	}
+}
