@@ -61,14 +61,14 @@ namespace Security.Tests
 		}
 
 		/// <summary>Runs the action; every window that opens meanwhile is handed to oOkno (its title and the form) and closed.</summary>
-		public static List<string> ZOknami(Action oAkcja, Action<Form> oOkno = null)
+		public static List<string> ZOknami(Action oAkcja, Action<Form> oOkno = null, Func<Form, bool> fZamknij = null)
 		{
 			List<string> aTytuly = new List<string>();
 			List<Form> aByly = Application.OpenForms.Cast<Form>().ToList();
 			Timer oTimer = new Timer { Interval = 200 };
 			oTimer.Tick += (s, e) =>
 			{
-				foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Visible && !aByly.Contains(f)).ToList())
+				foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Visible && !aByly.Contains(f) && (fZamknij == null || fZamknij(f))).ToList())
 				{
 					aTytuly.Add(f.Text);
 					if (oOkno != null) oOkno(f);
