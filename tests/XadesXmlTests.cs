@@ -56,7 +56,7 @@ namespace Security.Tests
 			}
 		}
 
-		private static string Xdotool(string cArg)
+		public static string Xdotool(string cArg)
 		{
 			ProcessStartInfo oInfo = new ProcessStartInfo("xdotool", cArg) { UseShellExecute = false, RedirectStandardOutput = true };
 			using (Process oProc = Process.Start(oInfo))

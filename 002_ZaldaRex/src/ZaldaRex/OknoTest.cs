@@ -5,7 +5,8 @@ using System.Windows.Forms;
 namespace ZaldaRex
 {
     /// <summary>
-    /// Okno testowe: odczyt pliku raportu do listy (ReadXmlList, ReadXml1) i wydruk z opisem poleceń w liście.
+    /// Okno testowe: odczyt pliku raportu do listy (ReadXmlList, ReadXml1), wydruk z opisem poleceń w liście
+    /// i okno serwera (Status), z którym rozmawia Client.ClientMsg.
     /// </summary>
     public class OknoTest : Form
     {
@@ -24,6 +25,7 @@ namespace ZaldaRex
             Button oRead = new Button { Text = "Czytaj XML", Location = new Point(12, 330), Width = 90, Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
             Button oRead1 = new Button { Text = "Elementy XML", Location = new Point(108, 330), Width = 90, Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
             Button oPrint = new Button { Text = "Drukuj", Location = new Point(204, 330), Width = 90, Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
+            Button oSerwer = new Button { Text = "Serwer", Location = new Point(300, 330), Width = 76, Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
             Button oClose = new Button { Text = "Zamknij", Location = new Point(382, 330), Width = 90, Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
             oRead.Click += (s, e) => Run(() => { oList.Items.Clear(); new RaportXml(oFile.Text).ReadXmlList(ref oList); });
             oRead1.Click += (s, e) => Run(() => { oList.Items.Clear(); new RaportXml(oFile.Text).ReadXml1(ref oList); });
@@ -35,8 +37,9 @@ namespace ZaldaRex
                 oRap.DoIt(true);
                 oList.Items.Add(oRap.lErr ? "Błąd wydruku : " + oRap.cErr : "Wydruk zakończony");
             });
+            oSerwer.Click += (s, e) => new Status().Show();
             oClose.Click += (s, e) => Close();
-            Controls.AddRange(new Control[] { oFile, oList, oRead, oRead1, oPrint, oClose });
+            Controls.AddRange(new Control[] { oFile, oList, oRead, oRead1, oPrint, oSerwer, oClose });
             Text = "ZaldaRex - test [" + cMode + "]";
         }
 

@@ -152,12 +152,13 @@ namespace ZaldaRex
                 else if (Util.cServer == "Print")
                 {
                     Util.SaveLog("Server get raport job : " + Util.cSerPar);
-                    this.oRaport.Text = Util.cSerPar;
+                    oStatus = WorkStatus.Working;
+                    this.DispStatus("Print");
+                    string cPlik = Util.cSerPar;
                     Util.cServer = "";
                     Util.cSerPar = "";
                     Util.cResponse = "Ok";
-                    oStatus = WorkStatus.Working;
-                    this.DispStatus("Print");
+                    this.oRaport.Text = cPlik;
                     this.oRaport.Update();
                     Util.cFileXml = "";
                     this.oDoIt.Enabled = true;

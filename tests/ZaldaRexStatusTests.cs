@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Ipc;
+using System.Threading;
+using Xunit;
+
+namespace Security.Tests
+{
+	public class ZaldaRexStatusTests
+	{
+		private static List<string> Klient(Assembly oAsm, string cCmd)
+		{
+			Type t = oAsm.GetType("ZaldaRex.Client");
+			object oKlient = Activator.CreateInstance(t, true);
+			t.GetMethod("ClientMsg").Invoke(oKlient, new object[] { cCmd });
+			return (List<string>)t.GetField("aMsg").GetValue(oKlient);
+		}
+
+		[Fact]
+		public void OknoSerweraZOknaTestowego()
+		{
+			Assembly oAsm = Assembly.LoadFrom(Path.Combine(ZaldaRexStartTests.cKat, "ZaldaRex.Exe"));
+			using (Process oProc = Pomoc.Start("002_ZaldaRex", "ZaldaRex.Exe"))
+			{
+				string cOkno = "";
+				for (int i = 0; i < 100 && cOkno == ""; i++)
+				{
+					Thread.Sleep(200);
+					cOkno = XadesXmlTests.Xdotool("search --name \"ZaldaRex - test\"").Trim();
+				}
+				XadesXmlTests.Xdotool("mousemove --window " + cOkno + " 338 341 click 1");
+				Thread.Sleep(2000);
+
+				IpcClientChannel oKanal = new IpcClientChannel();
+				ChannelServices.RegisterChannel(oKanal, false);
+				object oSerwer = Activator.GetObject(oAsm.GetType("ZaldaRex.LlServer"), "ipc://ZaldaRex_" + Environment.UserName + "/LlPrint");
+				Assert.Equal("LlServer 1.0", oSerwer.GetType().GetMethod("Message", new[] { typeof(string) }).Invoke(oSerwer, new object[] { "Hello" }));
+				ChannelServices.UnregisterChannel(oKanal);
+
+				string cPdf;
+				string cPlik = ZaldaRexStartTests.Raport(out cPdf);
+				Assert.Equal(new[] { "Messages:", "Status", "Waiting", "SetHwnd:", "Ok:", "Print:" + cPlik, "Ok" }, Klient(oAsm, cPlik).GetRange(0, 7));
+				Assert.True(File.Exists(cPdf));
+				Assert.False(File.Exists(cPlik));
+				Assert.Equal(new[] { "Messages:", "Status", "Stop", "Death" }, Klient(oAsm, "Stop"));
+				oProc.Kill();
+			}
+		}
+	}
+}
