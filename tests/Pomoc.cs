@@ -22,7 +22,8 @@ namespace Security.Tests
 
 		public static string Katalog(string cProgram)
 		{
-			return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", cProgram, "src", "bin", "Release"));
+			string cZrodla = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", cProgram);
+			return Path.GetFullPath(Path.Combine(cZrodla, cProgram.StartsWith("stubs") ? "" : "src", "bin", "Release"));
 		}
 
 		/// <summary>Runs a program of the product under mono in its own folder; returns its exit code.</summary>

@@ -176,7 +176,6 @@ namespace XadesXml
             }
             AddTxt("Status dokumentu : /" + oResp.Kod + "/");
             Zapisz(cRetFile, "KodOdp", oResp.Kod, "Upo", oResp.Opis);
-            if (oResp.Kod == "200") Program.nRetCode = 6;
         }
 
         private static void Zapisz(string cRetFile, params string[] aPola)
