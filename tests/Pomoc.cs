@@ -23,7 +23,7 @@ namespace Security.Tests
 		public static string Katalog(string cProgram)
 		{
 			string cZrodla = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", cProgram);
-			return Path.GetFullPath(Path.Combine(cZrodla, cProgram.StartsWith("stubs") ? "" : "src", "bin", "Release"));
+			return Path.GetFullPath(Path.Combine(cZrodla, cProgram.Contains("/") ? "" : "src", "bin", "Release"));
 		}
 
 		/// <summary>Runs a program of the product under mono in its own folder; returns its exit code.</summary>
