@@ -119,5 +119,21 @@ namespace Security.Tests
 			Okno(() => Log().Length > nLog && Log().Substring(nLog).Contains("Podpis"), "CheckXml", cDir + "dek_zly.xml");
 			Assert.Contains("Podpis nieprawidłowy (Fail)", Log().Substring(nLog));
 		}
+
+		[Fact]
+		public void KontrolaSchematu()
+		{
+			string cDir = Katalog();
+			File.WriteAllText(cDir + "dek.xsd", "<xs:schema xmlns:xs=\"http://www.w3.org/2001/XMLSchema\" targetNamespace=\"http://crd.gov.pl/wzor/2023/12/29/13064/\" elementFormDefault=\"qualified\">" +
+				"<xs:element name=\"Deklaracja\"><xs:complexType><xs:sequence><xs:element name=\"Naglowek\"><xs:complexType><xs:sequence><xs:element name=\"Rok\" type=\"xs:gYear\"/></xs:sequence></xs:complexType></xs:element>" +
+				"<xs:element name=\"Kwota\" type=\"xs:integer\"/></xs:sequence></xs:complexType></xs:element></xs:schema>");
+			File.WriteAllText(cDir + "zla.xml", cDek.Replace("<Kwota>123<", "<Kwota>12x<"));
+			foreach (string cPlik in new[] { "dek.xml", "zla.xml" })
+			{
+				int nLog = Log().Length;
+				Okno(() => Log().Length > nLog && (Log().Substring(nLog).Contains("Dokument poprawny") || Log().Substring(nLog).Contains("Błąd")), "CheckXsd", cDir + cPlik, cDir + "dek.xsd");
+				Assert.Equal(cPlik == "dek.xml", Log().Substring(nLog).Contains("Dokument poprawny !"));
+			}
+		}
 	}
 }
