@@ -93,6 +93,7 @@ namespace ZaldaRex
 	   }
 
 	   stp.Close();
+	   os.Close();
 
    }
 
@@ -170,6 +171,7 @@ namespace ZaldaRex
        }
 
        stp.Close();
+       os.Close();
    }
 
 
@@ -281,6 +283,7 @@ namespace ZaldaRex
        MakeSignature.SignDetached(sap, absig, chain, null, null, null, 0, CryptoStandard.Cms);
 
        stp.Close();
+       os.Close();
    }
 
 

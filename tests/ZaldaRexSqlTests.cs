@@ -1,0 +1,66 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace Security.Tests
+{
+	public class ZaldaRexSqlTests : IClassFixture<SqlSerwerTests.Baza>
+	{
+		private readonly SqlSerwer oSql;
+
+		public ZaldaRexSqlTests(SqlSerwerTests.Baza oBaza) { oSql = oBaza; }
+
+		[Fact]
+		public void TrybQZSqlIStronami()
+		{
+			for (int i = 1; i <= 35; i++)
+				oSql.Wartosc("INSERT INTO eVat (Id, DokPdf, PdfId) VALUES ('Q" + i + "', " + i + ", 0)");
+			string cKat = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) + "/";
+			Directory.CreateDirectory(cKat);
+			File.WriteAllText(cKat + "lista.lst", "Zestawienie {Tytul} z {Dnia}\n{Id} = {DokPdf}");
+			string cPlik = Pomoc.Plik("<raport><resume><boxfile>" + cKat + "lista.lst</boxfile><tryb>Q</tryb><wynik>Export</wynik></resume>" +
+				"<variable><v Nazwa=\"Tytul\" Typ=\"C\">eVat</v><v Nazwa=\"Dnia\" Typ=\"D\">2026-12-01</v></variable>" +
+				"<sql><Connect>" + oSql.cConnect + "</Connect><Sql>SELECT Id, DokPdf FROM eVat WHERE Id LIKE 'Q%' ORDER BY DokPdf</Sql>" +
+				"<SqlCmd>UPDATE eVat SET PdfId=%1 WHERE Id='Q1'</SqlCmd></sql></raport>");
+			ZaldaRexStartTests.Main("Q", cPlik);
+			string cTekst = ZaldaRexRaportTests.Tekst(cKat + "lista.pdf");
+			Assert.Contains("Zestawienie eVat z 2026-12-01", cTekst);
+			Assert.Contains("Q35 = 35", cTekst);
+			Assert.Equal(1, oSql.Wartosc("SELECT PdfId FROM eVat WHERE Id='Q1'"));
+		}
+
+		[Fact]
+		public void FunkcjeSqlProjektanta()
+		{
+			oSql.Wartosc("INSERT INTO eVatFile (Id, Lp, FileName, pData) VALUES ('F1', 3, 'plik.pdf', '2026-11-30 08:15:00')");
+			string cPdf;
+			string cPlik = ZaldaRexStartTests.Raport(out cPdf, ZaldaRexStartTests.cWzor.Replace("<delete>1</delete>", "<delete>1</delete><SqlConnect>" + oSql.cConnect + "</SqlConnect>"));
+			File.WriteAllText(Path.GetDirectoryName(cPdf) + "/faktura.lst", "{SqlC(SELECT FileName FROM eVatFile WHERE Id='F1')}\n{SqlN(SELECT Lp FROM eVatFile WHERE Id='F1')}\n{SqlD(SELECT pData FROM eVatFile WHERE Id='F1')}");
+			ZaldaRexStartTests.Main("P", cPlik);
+			string[] aLinie = ZaldaRexRaportTests.Tekst(cPdf).Split('\n');
+			Assert.Equal("plik.pdf", aLinie[0]);
+			Assert.Equal("3", aLinie[1]);
+			Assert.StartsWith("11/30/2026 08:15:00", aLinie[2]);
+		}
+
+		[Theory]
+		[InlineData("PitPdf")]
+		[InlineData("")]
+		public void PodpisanyPdfWBazie(string cTabela)
+		{
+			string cId = "S" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			oSql.Wartosc("INSERT INTO eVat (Id, DokPdf, PdfId) VALUES ('" + cId + "', 0, 0)");
+			oSql.Wartosc("INSERT INTO eVatFile (Id, Lp, Typ) VALUES ('" + cId + "', 1, 'Xml')");
+			string cPdf;
+			string cPlik = ZaldaRexStartTests.Raport(out cPdf, ZaldaRexStartTests.cWzor.Replace("<delete>1</delete>", "<delete>1</delete><signpdf>{0}podpisany.pdf</signpdf>" +
+				"<SqlConnect>" + oSql.cConnect + "</SqlConnect><PitId>" + cId + "</PitId><PitTable>" + cTabela + "</PitTable><PitTyp>PIT11</PitTyp><PitOkres>2026</PitOkres><user>jan</user>"));
+			Pomoc.ZOknami(() => ZaldaRexStartTests.Main("P", cPlik), ZaldaRexPodpisTests.WybierzCertyfikat);
+			string cZapis = cTabela != "" ? "SELECT FileBody FROM PitPdf WHERE Num_Ewid='" + cId + "' AND Typ='PIT11' AND pUser='jan'"
+				: "SELECT FileBody FROM eVatFile WHERE Id='" + cId + "' AND Lp=2 AND Typ='Pit'";
+			File.WriteAllBytes(cPdf + ".z_bazy.pdf", (byte[])oSql.Wartosc(cZapis));
+			Assert.Contains("Signature is Valid.", ZaldaRexPodpisTests.Pdfsig(cPdf + ".z_bazy.pdf"));
+			Assert.Equal(cTabela != "" ? 0 : 2, oSql.Wartosc("SELECT PdfId FROM eVat WHERE Id='" + cId + "'"));
+		}
+	}
+}
