@@ -32,6 +32,8 @@ namespace Security.Tests
 			ProcessStartInfo oInfo = new ProcessStartInfo("mono", cExe + " " + string.Join(" ", aArg.Select(a => "\"" + a + "\"")));
 			oInfo.WorkingDirectory = Katalog(cProgram);
 			oInfo.UseShellExecute = false;
+			oInfo.RedirectStandardOutput = true;
+			oInfo.RedirectStandardError = true;
 			oInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
 			return Process.Start(oInfo);
 		}
@@ -40,7 +42,7 @@ namespace Security.Tests
 		{
 			using (Process oProc = Start(cProgram, cExe, aArg))
 			{
-				if (!oProc.WaitForExit(90000)) oProc.Kill();
+				if (!oProc.WaitForExit(90000)) { oProc.Kill(); oProc.WaitForExit(); }
 				return oProc.ExitCode;
 			}
 		}

@@ -51,7 +51,7 @@ namespace Security.Tests
 					Thread.Sleep(200);
 				if (cOkno != "" && !oProc.HasExited)
 					Xdotool("mousemove --window " + cOkno.Split('\n')[0] + " 522 351 click 1");
-				if (!oProc.WaitForExit(60000)) oProc.Kill();
+				if (!oProc.WaitForExit(60000)) { oProc.Kill(); oProc.WaitForExit(); }
 				return oProc.ExitCode;
 			}
 		}

@@ -100,10 +100,12 @@ namespace XadesXml
 
         static WeryfikacjaVAT GetKlient()
         {
-            BasicHttpBinding httpBinding = new BasicHttpBinding(BasicHttpSecurityMode.Transport);
+            // Adres usługi można wskazać zmienną środowiska SPRAWDZ_VAT (np. zastępnik na tej maszynie).
+            string cAdres = Environment.GetEnvironmentVariable("SPRAWDZ_VAT") ?? "https://sprawdz-status-vat.mf.gov.pl";
+            BasicHttpBinding httpBinding = new BasicHttpBinding(cAdres.StartsWith("https") ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None);
             httpBinding.Name = "BasicHttpBinding_WeryfikacjaVAT";
 
-            EndpointAddress epAdres = new EndpointAddress("https://sprawdz-status-vat.mf.gov.pl");
+            EndpointAddress epAdres = new EndpointAddress(cAdres);
 
             return new WeryfikacjaVATClient(httpBinding, epAdres);
         }

@@ -23,7 +23,7 @@ namespace XadesXml.SprawdzVat
     [MessageContract(IsWrapped = false)]
     public class SprawdzNIPZapytanie
     {
-        [MessageBodyMember(Namespace = Usluga.Ns)]
+        [MessageBodyMember(Namespace = Usluga.Ns), XmlElement(Namespace = Usluga.Ns)]
         public string NIP;
 
         public SprawdzNIPZapytanie()
@@ -39,7 +39,7 @@ namespace XadesXml.SprawdzVat
     [MessageContract(IsWrapped = false)]
     public class SprawdzNIPOdpowiedz
     {
-        [MessageBodyMember(Namespace = Usluga.Ns)]
+        [MessageBodyMember(Namespace = Usluga.Ns), XmlElement(Namespace = Usluga.Ns)]
         public TWynikWeryfikacjiVAT WynikOperacji;
     }
 
