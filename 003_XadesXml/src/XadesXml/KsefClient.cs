@@ -467,9 +467,11 @@ namespace XadesXml
                 if (rsa == null)
                     throw new InvalidOperationException("Brak klucza RSA w certyfikacie MF.");
 
-                // KSeF: jawnie SHA-256 + MGF1-SHA256 + brak etykiety
-                // UWAGA: RSAEncryptionPadding.OaepSHA256 domyślnie MGF1 = SHA-256 i empty label.
-                var cipher = rsa.Encrypt(plainBytes, RSAEncryptionPadding.OaepSHA256);
+                // KSeF: jawnie SHA-256 + MGF1-SHA256 + brak etykiety (BouncyCastle: Mono nie szyfruje OAEP-SHA256)
+                var oaep = new Org.BouncyCastle.Crypto.Encodings.OaepEncoding(new Org.BouncyCastle.Crypto.Engines.RsaEngine(),
+                    new Org.BouncyCastle.Crypto.Digests.Sha256Digest(), new Org.BouncyCastle.Crypto.Digests.Sha256Digest(), null);
+                oaep.Init(true, Org.BouncyCastle.Security.DotNetUtilities.GetRsaPublicKey(rsa));
+                var cipher = oaep.ProcessBlock(plainBytes, 0, plainBytes.Length);
                 return Convert.ToBase64String(cipher);
             }
         }

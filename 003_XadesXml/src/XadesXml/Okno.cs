@@ -86,6 +86,7 @@ namespace XadesXml
                 case "CHECKXSD":
                 case "CHECKFVKSEF": Bez(SendJpk.oCheckXsdWorker, OknoProc.CheckWorkerCompleted); break;
                 case "CHECKVAT": Bez(CheckVat.oCheckVatWorker, OknoProc.CheckWorkerCompleted); break;
+                case "CHECKKSEF": Bez(KSeF, OknoProc.CheckWorkerCompleted); break;
                 case "CERTUSB": Bez((s, e) => Invoke((Action)(() => new ShowCert().ShowDialog())), OknoProc.CheckWorkerCompleted); break;
                 default: Bez((s, e) => { Soap.AddError("Nieznane polecenie : " + cType); ((BackGround)s).WorkerError = true; }, OknoProc.CheckWorkerCompleted); break;
             }
@@ -125,6 +126,31 @@ namespace XadesXml
             fPodpis(oCert).Save(cFile);
             Soap.AddTxt("Zapisano podpisany plik : " + cFile);
             return true;
+        }
+
+        /// <summary>
+        /// CheckKSeF: logowanie tokenem KSeF (cOut) w kontekście NIP (cFile) pod adresem cSend i metadane
+        /// faktur bieżącego miesiąca.
+        /// </summary>
+        private void KSeF(object sender, DoWorkEventArgs e)
+        {
+            try
+            {
+                using (KsefClient oKsef = new KsefClient(cSend))
+                {
+                    string cDostep = oKsef.GetAccessTokenWithKsefTokenAsync(cOut, cFile).Result;
+                    DateTime dTeraz = DateTime.UtcNow;
+                    QueryInvoicesMetadataResponse oFaktury = oKsef.GetInvoicesMetadataAsync(cDostep, new DateTime(dTeraz.Year, dTeraz.Month, 1, 0, 0, 0, DateTimeKind.Utc), dTeraz).Result;
+                    Soap.AddTxt("Faktury bieżącego miesiąca : " + oFaktury.Invoices.Count);
+                    foreach (InvoiceMetadata oF in oFaktury.Invoices)
+                        Soap.AddTxt(oF.KsefNumber + " | " + oF.InvoiceNumber + " | " + (oF.IssueDate.HasValue ? oF.IssueDate.Value.ToString("yyyy-MM-dd") : "") + " | " + oF.GrossAmount + " " + oF.Currency);
+                }
+            }
+            catch (Exception ex)
+            {
+                Soap.AddError("Błąd KSeF : " + (ex.InnerException ?? ex).Message);
+                ((BackGround)sender).WorkerError = true;
+            }
         }
 
         private void Uruchom()
