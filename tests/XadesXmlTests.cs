@@ -135,5 +135,22 @@ namespace Security.Tests
 				Assert.Equal(cPlik == "dek.xml", Log().Substring(nLog).Contains("Dokument poprawny !"));
 			}
 		}
+
+		[Fact]
+		public void CertyfikatZKartyBezCzytnika()
+		{
+			using (Process oProc = Pomoc.Start("003_XadesXml", "XadesXml.exe", "CertUsb"))
+			{
+				string cOkno = "";
+				for (int i = 0; i < 100 && cOkno == ""; i++)
+				{
+					Thread.Sleep(200);
+					cOkno = Xdotool("search --name \"^Certyfikat$\"").Trim();
+				}
+				oProc.Kill();
+				Assert.NotEqual("", cOkno);
+			}
+			Assert.Contains("XadesXml : cmd:CertUsb", Log());
+		}
 	}
 }

@@ -62,5 +62,19 @@ namespace Security.Tests
 			Assert.Contains("Signature is Valid.", ZaldaRexPodpisTests.Pdfsig(cPdf + ".z_bazy.pdf"));
 			Assert.Equal(cTabela != "" ? 0 : 2, oSql.Wartosc("SELECT PdfId FROM eVat WHERE Id='" + cId + "'"));
 		}
+
+		[Fact]
+		public void ProjektantZModeprogD()
+		{
+			string cPlik = Pomoc.Plik("<raport><resume><boxfile>/tmp/projekt.lst</boxfile><tryb>Q</tryb><modeprog>D</modeprog><title>Projekt listy</title></resume>" +
+				"<variable><v Nazwa=\"Tytul\">eVat</v></variable><sql><Connect>" + oSql.cConnect + "</Connect><Sql>SELECT Id, DokPdf FROM eVat</Sql></sql></raport>");
+			System.Collections.Generic.List<string> aNazwy = null;
+			var aOkna = Pomoc.ZOknami(() => ZaldaRexStartTests.Main("Q", cPlik), f => aNazwy = f.Controls.Find("oLista", false)
+				.Cast<System.Windows.Forms.ListBox>().Single().Items.Cast<object>().Select(o => o.ToString()).ToList());
+			Assert.Equal(new[] { "Projekt listy - /tmp/projekt.lst" }, aOkna);
+			Assert.Contains("Zmienna: Tytul", aNazwy);
+			Assert.Contains("Pole: DokPdf", aNazwy);
+			Assert.Contains(aNazwy, n => n.StartsWith("Funkcja: Gartevik.Slownie"));
+		}
 	}
 }
