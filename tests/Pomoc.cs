@@ -56,6 +56,30 @@ namespace Security.Tests
 			return cPlik;
 		}
 
+		/// <summary>A free port on 127.0.0.1 for a stand-in server.</summary>
+		public static int Port()
+		{
+			System.Net.Sockets.TcpListener oTcp = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+			oTcp.Start();
+			int nPort = ((System.Net.IPEndPoint)oTcp.LocalEndpoint).Port;
+			oTcp.Stop();
+			return nPort;
+		}
+
+		/// <summary>Waits until no ZaldaRex server process is left.</summary>
+		public static void BezSerwera()
+		{
+			for (int i = 0; i < 50; i++)
+			{
+				using (Process oPgrep = Process.Start(new ProcessStartInfo("pgrep", "-f \"ZaldaRex.Exe S\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+				{
+					if (oPgrep.StandardOutput.ReadToEnd().Trim() == "") return;
+					oPgrep.WaitForExit();
+				}
+				System.Threading.Thread.Sleep(200);
+			}
+		}
+
 		public static string Plik(string cTekst)
 		{
 			string cPlik = Path.GetTempFileName();

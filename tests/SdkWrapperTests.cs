@@ -17,13 +17,7 @@ namespace Security.Tests
 				File.Delete(f);
 			using (Process oProc = Pomoc.Start("003_XadesXml/src/SDKWrapperNET", "SDKWrapperNET.exe"))
 			{
-				string cOkno = "";
-				for (int i = 0; i < 100 && cOkno == ""; i++)
-				{
-					Thread.Sleep(200);
-					cOkno = XadesXmlTests.Xdotool("search --name SdkWrapperNET").Trim();
-				}
-				XadesXmlTests.Xdotool("mousemove --window " + cOkno + " 95 568 click 1");
+				XadesXmlTests.Xdotool("mousemove --window " + XadesXmlTests.Znajdz("SdkWrapperNET") + " 95 568 click 1");
 				for (int i = 0; i < 100 && !File.Exists(Path.Combine(cLogi, "result_encodeBase64.xml")); i++)
 				{
 					Thread.Sleep(300);

@@ -15,7 +15,7 @@ namespace Security.Tests
 
 		public SqlSerwer(string cSchemat)
 		{
-			int nPort = 19000 + new Random().Next(1000);
+			int nPort = Pomoc.Port();
 			oProc = Pomoc.Start("stubs/SqlSerwer", "SqlSerwer.exe", nPort.ToString(), Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", cSchemat)));
 			cConnect = "Server=127.0.0.1," + nPort + ";Database=Gartevik;User Id=sa;Password=test;Pooling=false";
 			for (int i = 0; i < 50; i++)

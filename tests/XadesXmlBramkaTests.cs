@@ -15,7 +15,7 @@ namespace Security.Tests
 
 		public XadesXmlBramkaTests()
 		{
-			int nPort = 18000 + new Random().Next(1000);
+			int nPort = Pomoc.Port();
 			oBramka = Pomoc.Start("stubs/Bramka", "Bramka.exe", nPort.ToString());
 			cAdres = "http://127.0.0.1:" + nPort + "/";
 			Thread.Sleep(1500);

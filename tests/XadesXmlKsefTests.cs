@@ -20,7 +20,7 @@ namespace Security.Tests
 				"{ \"nip\": \"5260250274\", \"ksefNumber\": \"KSEF-BIEZACA\", \"invoiceNumber\": \"FV/1\", \"issueDate\": \"" + cMiesiac + "-01\", \"grossAmount\": 123.45, \"currency\": \"PLN\" }," +
 				"{ \"nip\": \"5260250274\", \"ksefNumber\": \"KSEF-STARA\", \"invoiceNumber\": \"FV/0\", \"issueDate\": \"2020-01-05\", \"grossAmount\": 1, \"currency\": \"PLN\" }," +
 				"{ \"nip\": \"7740001454\", \"ksefNumber\": \"KSEF-OBCA\", \"invoiceNumber\": \"FV/9\", \"issueDate\": \"" + cMiesiac + "-01\", \"grossAmount\": 9, \"currency\": \"PLN\" } ] }");
-			int nPort = 16000 + new Random().Next(1000);
+			int nPort = Pomoc.Port();
 			oKsef = Pomoc.Start("stubs/Ksef", "Ksef.exe", nPort.ToString(), cDane);
 			cAdres = "http://127.0.0.1:" + nPort;
 			Thread.Sleep(2000);

@@ -41,19 +41,26 @@ namespace Security.Tests
 		{
 			using (Process oProc = Pomoc.Start("003_XadesXml", "XadesXml.exe", aArg))
 			{
-				string cOkno = "";
-				for (int i = 0; i < 150 && cOkno == "" && !oProc.HasExited; i++)
-				{
-					Thread.Sleep(200);
-					cOkno = Xdotool("search --name \"XadesXml - " + aArg[0] + "\"").Trim();
-				}
+				string cOkno = Znajdz("XadesXml - " + aArg[0], oProc);
 				for (int i = 0; i < 150 && !oKiedy(); i++)
 					Thread.Sleep(200);
 				if (cOkno != "" && !oProc.HasExited)
-					Xdotool("mousemove --window " + cOkno.Split('\n')[0] + " 522 351 click 1");
+					Xdotool("mousemove --window " + cOkno + " 522 351 click 1");
 				if (!oProc.WaitForExit(60000)) { oProc.Kill(); oProc.WaitForExit(); }
 				return oProc.ExitCode;
 			}
+		}
+
+		/// <summary>The X window whose title matches cWzor, waited for up to 20 s ("" when none).</summary>
+		public static string Znajdz(string cWzor, Process oProc = null)
+		{
+			string cOkno = "";
+			for (int i = 0; i < 100 && cOkno == "" && (oProc == null || !oProc.HasExited); i++)
+			{
+				Thread.Sleep(200);
+				cOkno = Xdotool("search --name \"" + cWzor + "\"").Trim().Split('\n')[0];
+			}
+			return cOkno;
 		}
 
 		public static string Xdotool(string cArg)
@@ -141,12 +148,7 @@ namespace Security.Tests
 		{
 			using (Process oProc = Pomoc.Start("003_XadesXml", "XadesXml.exe", "CertUsb"))
 			{
-				string cOkno = "";
-				for (int i = 0; i < 100 && cOkno == ""; i++)
-				{
-					Thread.Sleep(200);
-					cOkno = Xdotool("search --name \"^Certyfikat$\"").Trim();
-				}
+				string cOkno = Znajdz("^Certyfikat$", oProc);
 				oProc.Kill();
 				Assert.NotEqual("", cOkno);
 			}

@@ -18,7 +18,7 @@ namespace Security.Tests
 		public XadesXmlVatTests(Baza oBaza)
 		{
 			oSql = oBaza;
-			int nPort = 17000 + new Random().Next(1000);
+			int nPort = Pomoc.Port();
 			oUsluga = Pomoc.Start("stubs/SprawdzVat", "SprawdzVat.exe", nPort.ToString());
 			Environment.SetEnvironmentVariable("SPRAWDZ_VAT", "http://127.0.0.1:" + nPort + "/");
 			Thread.Sleep(1500);

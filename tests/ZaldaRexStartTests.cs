@@ -75,6 +75,7 @@ namespace Security.Tests
 		[Fact]
 		public void SerwerStartNowStartDrukStop()
 		{
+			Pomoc.BezSerwera();
 			int nLog = Log(cKat).Length;
 			using (Process oSerwer = Pomoc.Start("002_ZaldaRex", "ZaldaRex.Exe", "S", "StartNow"))
 			{
@@ -95,6 +96,7 @@ namespace Security.Tests
 		[Fact]
 		public void KlientUruchamiaSerwer()
 		{
+			Pomoc.BezSerwera();
 			int nLog = Log(cKat).Length;
 			string cPdf;
 			string cPlik = Raport(out cPdf);
@@ -103,6 +105,7 @@ namespace Security.Tests
 			Assert.True(File.Exists(cPdf));
 			Pomoc.Uruchom("002_ZaldaRex", "ZaldaRex.Exe", "S", "Stop");
 			Czekaj(() => Log(cKat).Substring(nLog).Contains("Stop Gartevik LlServer"));
+			Pomoc.BezSerwera();
 		}
 	}
 }

@@ -23,16 +23,11 @@ namespace Security.Tests
 		[Fact]
 		public void OknoSerweraZOknaTestowego()
 		{
+			Pomoc.BezSerwera();
 			Assembly oAsm = Assembly.LoadFrom(Path.Combine(ZaldaRexStartTests.cKat, "ZaldaRex.Exe"));
 			using (Process oProc = Pomoc.Start("002_ZaldaRex", "ZaldaRex.Exe"))
 			{
-				string cOkno = "";
-				for (int i = 0; i < 100 && cOkno == ""; i++)
-				{
-					Thread.Sleep(200);
-					cOkno = XadesXmlTests.Xdotool("search --name \"ZaldaRex - test\"").Trim();
-				}
-				XadesXmlTests.Xdotool("mousemove --window " + cOkno + " 338 341 click 1");
+				XadesXmlTests.Xdotool("mousemove --window " + XadesXmlTests.Znajdz("ZaldaRex - test") + " 338 341 click 1");
 				Thread.Sleep(2000);
 
 				IpcClientChannel oKanal = new IpcClientChannel();
