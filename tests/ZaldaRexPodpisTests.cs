@@ -35,8 +35,7 @@ namespace Security.Tests
 			string cWynik = Pdfsig(cPodpisany);
 			Assert.Contains("Signer Certificate Common Name: Jan Testowy", cWynik);
 			Assert.Contains("Signature Validation: Signature is Valid.", cWynik);
-			Process.Start("cp", "\"" + cPodpisany + "\" \"" + cPodpisany + ".kopia\"").WaitForExit();
-			byte[] aBajty = File.ReadAllBytes(cPodpisany + ".kopia");
+			byte[] aBajty = File.ReadAllBytes(cPodpisany);
 			int nPoz = Array.IndexOf(aBajty, (byte)'S', aBajty.Length / 3);
 			aBajty[nPoz] = (byte)'X';
 			File.WriteAllBytes(cPodpisany + ".zmieniony.pdf", aBajty);

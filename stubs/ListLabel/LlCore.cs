@@ -27,7 +27,6 @@ namespace combit.ListLabel19
 		}
 
 		private readonly ListLabel oLl;
-		private readonly Dictionary<int, string> aOpcje = new Dictionary<int, string>();
 		private readonly Dictionary<string, string> aZmienne = new Dictionary<string, string>();
 		private readonly Dictionary<string, string> aPola = new Dictionary<string, string>();
 		private readonly HashSet<string> aObrazy = new HashSet<string>();
@@ -41,8 +40,8 @@ namespace combit.ListLabel19
 
 		public int Handle { get; private set; }
 
-		public void LlSetOption(LlOption option, int value) { aOpcje[(int)option] = value.ToString(); }
-		public void LlPrintSetOptionString(int index, string value) { aOpcje[index] = value; }
+		public void LlSetOption(LlOption option, int value) { }
+		public void LlPrintSetOptionString(int index, string value) { }
 		public void LlSetPrinterDefaultsDir(string path) { }
 		public void LlPreviewSetTempPath(string path) { }
 		public void LlDefineVariableStart() { aZmienne.Clear(); }
