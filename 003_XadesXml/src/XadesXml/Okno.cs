@@ -169,6 +169,11 @@ namespace XadesXml
                 Close();
             else if (lCert && Soap.oCert.SelectedItem == null)
                 MessageBox.Show("Nie wskazano certyfikatu.", "XadesXml");
+            else if (cType.ToUpper() == "SENDJPK" && Soap.oCert.SelectedItem.ToString().EndsWith("(SmartCard USB)"))
+            {
+                // Certyfikat z karty: wysyłka JPK po podaniu PIN-u
+                if (OknoProc.GetPin(false)) { oPraca = SendJpk.oJpkWorkerUsb; Uruchom(); }
+            }
             else
                 Uruchom();
         }
