@@ -89,15 +89,7 @@ namespace Security.Tests
 			string cDir = XadesXmlTests.Katalog();
 			int nLog = XadesXmlTests.Log().Length;
 			Func<bool> lBlad = () => XadesXmlTests.Log().Length > nLog && XadesXmlTests.Log().Substring(nLog).Contains("Błąd walidacji pliku Xml");
-			using (Process oProc = Pomoc.Start("003_XadesXml", "XadesXml.exe", "SendJpk", Definicja(cDir, "12x")))
-			{
-				string cOkno = XadesXmlTests.Znajdz("XadesXml - SendJpk", oProc);
-				XadesXmlTests.Xdotool("mousemove --window " + cOkno + " 522 351 click 1");
-				for (int i = 0; i < 150 && !lBlad(); i++)
-					Thread.Sleep(200);
-				XadesXmlTests.Xdotool("mousemove --window " + cOkno + " 522 351 click 1");
-				oProc.WaitForExit(20000);
-			}
+			XadesXmlTests.OknoBledu(lBlad, "SendJpk", Definicja(cDir, "12x"));
 			Assert.True(lBlad());
 			Assert.DoesNotContain("Dokument wysłany", XadesXmlTests.Log().Substring(nLog));
 			Assert.False(File.Exists(cDir + "JpkSesja.Txt"));

@@ -51,6 +51,20 @@ namespace Security.Tests
 			}
 		}
 
+		/// <summary>Starts the program with its window, presses "Podpisz", waits for lBlad and presses the button again (Zamknij).</summary>
+		public static void OknoBledu(Func<bool> lBlad, params string[] aArg)
+		{
+			using (Process oProc = Pomoc.Start("003_XadesXml", "XadesXml.exe", aArg))
+			{
+				string cOkno = Znajdz("XadesXml - " + aArg[0], oProc);
+				Xdotool("mousemove --window " + cOkno + " 522 351 click 1");
+				for (int i = 0; i < 150 && !lBlad(); i++)
+					Thread.Sleep(200);
+				Xdotool("mousemove --window " + cOkno + " 522 351 click 1");
+				oProc.WaitForExit(20000);
+			}
+		}
+
 		/// <summary>The X window whose title matches cWzor, waited for up to 20 s ("" when none).</summary>
 		public static string Znajdz(string cWzor, Process oProc = null)
 		{

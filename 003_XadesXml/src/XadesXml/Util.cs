@@ -43,8 +43,8 @@ namespace XadesXml
         Ok,
         Fail,
         Error,
-        Valid,
-        NotValid
+        Valid = Ok,
+        NotValid = Fail
     }
 
     public enum SignMethod

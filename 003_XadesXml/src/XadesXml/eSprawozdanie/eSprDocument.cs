@@ -25,7 +25,8 @@ namespace XadesXml.eSprawozdanie
 
         public bool LoadXml(string cFileName, eSpr oSpr)
         {
-            return oDok.LoadXml(cFileName);
+            // nazwa pliku z metryki względem katalogu roboczego (jak w eSprDef.PrepareMetrics)
+            return oDok.LoadXml(Path.Combine(oSpr.Def.WorkingDir, cFileName));
         }
 
         public bool Validated(string cPathXsd)
