@@ -1,6 +1,14 @@
 #!/usr/bin/env bash
-# Makes a test certificate with its key (CN=Jan Testowy) and adds it to the user's store of Mono, once.
+# Makes a test certificate with its key (CN=Jan Testowy) and adds it to the user's store of Mono, once;
+# and the bank stand-in's server certificate (CN=localhost, bank.pfx beside it), trusted by Mono.
 set -eu
+b="$(dirname "$0")/../stubs/PekaoBank/bin/Release"
+if [ -d "$b" ] && [ ! -f "$b/bank.pfx" ]; then
+	openssl req -x509 -newkey rsa:2048 -keyout "$b/bank.key" -out "$b/bank.crt" -days 365 -nodes -subj "/CN=localhost" -addext "subjectAltName=DNS:localhost" 2>/dev/null
+	openssl pkcs12 -export -in "$b/bank.crt" -inkey "$b/bank.key" -out "$b/bank.pfx" -passout pass:bank -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1
+	mkdir -p ~/.config/.mono/new-certs/Trust
+	openssl x509 -in "$b/bank.crt" > ~/.config/.mono/new-certs/Trust/"$(openssl x509 -hash -noout -in "$b/bank.crt")".0
+fi
 certmgr -list -c My 2>/dev/null | grep -q "Jan Testowy" && exit 0
 d=$(mktemp -d)
 openssl req -x509 -newkey rsa:2048 -keyout "$d/k.pem" -out "$d/c.pem" -days 365 -nodes -subj "/CN=Jan Testowy/O=Gartevik/C=PL" 2>/dev/null

@@ -77,6 +77,8 @@ namespace XadesXml
                 case "SIGNXML": oPraca = Podpis(() => PodpiszXml(oCert => SignEmb.signXadesBes(File.ReadAllText(cSend), oCert, XadesFormat.XadesBes))); break;
                 case "SIGNXADES": oPraca = Podpis(() => PodpiszXml(oCert => SignBes.signXadesBes(File.ReadAllText(cSend), oCert, true, false))); break;
                 case "SENDJPK": oPraca = SendJpk.oJpkWorker; break;
+                case "SENDPKO": oPraca = Podpis(() => Pekao.PkoDef.Przelewy(cSend, Wybrany())); break;
+                case "GETPKO": oPraca = Podpis(() => Pekao.PkoDef.Wyciag(cSend, cFile, Wybrany())); break;
                 case "SENDSPR": oPraca = eSprSend.oSprWorker; break;
                 case "GET": Bez(SendJpk.oGetUpoPitWorker, OknoProc.UpoWorkerCompleted); break;
                 case "JPKGET": Bez(SendJpk.oGetUpoJpkWorker, OknoProc.UpoWorkerCompleted); break;
@@ -120,12 +122,21 @@ namespace XadesXml
         /// </summary>
         private bool PodpiszXml(Func<System.Security.Cryptography.X509Certificates.X509Certificate2, System.Xml.XmlDocument> fPodpis)
         {
-            var oCert = CertProc.GetCertificate(Soap.oCert.SelectedItem.ToString());
-            OknoProc.SaveCert(oCert);
+            var oCert = Wybrany();
             Soap.AddTxt("Podpisywanie pliku : " + cSend);
             fPodpis(oCert).Save(cFile);
             Soap.AddTxt("Zapisano podpisany plik : " + cFile);
             return true;
+        }
+
+        /// <summary>
+        /// Certyfikat wybrany z listy, zapamiętany jako ostatnio użyty.
+        /// </summary>
+        private static System.Security.Cryptography.X509Certificates.X509Certificate2 Wybrany()
+        {
+            var oCert = CertProc.GetCertificate(Soap.oCert.SelectedItem.ToString());
+            OknoProc.SaveCert(oCert);
+            return oCert;
         }
 
         /// <summary>

@@ -15,7 +15,7 @@ namespace XadesXml.Pekao
     {
         #region Parametry polaczenia 
        
-        private string Url = "https://www.pekaobiznes24.pl/pekao-ccs/ccs00101";
+        private string Url = System.Configuration.ConfigurationManager.AppSettings["PkoUrl"] ?? "https://www.pekaobiznes24.pl/pekao-ccs/ccs00101";
         #endregion
         public PkoDef def = new PkoDef();
 
