@@ -63,6 +63,30 @@ namespace Security.Tests
 			Assert.Equal(cTabela != "" ? 0 : 2, oSql.Wartosc("SELECT PdfId FROM eVat WHERE Id='" + cId + "'"));
 		}
 
+		/// <summary>PitRdp: the exported PDF goes over the RDP channel FTJPK1 to the client's end, and the file it sends back is stored; with no client end the dialog says so.</summary>
+		[Fact]
+		public void PdfPrzezKanalRdp()
+		{
+			string cId = "R" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			oSql.Wartosc("INSERT INTO eVat (Id, DokPdf, PdfId) VALUES ('" + cId + "', 0, 0)");
+			string cPdf = "", cWzor = ZaldaRexStartTests.cWzor.Replace("<delete>1</delete>", "<signpdf>{0}podpisany.pdf</signpdf><PitRdp>1</PitRdp>" +
+				"<SqlConnect>" + oSql.cConnect + "</SqlConnect><PitId>" + cId + "</PitId>");
+			System.Collections.Generic.List<string> aLista = null;
+			Func<System.Windows.Forms.Form, bool> fKoniec = f => (aLista = Pomoc.Pole<System.Windows.Forms.ListBox>(f, "oList").Items.Cast<object>().Select(o => o.ToString()).ToList()).Exists(c => c.StartsWith("Kanał RDP"));
+			using (System.Diagnostics.Process oKlient = Pomoc.Start("stubs/RdpKlient", "RdpKlient.exe"))
+			{
+				oKlient.StandardOutput.ReadLine();
+				Assert.Empty(Pomoc.ZOknami(() => ZaldaRexStartTests.Main("P", ZaldaRexStartTests.Raport(out cPdf, cWzor)), null, fKoniec));
+				oKlient.Kill();
+			}
+			Assert.Contains(aLista, c => c.StartsWith("Załadowano plik PDF"));
+			Assert.Equal(File.ReadAllBytes(cPdf), (byte[])oSql.Wartosc("SELECT FileBody FROM eVatFile WHERE Id='" + cId + "' AND Lp=1 AND Typ='Pit'"));
+			Assert.Equal(1, oSql.Wartosc("SELECT PdfId FROM eVat WHERE Id='" + cId + "'"));
+
+			Assert.Equal(new[] { "Wysyłka PIT" }, Pomoc.ZOknami(() => ZaldaRexStartTests.Main("P", ZaldaRexStartTests.Raport(out cPdf, cWzor)), null, fKoniec));
+			Assert.Equal(1, oSql.Wartosc("SELECT COUNT(*) FROM eVatFile WHERE Id='" + cId + "'"));
+		}
+
 		[Fact]
 		public void ProjektantZModeprogD()
 		{

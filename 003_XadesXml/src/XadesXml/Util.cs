@@ -42,9 +42,7 @@ namespace XadesXml
         UnKnown,
         Ok,
         Fail,
-        Error,
-        Valid = Ok,
-        NotValid = Fail
+        Error
     }
 
     public enum SignMethod

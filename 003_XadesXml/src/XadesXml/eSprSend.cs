@@ -164,11 +164,11 @@ namespace XadesXml
                         //Weryfikacja Podpisu
                         SignStat oSign = VerifyXml.SignOk(signedDoc, "http://www.w3.org/2000/09/xmldsig#");
 
-                        if (oSign == SignStat.Valid)
+                        if (oSign == SignStat.Ok)
                         {
                             Soap.AddTxt("Podpis elektroniczny poprawny");
                         }
-                        else if (oSign == SignStat.NotValid)
+                        else if (oSign == SignStat.Fail)
                         {
                             Soap.AddTxt("Podpis elektroniczny błedny");
                         }
@@ -191,7 +191,7 @@ namespace XadesXml
                         }
 
                         //Wysyłamy tylko jak jest poprawny, lub proces tego wymaga
-                        bool lSend = oSign == SignStat.Valid;
+                        bool lSend = oSign == SignStat.Ok;
 
                         //Na testy wysyłam bez sprawdzenia
                         lSend = true;
