@@ -26,14 +26,19 @@ namespace Security.Tests
 			Pomoc.BezSerwera();
 			Assembly oAsm = Assembly.LoadFrom(Path.Combine(ZaldaRexStartTests.cKat, "ZaldaRex.Exe"));
 			using (Process oProc = Pomoc.Start("002_ZaldaRex", "ZaldaRex.Exe"))
+			try
 			{
 				XadesXmlTests.Xdotool("mousemove --window " + XadesXmlTests.Znajdz("ZaldaRex - test") + " 338 341 click 1");
-				Thread.Sleep(2000);
-
 				IpcClientChannel oKanal = new IpcClientChannel();
 				ChannelServices.RegisterChannel(oKanal, false);
 				object oSerwer = Activator.GetObject(oAsm.GetType("ZaldaRex.LlServer"), "ipc://ZaldaRex_" + Environment.UserName + "/LlPrint");
-				Assert.Equal("LlServer 1.0", oSerwer.GetType().GetMethod("Message", new[] { typeof(string) }).Invoke(oSerwer, new object[] { "Hello" }));
+				for (int i = 0; ; i++)
+					try
+					{
+						Assert.Equal("LlServer 1.0", oSerwer.GetType().GetMethod("Message", new[] { typeof(string) }).Invoke(oSerwer, new object[] { "Hello" }));
+						break;
+					}
+					catch (TargetInvocationException) when (i < 25) { Thread.Sleep(400); }
 				ChannelServices.UnregisterChannel(oKanal);
 
 				string cPdf;
@@ -42,6 +47,9 @@ namespace Security.Tests
 				Assert.True(File.Exists(cPdf));
 				Assert.False(File.Exists(cPlik));
 				Assert.Equal(new[] { "Messages:", "Status", "Stop", "Death" }, Klient(oAsm, "Stop"));
+			}
+			finally
+			{
 				oProc.Kill();
 			}
 		}
