@@ -27,7 +27,8 @@ namespace Security.Tests
 			oBramka.Dispose();
 		}
 
-		private static string Pole(string cPlik, string cNazwa)
+		/// <summary>The text of one child of a result file's root.</summary>
+		internal static string Pole(string cPlik, string cNazwa)
 		{
 			XmlDocument oDoc = new XmlDocument();
 			oDoc.Load(cPlik);

@@ -47,13 +47,6 @@ namespace Security.Tests
 			return cDir + "def.xml";
 		}
 
-		private static string Pole(string cPlik, string cNazwa)
-		{
-			XmlDocument oDoc = new XmlDocument();
-			oDoc.Load(cPlik);
-			return oDoc.DocumentElement[cNazwa].InnerText;
-		}
-
 		private static string Wyslij(string cUrl, string cTresc)
 		{
 			using (WebClient oWeb = new WebClient())
@@ -70,8 +63,8 @@ namespace Security.Tests
 			Assert.Equal("200", oSql.Wartosc("SELECT Kod FROM JpkSesja WHERE ReferenceNumber='" + cRef + "'"));
 			Assert.Equal(1, oSql.Wartosc("SELECT COUNT(*) FROM JpkPlik WHERE Typ='Coded' AND ReferenceNumber='" + cRef + "'"));
 			Assert.Equal(6, Pomoc.Uruchom("003_XadesXml", "XadesXml.exe", "JpkGet", cAdres, cRef, cDir + "upo.xml"));
-			Assert.Equal("200", Pole(cDir + "upo.xml", "KodOdp"));
-			Assert.Contains("<NumerReferencyjny>" + cRef + "</NumerReferencyjny><NazwaPliku>jpk.xml</NazwaPliku>", Pole(cDir + "upo.xml", "Upo"));
+			Assert.Equal("200", XadesXmlBramkaTests.Pole(cDir + "upo.xml", "KodOdp"));
+			Assert.Contains("<NumerReferencyjny>" + cRef + "</NumerReferencyjny><NazwaPliku>jpk.xml</NazwaPliku>", XadesXmlBramkaTests.Pole(cDir + "upo.xml", "Upo"));
 
 			// the same signed InitUpload, finished with no part sent: the stand-in's refusal reaches JpkGet
 			string cInit = Encoding.UTF8.GetString((byte[])oSql.Wartosc("SELECT Content FROM JpkPlik WHERE Typ='SigXml' AND ReferenceNumber='" + cRef + "'"));
@@ -79,7 +72,7 @@ namespace Security.Tests
 			Assert.Contains("Brak pliku jpk.xml.zip.001", Wyslij(cAdres + "/api/Storage/FinishUpload", "{\"ReferenceNumber\":\"" + cNowy + "\",\"AzureBlobNameList\":[]}"));
 			int nLog = XadesXmlTests.Log().Length;
 			Assert.Equal(6, Pomoc.Uruchom("003_XadesXml", "XadesXml.exe", "JpkGet", cAdres, cNowy, cDir + "upo2.xml"));
-			Assert.Equal("410", Pole(cDir + "upo2.xml", "KodOdp"));
+			Assert.Equal("410", XadesXmlBramkaTests.Pole(cDir + "upo2.xml", "KodOdp"));
 			Assert.Contains("Status : 410", XadesXmlTests.Log().Substring(nLog));
 		}
 

@@ -38,7 +38,8 @@ namespace EDokumenty
 
 	class Sesja
 	{
-		public string cRef, cPlik, cSha, cKod = "100", cOpis = "Rozpoczęto sesję przesyłania plików", cSzczegoly = "", cUpo = "";
+		public int nKod = 100;
+		public string cRef, cPlik, cSha, cOpis = "Rozpoczęto sesję przesyłania plików", cSzczegoly = "", cUpo = "";
 		public long nDlugosc;
 		public byte[] aKlucz, aIV;
 		public DateTime dKoniec;
@@ -238,13 +239,13 @@ namespace EDokumenty
 			string cBlad = Sprawdz(oSesja, oZap["AzureBlobNameList"].Select(t => (string)t).ToList());
 			if (cBlad != "")
 			{
-				oSesja.cKod = "410";
+				oSesja.nKod = 410;
 				oSesja.cOpis = "Weryfikacja negatywna - przesłane pliki są niekompletne lub uszkodzone";
 				oSesja.cSzczegoly = cBlad;
 				nKod = 400;
 				return Blad(cBlad);
 			}
-			oSesja.cKod = "200";
+			oSesja.nKod = 200;
 			oSesja.cOpis = "Przetwarzanie dokumentu zakończone poprawnie, pobierz UPO";
 			oSesja.cUpo = "<Potwierdzenie><NumerReferencyjny>" + oSesja.cRef + "</NumerReferencyjny><NazwaPliku>" + System.Security.SecurityElement.Escape(oSesja.cPlik) +
 				"</NazwaPliku><SkrotDokumentu algorytm=\"SHA-256\">" + oSesja.cSha + "</SkrotDokumentu><DataWplyniecia>" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "</DataWplyniecia></Potwierdzenie>";
@@ -292,7 +293,7 @@ namespace EDokumenty
 			Sesja oSesja;
 			if (!aSesje.TryGetValue(cRef, out oSesja))
 				return new { Code = 300, Description = "Brak sesji o numerze referencyjnym " + cRef, Details = "", Timestamp = DateTime.Now.ToString("s"), Upo = "" };
-			return new { Code = int.Parse(oSesja.cKod), Description = oSesja.cOpis, Details = oSesja.cSzczegoly, Timestamp = DateTime.Now.ToString("s"), Upo = oSesja.cUpo };
+			return new { Code = oSesja.nKod, Description = oSesja.cOpis, Details = oSesja.cSzczegoly, Timestamp = DateTime.Now.ToString("s"), Upo = oSesja.cUpo };
 		}
 	}
 }
