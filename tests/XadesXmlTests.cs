@@ -51,17 +51,24 @@ namespace Security.Tests
 			}
 		}
 
-		/// <summary>Starts the program with its window, presses "Podpisz", waits for lBlad and presses the button again (Zamknij).</summary>
+		/// <summary>Starts the program with its window, presses "Podpisz", waits for lBlad and the end of the work with its error, and presses the button again (Zamknij).</summary>
 		public static void OknoBledu(Func<bool> lBlad, params string[] aArg)
 		{
 			using (Process oProc = Pomoc.Start("003_XadesXml", "XadesXml.exe", aArg))
 			{
+				int nLog = Log().Length;
 				string cOkno = Znajdz("XadesXml - " + aArg[0], oProc);
 				Xdotool("mousemove --window " + cOkno + " 522 351 click 1");
-				for (int i = 0; i < 150 && !lBlad(); i++)
+				for (int i = 0; i < 150 && !(lBlad() && Log().Substring(nLog).Contains("Wystąpił błąd przetwarzania danych")); i++)
 					Thread.Sleep(200);
-				Xdotool("mousemove --window " + cOkno + " 522 351 click 1");
-				oProc.WaitForExit(20000);
+				for (int i = 0; i < 5 && !oProc.HasExited; i++)
+				{
+					Xdotool("mousemove --window " + cOkno + " 522 351 click 1");
+					oProc.WaitForExit(4000);
+				}
+				bool lKoniec = oProc.HasExited;
+				if (!lKoniec) oProc.Kill();
+				Assert.True(lKoniec);
 			}
 		}
 
@@ -72,7 +79,7 @@ namespace Security.Tests
 			for (int i = 0; i < 100 && cOkno == "" && (oProc == null || !oProc.HasExited); i++)
 			{
 				Thread.Sleep(200);
-				cOkno = Xdotool("search --name \"" + cWzor + "\"").Trim().Split('\n')[0];
+				cOkno = Xdotool("search --onlyvisible --name \"" + cWzor + "\"").Trim().Split('\n')[0];
 			}
 			return cOkno;
 		}
