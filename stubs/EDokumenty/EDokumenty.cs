@@ -16,16 +16,11 @@ using System.Text;
 using System.Xml;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Encodings;
 using Org.BouncyCastle.Crypto.Engines;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Math;
 using Org.BouncyCastle.OpenSsl;
-using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
+using Zastepniki;
 
 namespace EDokumenty
 {
@@ -97,18 +92,8 @@ namespace EDokumenty
 					oKlucz = ((AsymmetricCipherKeyPair)new PemReader(oPem).ReadObject()).Private;
 				return;
 			}
-			RsaKeyPairGenerator oGen = new RsaKeyPairGenerator();
-			oGen.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
-			AsymmetricCipherKeyPair oPara = oGen.GenerateKeyPair();
-			X509V3CertificateGenerator oCert = new X509V3CertificateGenerator();
-			X509Name oNazwa = new X509Name("CN=e-dokumenty zastepnik");
-			oCert.SetSerialNumber(BigInteger.One);
-			oCert.SetIssuerDN(oNazwa);
-			oCert.SetSubjectDN(oNazwa);
-			oCert.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-			oCert.SetNotAfter(DateTime.UtcNow.AddYears(5));
-			oCert.SetPublicKey(oPara.Public);
-			File.WriteAllBytes(cKat + "mf.crt", oCert.Generate(new Asn1SignatureFactory("SHA256WITHRSA", oPara.Private)).GetEncoded());
+			AsymmetricCipherKeyPair oPara;
+			File.WriteAllBytes(cKat + "mf.crt", Certyfikat.Nowy("CN=e-dokumenty zastepnik", 5, out oPara));
 			using (StreamWriter oPem = File.CreateText(cKat + "mf.key"))
 				new PemWriter(oPem).WriteObject(oPara);
 			oKlucz = oPara.Private;

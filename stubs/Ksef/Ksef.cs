@@ -11,16 +11,11 @@ using System.Net;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Digests;
 using Org.BouncyCastle.Crypto.Encodings;
 using Org.BouncyCastle.Crypto.Engines;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Math;
-using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
+using Zastepniki;
 
 namespace Ksef
 {
@@ -36,18 +31,7 @@ namespace Ksef
 		static void Main(string[] args)
 		{
 			oDane = JObject.Parse(File.ReadAllText(args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Ksef.json")));
-			RsaKeyPairGenerator oGen = new RsaKeyPairGenerator();
-			oGen.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
-			oKlucze = oGen.GenerateKeyPair();
-			X509V3CertificateGenerator oCert = new X509V3CertificateGenerator();
-			X509Name oNazwa = new X509Name("CN=KSeF zastepnik - KsefTokenEncryption");
-			oCert.SetSerialNumber(BigInteger.One);
-			oCert.SetIssuerDN(oNazwa);
-			oCert.SetSubjectDN(oNazwa);
-			oCert.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-			oCert.SetNotAfter(DateTime.UtcNow.AddYears(1));
-			oCert.SetPublicKey(oKlucze.Public);
-			cCertyfikat = Convert.ToBase64String(oCert.Generate(new Asn1SignatureFactory("SHA256WITHRSA", oKlucze.Private)).GetEncoded());
+			cCertyfikat = Convert.ToBase64String(Certyfikat.Nowy("CN=KSeF zastepnik - KsefTokenEncryption", 1, out oKlucze));
 
 			HttpListener oSerwer = new HttpListener();
 			oSerwer.Prefixes.Add("http://127.0.0.1:" + args[0] + "/");
