@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using System.Xml;
 using Xunit;
 
@@ -18,7 +17,7 @@ namespace Security.Tests
 			int nPort = Pomoc.Port();
 			oBramka = Pomoc.Start("stubs/Bramka", "Bramka.exe", nPort.ToString());
 			cAdres = "http://127.0.0.1:" + nPort + "/";
-			Thread.Sleep(1500);
+			oBramka.StandardOutput.ReadLine();
 		}
 
 		public void Dispose()

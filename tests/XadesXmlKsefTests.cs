@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using Xunit;
 
 namespace Security.Tests
@@ -23,7 +22,7 @@ namespace Security.Tests
 			int nPort = Pomoc.Port();
 			oKsef = Pomoc.Start("stubs/Ksef", "Ksef.exe", nPort.ToString(), cDane);
 			cAdres = "http://127.0.0.1:" + nPort;
-			Thread.Sleep(2000);
+			oKsef.StandardOutput.ReadLine();
 		}
 
 		public void Dispose()

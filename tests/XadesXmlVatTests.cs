@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using System.Xml;
 using Xunit;
 
@@ -21,7 +20,7 @@ namespace Security.Tests
 			int nPort = Pomoc.Port();
 			oUsluga = Pomoc.Start("stubs/SprawdzVat", "SprawdzVat.exe", nPort.ToString());
 			Environment.SetEnvironmentVariable("SPRAWDZ_VAT", "http://127.0.0.1:" + nPort + "/");
-			Thread.Sleep(1500);
+			oUsluga.StandardOutput.ReadLine();
 		}
 
 		public void Dispose()

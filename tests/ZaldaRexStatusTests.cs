@@ -50,7 +50,8 @@ namespace Security.Tests
 			}
 			finally
 			{
-				oProc.Kill();
+				try { oProc.Kill(); }
+				catch (InvalidOperationException) { }
 			}
 		}
 	}
