@@ -121,7 +121,13 @@ namespace Security.Tests
 			{
 				PrintDocument oDok = Pomoc.Pole<PrintDocument>(oOkno, "oPrintDocument");
 				bool lPoziomo = false;
-				oDok.PrintPage += (s, e) => lPoziomo = e.PageSettings.Landscape;
+				RectangleF rStrona = RectangleF.Empty;
+				Rectangle rMarg = Rectangle.Empty;
+				oDok.PrintPage += (s, e) =>
+				{
+					if (!oDok.PrintController.IsPreview) lPoziomo = e.PageSettings.Landscape;
+					else { rStrona = e.Graphics.VisibleClipBounds; rMarg = e.MarginBounds; }
+				};
 				oOkno.Show();
 				var aOkna = Pomoc.ZOknami(() => Pomoc.Wywolaj(oOkno, "oPrint_Click", null, EventArgs.Empty), f =>
 				{
@@ -130,6 +136,8 @@ namespace Security.Tests
 					Pomoc.Wywolaj(oBar, "OnButtonClick", new ToolBarButtonClickEventArgs(oBar.Buttons[0]));
 				});
 				Assert.True(lPoziomo);
+				Assert.True(rStrona.Width > rStrona.Height);
+				Assert.True(rMarg.Right <= rStrona.Width && rMarg.Bottom <= rStrona.Height);
 				Assert.Single(aOkna);
 				using (RegistryKey oKey = Registry.CurrentUser.OpenSubKey(@"Software\Gartevik\SelnoviaChartPreview"))
 					Assert.Equal(500, (int)oKey.GetValue("Width"));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -106,6 +107,43 @@ namespace Security.Tests
 			try { oAkcja(); }
 			finally { oTimer.Stop(); oTimer.Dispose(); }
 			return aTytuly;
+		}
+	}
+
+	/// <summary>A SQL Server stand-in (stubs/SqlSerwer) with a program's schema, for the tests that read and write SQL.</summary>
+	public class SqlSerwer : IDisposable
+	{
+		private readonly Process oProc;
+		public readonly string cConnect;
+
+		public SqlSerwer(string cSchemat)
+		{
+			int nPort = Pomoc.Port();
+			oProc = Pomoc.Start("stubs/SqlSerwer", "SqlSerwer.exe", nPort.ToString(), Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", cSchemat)));
+			cConnect = "Server=127.0.0.1," + nPort + ";Database=Gartevik;User Id=sa;Password=test;Pooling=false";
+			for (int i = 0; i < 50; i++)
+				try
+				{
+					using (SqlConnection oCon = new SqlConnection(cConnect)) oCon.Open();
+					return;
+				}
+				catch (SqlException) { System.Threading.Thread.Sleep(200); }
+		}
+
+		public object Wartosc(string cSql)
+		{
+			using (SqlConnection oCon = new SqlConnection(cConnect))
+			using (SqlCommand oCmd = new SqlCommand(cSql, oCon))
+			{
+				oCon.Open();
+				return oCmd.ExecuteScalar();
+			}
+		}
+
+		public void Dispose()
+		{
+			oProc.Kill();
+			oProc.Dispose();
 		}
 	}
 }

@@ -44,7 +44,9 @@ namespace Security.Tests
 			Assert.Equal(2, Pomoc.Uruchom("003_XadesXml", "XadesXml.exe", "Get", cAdres, cRef, cDir + "upo.xml"));
 			Assert.Equal("200", Pole(cDir + "upo.xml", "KodOdp"));
 			Assert.Contains("<NumerReferencyjny>" + cRef + "</NumerReferencyjny>", Pole(cDir + "upo.xml", "Upo"));
+			Stopwatch oCzas = Stopwatch.StartNew();
 			Assert.Equal(2, Pomoc.Uruchom("003_XadesXml", "XadesXml.exe", "Get", cAdres, "nieznany", cDir + "brak.xml"));
+			Assert.InRange(oCzas.Elapsed.TotalSeconds, 0, 15);
 			Assert.Equal("300", Pole(cDir + "brak.xml", "KodOdp"));
 		}
 

@@ -33,12 +33,14 @@ namespace Security.Tests
 			oBank.Dispose();
 		}
 
+		/// <summary>An order file with two transfers (Id 1 and 2) to the account given.</summary>
 		private string Zlecenie(string cDir, string cRachunekOdbiorcy)
 		{
+			string cPrzelew = "<Przelew Id=\"{0}\"><soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\"><soapenv:Body><Document xmlns=\"urn:iso:std:iso:20022:tech:xsd:pain.001.001.03\"><CstmrCdtTrfInitn>" +
+				"<GrpHdr><MsgId>M{0}</MsgId><CreDtTm>2026-12-14T10:00:00</CreDtTm></GrpHdr><PmtInf><DbtrAcct>" + cRachunek + "</DbtrAcct><ReqdExctnDt>2026-12-14</ReqdExctnDt><CdtTrfTxInf><EndToEndId>E2E-{0}</EndToEndId>" +
+				"<InstdAmt Ccy=\"PLN\">12{0}.45</InstdAmt><Cdtr>Jan Kowalski</Cdtr><CdtrAcct>" + cRachunekOdbiorcy + "</CdtrAcct><Ustrd>FV/{0}/2026</Ustrd></CdtTrfTxInf></PmtInf></CstmrCdtTrfInitn></Document></soapenv:Body></soapenv:Envelope></Przelew>";
 			File.WriteAllText(cDir + "przelew.xml", "<Pko><Sign>TAK</Sign><AppDir>" + cDir + "</AppDir><GUID>G7</GUID><Connect64>" + Convert.ToBase64String(Encoding.ASCII.GetBytes(oSql.cConnect)) + "</Connect64>" +
-				"<Przelew Id=\"1\"><soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\"><soapenv:Body><Document xmlns=\"urn:iso:std:iso:20022:tech:xsd:pain.001.001.03\"><CstmrCdtTrfInitn>" +
-				"<GrpHdr><MsgId>M1</MsgId><CreDtTm>2026-12-14T10:00:00</CreDtTm></GrpHdr><PmtInf><DbtrAcct>" + cRachunek + "</DbtrAcct><ReqdExctnDt>2026-12-14</ReqdExctnDt><CdtTrfTxInf><EndToEndId>E2E-1</EndToEndId>" +
-				"<InstdAmt Ccy=\"PLN\">123.45</InstdAmt><Cdtr>Jan Kowalski</Cdtr><CdtrAcct>" + cRachunekOdbiorcy + "</CdtrAcct><Ustrd>FV/1/2026</Ustrd></CdtTrfTxInf></PmtInf></CstmrCdtTrfInitn></Document></soapenv:Body></soapenv:Envelope></Przelew></Pko>");
+				string.Format(cPrzelew, 1) + string.Format(cPrzelew, 2) + "</Pko>");
 			return cDir + "przelew.xml";
 		}
 
@@ -56,21 +58,24 @@ namespace Security.Tests
 		{
 			string cDir = XadesXmlTests.Katalog();
 			Assert.Equal(0, XadesXmlTests.Okno(() => true, "SendPko", Zlecenie(cDir, "PL27114020040000300201355387")));
-			string cBankId = Regex.Match(File.ReadAllText(cDir + "Reponse_G71.Xml"), "<BankId>(\\w+)</BankId><Sts>ACCP</Sts>").Groups[1].Value;
-			Assert.NotEqual("", cBankId);
+			string[] aBankId = Array.ConvertAll(new[] { 1, 2 }, i => Regex.Match(File.ReadAllText(cDir + "Reponse_G7" + i + ".Xml"), "<BankId>(\\w+)</BankId><Sts>ACCP</Sts>").Groups[1].Value);
+			Assert.DoesNotContain("", aBankId);
 			Assert.Equal(cDir, oSql.Wartosc("SELECT AppDir FROM PkoWysylka WHERE GUID='G7'"));
 
 			Assert.Equal(0, XadesXmlTests.Okno(() => true, "GetPko", Zapytanie(cDir, "XML"), cDir + "wynik.xml"));
 			string cWyciag = Encoding.UTF8.GetString(Convert.FromBase64String(Regex.Match(File.ReadAllText(cDir + "wynik.xml"), "RptFile>([^<]+)<").Groups[1].Value));
-			Assert.Contains("<Operacja Id=\"" + cBankId + "\" Data=\"2026-12-14\" Kwota=\"-123.45\"", cWyciag);
+			Assert.Contains("<Operacja Id=\"" + aBankId[1] + "\" Data=\"2026-12-14\" Kwota=\"-122.45\"", cWyciag);
 
-			// asked for a PDF: saved beside the program (opening it needs a desktop opener)
+			// asked for a PDF: saved beside the program and handed to the desktop's opener
 			string cPdf = Path.Combine(XadesXmlTests.cKat, "Wyciag_" + cRachunek + "_2026_12.pdf");
 			File.Delete(cPdf);
 			int nLog = XadesXmlTests.Log().Length;
-			XadesXmlTests.OknoBledu(() => XadesXmlTests.Log().Substring(nLog).Contains("Zapis PDF do pliku"), "GetPko", Zapytanie(cDir, "PDF"), cDir + "wynik.xml");
+			Assert.Equal(0, XadesXmlTests.Okno(() => true, "GetPko", Zapytanie(cDir, "PDF"), cDir + "wynik.xml"));
+			Assert.DoesNotContain("Błąd", XadesXmlTests.Log().Substring(nLog));
 			Process oTekst = Process.Start(new ProcessStartInfo("pdftotext", cPdf + " -") { UseShellExecute = false, RedirectStandardOutput = true });
-			Assert.Contains(cBankId + " -123.45 PLN", oTekst.StandardOutput.ReadToEnd());
+			string cTekst = oTekst.StandardOutput.ReadToEnd();
+			Assert.Contains(aBankId[0] + " -121.45 PLN", cTekst);
+			Assert.Contains(aBankId[1] + " -122.45 PLN", cTekst);
 		}
 
 		[Fact]

@@ -117,6 +117,9 @@ namespace Security.Tests
 			Assert.Contains(">AQID+g==<", File.ReadAllText(cDir + "dane_sig.xml"));
 			File.WriteAllText(cDir + "dek_zly.xml", File.ReadAllText(cDir + "dek_sig.xml").Replace("<Kwota>123<", "<Kwota>124<"));
 			Assert.Equal("Fail", Podpis(cDir + "dek_zly.xml"));
+			int nLog = Log().Length;
+			Okno(() => Log().Substring(nLog).Contains("Brak pliku"), "CertPriv", cDir, "brak.xml", "brak_sig.xml");
+			Assert.Contains("Brak pliku do podpisu : " + cDir + "brak.xml", Log().Substring(nLog));
 		}
 
 		[Theory]
@@ -128,10 +131,14 @@ namespace Security.Tests
 		public void PodpisWOknie(string cPolecenie)
 		{
 			string cDir = Katalog();
+			if (cPolecenie == "CertOut")
+				File.WriteAllText(cDir + "dek.xml", cDek.Replace("><", ">\n  <"));
 			bool lPlik = cPolecenie.StartsWith("Sign");
 			int nKod = lPlik ? Okno(() => true, cPolecenie, cDir + "dek.xml", cDir + "wynik.xml") : Okno(() => true, cPolecenie, cDir, "dek.xml", "wynik.xml");
 			Assert.Equal(0, nKod);
 			Assert.Equal("Ok", Podpis(cDir + "wynik.xml"));
+			if (cPolecenie == "SignXades")
+				Assert.Matches("X509SerialNumber>-?[0-9]+<", File.ReadAllText(cDir + "wynik.xml"));
 		}
 
 		[Fact]

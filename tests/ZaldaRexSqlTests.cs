@@ -5,11 +5,13 @@ using Xunit;
 
 namespace Security.Tests
 {
-	public class ZaldaRexSqlTests : IClassFixture<SqlSerwerTests.Baza>
+	public class ZaldaRexSqlTests : IClassFixture<ZaldaRexSqlTests.Baza>
 	{
+		public class Baza : SqlSerwer { public Baza() : base("002_ZaldaRex/src/Schemat.sql") { } }
+
 		private readonly SqlSerwer oSql;
 
-		public ZaldaRexSqlTests(SqlSerwerTests.Baza oBaza) { oSql = oBaza; }
+		public ZaldaRexSqlTests(Baza oBaza) { oSql = oBaza; }
 
 		[Fact]
 		public void TrybQZSqlIStronami()
@@ -18,16 +20,34 @@ namespace Security.Tests
 				oSql.Wartosc("INSERT INTO eVat (Id, DokPdf, PdfId) VALUES ('Q" + i + "', " + i + ", 0)");
 			string cKat = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) + "/";
 			Directory.CreateDirectory(cKat);
-			File.WriteAllText(cKat + "lista.lst", "Zestawienie {Tytul} z {Dnia}\n{Id} = {DokPdf}");
+			File.WriteAllText(cKat + "lista.lst", "Zestawienie {Tytul} z {Dnia} po {Kurs} i {Stawka}\n{Id} = {DokPdf}");
 			string cPlik = Pomoc.Plik("<raport><resume><boxfile>" + cKat + "lista.lst</boxfile><tryb>Q</tryb><wynik>Export</wynik></resume>" +
-				"<variable><v Nazwa=\"Tytul\" Typ=\"C\">eVat</v><v Nazwa=\"Dnia\" Typ=\"D\">2026-12-01</v></variable>" +
+				"<variable><v Nazwa=\"Tytul\" Typ=\"C\">eVat</v><v Nazwa=\"Dnia\" Typ=\"D\">2026-12-01</v>" +
+				"<v Nazwa=\"Kurs\" Typ=\"N\">4.35</v><v Nazwa=\"Stawka\" Typ=\"N\">3.9</v></variable>" +
 				"<sql><Connect>" + oSql.cConnect + "</Connect><Sql>SELECT Id, DokPdf FROM eVat WHERE Id LIKE 'Q%' ORDER BY DokPdf</Sql>" +
 				"<SqlCmd>UPDATE eVat SET PdfId=%1 WHERE Id='Q1'</SqlCmd></sql></raport>");
 			ZaldaRexStartTests.Main("Q", cPlik);
 			string cTekst = ZaldaRexRaportTests.Tekst(cKat + "lista.pdf");
-			Assert.Contains("Zestawienie eVat z 2026-12-01", cTekst);
+			Assert.Contains("Zestawienie eVat z 2026-12-01 po 4,35 i 3,9", cTekst);
 			Assert.Contains("Q35 = 35", cTekst);
 			Assert.Equal(1, oSql.Wartosc("SELECT PdfId FROM eVat WHERE Id='Q1'"));
+		}
+
+		/// <summary>Without &lt;Sql&gt; the data is the table whose columns the layout names.</summary>
+		[Fact]
+		public void TrybQBezSqlTabelaZProjektu()
+		{
+			oSql.Wartosc("CREATE TABLE Waluty (Kod varchar(3), Kurs decimal(9,4))");
+			oSql.Wartosc("INSERT INTO Waluty (Kod, Kurs) VALUES ('EUR', 4.21)");
+			oSql.Wartosc("INSERT INTO Waluty (Kod, Kurs) VALUES ('USD', 3.65)");
+			string cKat = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) + "/";
+			Directory.CreateDirectory(cKat);
+			File.WriteAllText(cKat + "waluty.lst", "Kursy\n{Kod}: {Kurs}");
+			ZaldaRexStartTests.Main("Q", Pomoc.Plik("<raport><resume><boxfile>" + cKat + "waluty.lst</boxfile><tryb>Q</tryb><wynik>Export</wynik></resume>" +
+				"<sql><Connect>" + oSql.cConnect + "</Connect></sql></raport>"));
+			string cTekst = ZaldaRexRaportTests.Tekst(cKat + "waluty.pdf");
+			Assert.Contains("EUR: 4,21", cTekst);
+			Assert.Contains("USD: 3,65", cTekst);
 		}
 
 		[Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Xunit;
@@ -49,14 +50,30 @@ namespace Security.Tests
 		[Fact]
 		public void BezArgumentowOknoTestowe()
 		{
-			Assert.Equal(new[] { "ZaldaRex - test [P]" }, Pomoc.ZOknami(() => Main()));
+			string cPdf;
+			string cPlik = Raport(out cPdf);
+			object[] aLista = null;
+			Assert.Equal(new[] { "ZaldaRex - test [P]" }, Pomoc.ZOknami(() => Main(), f =>
+			{
+				Pomoc.Pole<System.Windows.Forms.TextBox>(f, "oFile").Text = cPlik;
+				f.Controls.OfType<System.Windows.Forms.Button>().Single(b => b.Text == "Czytaj XML").PerformClick();
+				aLista = Pomoc.Pole<System.Windows.Forms.ListBox>(f, "oList").Items.Cast<object>().ToArray();
+			}));
+			Assert.Contains("Polecenie : LlDefVar : Jan Kowalski name=Nabywca type=C", aLista);
+			Assert.Contains("Polecenie : cmd : LLBoxStart mode=0 wynik=2048", aLista);
 		}
 
 		[Fact]
 		public void TrybBezPlikuPokazujeOProgramie()
 		{
 			int nLog = Log(AppDomain.CurrentDomain.BaseDirectory).Length;
-			Assert.Equal(new[] { "O programie ZaldaRex" }, Pomoc.ZOknami(() => Main("X")));
+			bool lZamkniete = false;
+			Assert.Equal(new[] { "O programie ZaldaRex" }, Pomoc.ZOknami(() => Main("X"), f =>
+			{
+				((System.Windows.Forms.Button)f.AcceptButton).PerformClick();
+				lZamkniete = !f.Visible;
+			}));
+			Assert.True(lZamkniete);
 			Assert.Contains("Niepoprawny tryb pracy programu ZaldaRex", Log(AppDomain.CurrentDomain.BaseDirectory).Substring(nLog));
 		}
 

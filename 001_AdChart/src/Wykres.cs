@@ -330,6 +330,15 @@ namespace AdChart
 						oPrintDocument.PrintController = new System.Drawing.Printing.StandardPrintController();
 						oPrintDocument.Print();
 					};
+
+			// Mono: podgląd bierze rozmiar strony z PaperSize i pomija Landscape, więc stronę podglądu
+			// układamy poziomo sami; wydruk zostaje poziomy.
+			oPrintDocument.QueryPageSettings += (s, e) =>
+			{
+				if (!oPrintDocument.PrintController.IsPreview || !e.PageSettings.Landscape) return;
+				e.PageSettings.PaperSize = new System.Drawing.Printing.PaperSize(e.PageSettings.PaperSize.PaperName, e.PageSettings.PaperSize.Height, e.PageSettings.PaperSize.Width);
+				e.PageSettings.Landscape = false;
+			};
 		}
 
 		private void LoadState(object sender, RegistryKey key)

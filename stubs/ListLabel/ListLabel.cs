@@ -1,8 +1,8 @@
-// Stand-in for combit List & Label 19: only the members ZaldaRex calls. It does not read the layout
-// (project) file: every variable and field is "used", and a page is drawn plainly as the defined
-// variables ("name: value") above a table of the printed field rows. Output goes to a preview window,
-// the default printer, or a PDF file (Export.Path + Export.File); the designer is a window listing
-// the project's variables, fields and designer functions, where a function can be tried.
+// Stand-in for combit List & Label 19: only the members ZaldaRex calls. The layout (project) file is
+// plain text, read by LlCore: each line prints with the names it holds filled in; without the file, a page
+// lists the defined variables ("name: value") above a table of the printed field rows. Output goes to a
+// preview window, the default printer, or a PDF file (Export.Path + Export.File); the designer is a window
+// listing the project's variables, fields and designer functions, where a function can be tried.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -119,7 +119,7 @@ namespace combit.ListLabel19
 			Core.LlDefineVariableStart();
 			foreach (KeyValuePair<string, object> v in Variables)
 				Core.LlDefineVariableExt(v.Key, Convert.ToString(v.Value), LlFieldType.Text);
-			DataTable oTab = Tabela();
+			DataTable oTab = Tabela(projectFile);
 			if (oTab != null)
 				foreach (DataColumn c in oTab.Columns)
 					Core.LlDefineFieldExt(c.ColumnName, "", LlFieldType.Text);
@@ -138,7 +138,7 @@ namespace combit.ListLabel19
 			foreach (KeyValuePair<string, object> v in Variables)
 				Core.LlDefineVariableExt(v.Key, v.Value is DateTime ? ((DateTime)v.Value).ToString("yyyy-MM-dd") : Convert.ToString(v.Value), LlFieldType.Text);
 			Core.LlPrint();
-			DataTable oTab = Tabela();
+			DataTable oTab = Tabela(projectFile);
 			if (oTab != null)
 				foreach (DataRow r in oTab.Rows)
 				{
@@ -159,12 +159,12 @@ namespace combit.ListLabel19
 				AutoDefineNewPage(this, new AutoDefineNewPageEventArgs { PageNumber = nStrona });
 		}
 
-		private DataTable Tabela()
+		private DataTable Tabela(string projectFile)
 		{
 			if (DataSource is AdoDataProvider)
 				return ((AdoDataProvider)DataSource).Tabela();
 			if (DataSource is SqlConnectionDataProvider)
-				return ((SqlConnectionDataProvider)DataSource).Tabela();
+				return ((SqlConnectionDataProvider)DataSource).Tabela(projectFile);
 			return null;
 		}
 
@@ -185,27 +185,37 @@ namespace combit.ListLabel19.DataProviders
 		internal DataTable Tabela() { return oSet.Tables.Count > 0 ? oSet.Tables[0] : null; }
 	}
 
-	/// <summary>Serves the first table of the connection's database.</summary>
+	/// <summary>Serves the first table of the connection's database with a column the project file names ({Name}), or its first table.</summary>
 	public class SqlConnectionDataProvider
 	{
 		private readonly System.Data.SqlClient.SqlConnection oCon;
 
 		public SqlConnectionDataProvider(System.Data.SqlClient.SqlConnection connection) { oCon = connection; }
 
-		internal DataTable Tabela()
+		internal DataTable Tabela(string projectFile)
 		{
+			HashSet<string> aNazwy = new HashSet<string>(File.Exists(projectFile) ? File.ReadAllLines(projectFile).SelectMany(LlCore.Nazwy) : new string[0]);
 			DataTable oTab = new DataTable();
 			oCon.Open();
 			try
 			{
+				List<string> aTabele = new List<string>();
 				using (var oCmd = new System.Data.SqlClient.SqlCommand("SELECT TABLE_NAME FROM INFORMATION_SCHEMA.TABLES ORDER BY TABLE_NAME", oCon))
-				{
-					string cTabela = Convert.ToString(oCmd.ExecuteScalar());
-					if (cTabela != "")
-						new System.Data.SqlClient.SqlDataAdapter("SELECT * FROM [" + cTabela.Replace("]", "]]") + "]", oCon).Fill(oTab);
-				}
+				using (var oRd = oCmd.ExecuteReader())
+					while (oRd.Read())
+						aTabele.Add(oRd.GetString(0));
+				string cTabela = aTabele.FirstOrDefault(t => Wypelnij(new DataTable(), "SELECT TOP 0 * FROM ", t).Columns.Cast<DataColumn>().Any(c => aNazwy.Contains(c.ColumnName)))
+					?? aTabele.FirstOrDefault();
+				if (cTabela != null)
+					Wypelnij(oTab, "SELECT * FROM ", cTabela);
 			}
 			finally { oCon.Close(); }
+			return oTab;
+		}
+
+		private DataTable Wypelnij(DataTable oTab, string cSelect, string cTabela)
+		{
+			new System.Data.SqlClient.SqlDataAdapter(cSelect + "[" + cTabela.Replace("]", "]]") + "]", oCon).Fill(oTab);
 			return oTab;
 		}
 	}

@@ -56,10 +56,16 @@ namespace combit.ListLabel19
 		public void LlPreviewDeleteFiles(string projectFile, string path) { }
 		public void LlXSetParameter(LlExtensionType type, string group, string key, string value) { aEksport[key] = value; }
 
+		/// <summary>The names a line of the project file holds: {Name}, and {Function(arg)}'s function and arg.</summary>
+		internal static IEnumerable<string> Nazwy(string cLinia)
+		{
+			return rPole.Matches(cLinia).Cast<Match>().SelectMany(m => new[] { m.Groups[1].Value, m.Groups[2].Value });
+		}
+
 		/// <summary>Whether the project file names the variable (every name is used without a project file).</summary>
 		public bool LlPrintIsVariableUsed(string name)
 		{
-			return !File.Exists(cProjekt) || Wzory().Any(l => rPole.Matches(l).Cast<Match>().Any(m => m.Groups[1].Value == name || m.Groups[2].Value == name));
+			return !File.Exists(cProjekt) || Wzory().Any(l => Nazwy(l).Contains(name));
 		}
 
 		public bool LlPrintIsFieldUsed(string name)

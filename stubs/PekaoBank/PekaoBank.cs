@@ -1,7 +1,7 @@
 // Stand-in for the bank's SOAP service: "mono PekaoBank.exe PORT [server.pfx]" listens on localhost:PORT over TLS,
 // with the server certificate of bank.pfx beside it (password "bank"; tests/certyfikat.sh makes it and has Mono
 // trust it), and asks every client for its certificate. SOAPAction DomesticTransfer takes a transfer order (the
-// Document of Przelew.xsd, bare or in a SOAP Body) that must be valid and carry an XML signature that verifies,
+// Document of Przelew.xsd in the Body of a SOAP Envelope) that must be valid and carry an XML signature that verifies,
 // and answers with the bank's id and status; GetStatement answers with a statement (XML or PDF, base64 in RptFile)
 // of the transfers it accepted for the account and the year/month asked for. A refused call gets a SOAP Fault (500).
 using System;
@@ -117,9 +117,12 @@ namespace PekaoBank
 		/// <summary>DomesticTransfer: a valid, signed order; each of its transfers is booked and answered with an id and status.</summary>
 		static string Przyjmij(XmlDocument oDok, string cKlient)
 		{
-			XmlElement oZlecenie = (XmlElement)oDok.GetElementsByTagName("Document", cPain)[0];
+			XmlNamespaceManager oNs = new XmlNamespaceManager(oDok.NameTable);
+			oNs.AddNamespace("soapenv", "http://schemas.xmlsoap.org/soap/envelope/");
+			oNs.AddNamespace("p", cPain);
+			XmlElement oZlecenie = (XmlElement)oDok.SelectSingleNode("/soapenv:Envelope/soapenv:Body/p:Document", oNs);
 			if (oZlecenie == null)
-				throw new Exception("Brak polecenia przelewu (Document " + cPain + ")");
+				throw new Exception("Brak polecenia przelewu w kopercie SOAP (soapenv:Envelope/soapenv:Body/Document " + cPain + ")");
 			XmlDocument oPolecenie = new XmlDocument { PreserveWhitespace = true };
 			oPolecenie.AppendChild(oPolecenie.ImportNode(oZlecenie, true));
 			oPolecenie.Schemas = oSchemat;

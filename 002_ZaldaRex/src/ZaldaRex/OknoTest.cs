@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace ZaldaRex
@@ -27,7 +28,14 @@ namespace ZaldaRex
             Button oPrint = new Button { Text = "Drukuj", Location = new Point(204, 330), Width = 90, Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
             Button oSerwer = new Button { Text = "Serwer", Location = new Point(300, 330), Width = 76, Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
             Button oClose = new Button { Text = "Zamknij", Location = new Point(382, 330), Width = 90, Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
-            oRead.Click += (s, e) => Run(() => { oList.Items.Clear(); new RaportXml(oFile.Text).ReadXmlList(ref oList); });
+            oRead.Click += (s, e) => Run(() =>
+            {
+                oList.Items.Clear();
+                RaportXml oRaport = new RaportXml(oFile.Text);
+                oRaport.ReadXmlList(ref oList);
+                oRaport.GetVar().ForEach(v => oList.Items.Add("Zmienna : " + v.Name + " (" + v.Typ + ") = " + v.Val));
+                oRaport.GetCmd().ForEach(c => oList.Items.Add("Polecenie : " + c.Cmd + " : " + c.Name + string.Concat(c.Attr.Select(a => " " + a.Name + "=" + a.Val))));
+            });
             oRead1.Click += (s, e) => Run(() => { oList.Items.Clear(); new RaportXml(oFile.Text).ReadXml1(ref oList); });
             oPrint.Click += (s, e) => Run(() =>
             {

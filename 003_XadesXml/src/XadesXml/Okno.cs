@@ -75,7 +75,7 @@ namespace XadesXml
                 case "CERTEMB": oPraca = Podpis(() => { Sign.SignFileEmb(cSend + cFile, cSend + cOut); return File.Exists(cSend + cOut); }); break;
                 case "CERTOUT": oPraca = Podpis(() => Sign.SignFileOut(cSend + cFile, cSend + cOut)); break;
                 case "SIGNXML": oPraca = Podpis(() => PodpiszXml(oCert => SignEmb.signXadesBes(File.ReadAllText(cSend), oCert, XadesFormat.XadesBes))); break;
-                case "SIGNXADES": oPraca = Podpis(() => PodpiszXml(oCert => SignBes.signXadesBes(File.ReadAllText(cSend), oCert, true, false))); break;
+                case "SIGNXADES": oPraca = Podpis(() => PodpiszXml(oCert => SignBes.signXadesBes(File.ReadAllText(cSend), oCert, true, true))); break;
                 case "SENDJPK": oPraca = SendJpk.oJpkWorker; break;
                 case "SENDPKO": oPraca = Podpis(() => Pekao.PkoDef.Przelewy(cSend, Wybrany())); break;
                 case "GETPKO": oPraca = Podpis(() => Pekao.PkoDef.Wyciag(cSend, cFile, Wybrany())); break;
@@ -90,6 +90,8 @@ namespace XadesXml
                 case "CHECKVAT": Bez(CheckVat.oCheckVatWorker, OknoProc.CheckWorkerCompleted); break;
                 case "CHECKKSEF": Bez(KSeF, OknoProc.CheckWorkerCompleted); break;
                 case "CERTUSB": Bez((s, e) => Invoke((Action)(() => new ShowCert().ShowDialog())), OknoProc.CheckWorkerCompleted); break;
+                case "CERTPRIV":
+                case "CERTBIN": Bez((s, e) => { Soap.AddError("Brak pliku do podpisu : " + cSend + cFile); ((BackGround)s).WorkerError = true; }, OknoProc.CheckWorkerCompleted); break;
                 default: Bez((s, e) => { Soap.AddError("Nieznane polecenie : " + cType); ((BackGround)s).WorkerError = true; }, OknoProc.CheckWorkerCompleted); break;
             }
         }

@@ -823,7 +823,7 @@ namespace XadesXml
         public static XmlElement SignFileEmb(string cFile, X509Certificate2 cert)
         {
             var doc = new XmlDocument();
-            doc.PreserveWhitespace = false;
+            doc.PreserveWhitespace = true;
             doc.Load(cFile);
 
             // Create a SignedXml object.

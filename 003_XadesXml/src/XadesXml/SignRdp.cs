@@ -327,8 +327,8 @@ namespace XadesXml
                 {
                     XmlDocument xdoc = new XmlDocument() { PreserveWhitespace = true };    //sprawdzenie poprawności podpisu
                     xdoc.Load(SignedFileName);
-                    // Verification here uses the Microsoft.Xades implementation rather than the
-                    // Microsoft.Xades class that did the signing.
+                    // The file just written is loaded again and its XAdES signature checked
+                    // (XadesCheckSignature); the result goes to the console.
                     Microsoft.Xades.XadesSignedXml xd = new Microsoft.Xades.XadesSignedXml(xdoc);
                     Microsoft.Xades.XadesCheckSignatureMasks Masks = Microsoft.Xades.XadesCheckSignatureMasks.None;
                     bool Result = false;

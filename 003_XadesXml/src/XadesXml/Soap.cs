@@ -163,12 +163,12 @@ namespace XadesXml
         }
 
         /// <summary>
-        /// Pyta o UPO, dopóki dokument jest przetwarzany (kody 300-303), i zapisuje status z UPO do cRetFile.
+        /// Pyta o UPO, dopóki dokument jest przetwarzany (kody 102 i 301-303), i zapisuje status z UPO do cRetFile.
         /// </summary>
         public static void GetSoapUpo(string cRefId, string cRetFile, bool lToken)
         {
             SoapResp oResp = GetSoapUpo(cRefId);
-            for (int i = 0; i < 30 && (oResp.Kod == "300" || oResp.Kod == "301" || oResp.Kod == "302" || oResp.Kod == "303"); i++)
+            for (int i = 0; i < 30 && (oResp.Kod == "102" || oResp.Kod == "301" || oResp.Kod == "302" || oResp.Kod == "303"); i++)
             {
                 AddTxt("Dokument w trakcie przetwarzania : /" + oResp.Kod + "/ " + oResp.Opis);
                 System.Threading.Thread.Sleep(1000);

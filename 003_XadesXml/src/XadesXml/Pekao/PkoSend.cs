@@ -45,9 +45,8 @@ namespace XadesXml.Pekao
                   
                     XmlDocument oPodpis = new XmlDocument();
                     oPodpis.LoadXml(cData);
-                    XmlDok(Envelope(oPodpis));
-                    // What is sent is the signer's output as loaded into oPodpis.
-                    cData = oPodpis.InnerXml;
+                    // What is sent is the signed document inside its SOAP envelope.
+                    cData = XmlDok(Envelope(oPodpis)).InnerXml;
                 }
                 else
                 {
@@ -248,8 +247,12 @@ namespace XadesXml.Pekao
                                 var toByteArray = Convert.FromBase64String(cTrescPdf);
                                 File.WriteAllBytes(cPlikPdf, toByteArray);
                                 // UseShellExecute opens the file in the application the system
-                                // associates with .pdf.
-                                Process.Start(new ProcessStartInfo(cPlikPdf) { UseShellExecute = true });
+                                // associates with .pdf; Mono would run the file itself, so there the
+                                // desktop's opener (xdg-open) gets it.
+                                if (Type.GetType("Mono.Runtime") != null)
+                                    Process.Start("xdg-open", "\"" + cPlikPdf + "\"");
+                                else
+                                    Process.Start(new ProcessStartInfo(cPlikPdf) { UseShellExecute = true });
                             }
                             else
                             {
