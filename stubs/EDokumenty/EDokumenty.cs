@@ -2,6 +2,7 @@
 // http://127.0.0.1:PORT/ the REST calls api/Storage/InitUploadSigned, api/Storage/FinishUpload and
 // api/Storage/Status/{ref}, and the blob URLs it hands out (PUT with the SAS token it issued). Its key and
 // certificate, the one the JPK key is encrypted to, are mf.key / mf.crt in its folder (made on the first start).
+// An InitUpload whose XML signature (with its XPath transform) does not verify with the certificate in it is refused.
 // On FinishUpload every part must have arrived with its size and MD5; the parts are decrypted (AES-256-CBC
 // with the key and IV of the InitUpload), joined, unzipped and checked against the JPK's SHA-256, and the
 // status then carries a UPO built from what was received.
@@ -12,6 +13,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
+using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Xml;
 using Newtonsoft.Json;
@@ -149,6 +151,11 @@ namespace EDokumenty
 				return Blad("Dokument nie jest InitUpload");
 			if (oInit.SelectSingleNode("ds:Signature/ds:SignatureValue", oNs) == null || oInit.SelectSingleNode("ds:Signature/ds:KeyInfo/ds:X509Data/ds:X509Certificate", oNs) == null)
 				return Blad("Dokument InitUpload nie jest podpisany");
+			SignedXml oPodpis = new SignedXml(oDok);
+			oPodpis.SafeCanonicalizationMethods.Add(SignedXml.XmlDsigXPathTransformUrl);
+			oPodpis.LoadXml((XmlElement)oInit.SelectSingleNode("ds:Signature", oNs));
+			if (!oPodpis.CheckSignature())
+				return Blad("Weryfikacja podpisu InitUpload negatywna");
 			if (Pole(oInit, "m:DocumentType", oNs) != "JPK")
 				return Blad("Nieobsługiwany typ dokumentu " + Pole(oInit, "m:DocumentType", oNs));
 			Pkcs1Encoding oRsa = new Pkcs1Encoding(new RsaEngine());

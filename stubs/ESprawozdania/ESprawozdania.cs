@@ -1,5 +1,5 @@
 // Stand-in for the e-Sprawozdania API: "mono ESprawozdania.exe PORT" serves at http://127.0.0.1:PORT/ the calls
-// init (signed metrics of a financial report: a Metryka with its file list and an XML signature), a PUT of the
+// init (signed metrics of a financial report: a Metryka with its file list and an XML signature that verifies), a PUT of the
 // encrypted package to the URL init gave, finish (reference number and the package's names) and status/{ref}.
 // On finish the upload must be there, whole AES blocks, under the names the finish request gives; the status then
 // carries a UPO built from the metrics and what was received, or the reason of the refusal.
@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
+using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Xml;
 using Newtonsoft.Json;
@@ -94,6 +95,11 @@ namespace ESprawozdania
 			nKod = 400;
 			if (oDok.SelectSingleNode("/Metryka/ds:Signature/ds:SignatureValue", oNs) == null || oDok.SelectSingleNode("/Metryka/ds:Signature/ds:KeyInfo/ds:X509Data/ds:X509Certificate", oNs) == null)
 				return Wyjatek("", "Metryka nie jest podpisana");
+			SignedXml oPodpis = new SignedXml(oDok);
+			oPodpis.SafeCanonicalizationMethods.Add(SignedXml.XmlDsigXPathTransformUrl);
+			oPodpis.LoadXml((XmlElement)oDok.SelectSingleNode("/Metryka/ds:Signature", oNs));
+			if (!oPodpis.CheckSignature())
+				return Wyjatek("", "Weryfikacja podpisu metryki negatywna");
 			XmlNode oPlik = oDok.SelectSingleNode("/Metryka/ListaPlikow/MetrykaPliku");
 			string cNip = oDok.SelectSingleNode("/Metryka/NumerIdentyfikacyjnyNIP")?.InnerText ?? "";
 			if (cNip.Length != 10 || oPlik == null || oPlik["NazwaPliku"] == null || oPlik["SkrotPliku"] == null)

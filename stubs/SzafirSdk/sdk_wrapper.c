@@ -2,7 +2,9 @@
  * that is not here; SDKWrapperNET.exe.config maps the DLL and its entry points to this library.
  * initialize/finalize keep state, getVersion names the stand-in, encodeBase64 encodes for real,
  * listCertificates and isCardInReader report no card, the task-list calls answer with the error
- * that no card is present, getLastErrorMessage returns the last error. SetStdHandle (kernel32)
+ * that no card is present (or, for a file that does not exist, an error naming it), getSignatureInfo
+ * reads the XAdES signature it is given (file or buffer) and answers with its signing time and
+ * signing certificate, getLastErrorMessage returns the last error. SetStdHandle (kernel32)
  * points the process's stdout or stderr at a descriptor. Strings come in as UTF-8; the results
  * the managed side reads as LPWStr are UTF-16 buffers from malloc, freed by the marshaller. */
 #include <stdlib.h>
@@ -32,13 +34,81 @@ static unsigned short *Utf16(const char *s)
 	return w;
 }
 
+/* The result of an operation: its body, or the error cKod with the text of cBlad. */
+static unsigned short *Wynik(const char *cOperacja, const char *cKod, const char *cTresc)
+{
+	char cXml[2048];
+	if (cKod)
+		snprintf(cXml, sizeof cXml, "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Result operation=\"%s\"><Error code=\"%s\">%s</Error></Result>", cOperacja, cKod, cBlad);
+	else
+		snprintf(cXml, sizeof cXml, "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Result operation=\"%s\">%s</Result>", cOperacja, cTresc);
+	return Utf16(cXml);
+}
+
 static unsigned short *BrakKarty(const char *cOperacja)
 {
-	char cXml[512];
 	if (!lZainicjowany) { Blad("SDK nie zostało zainicjowane (initialize)."); return NULL; }
 	Blad("Brak karty w czytniku.");
-	snprintf(cXml, sizeof cXml, "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Result operation=\"%s\"><Error code=\"NO_CARD\">%s</Error></Result>", cOperacja, cBlad);
-	return Utf16(cXml);
+	return Wynik(cOperacja, "NO_CARD", NULL);
+}
+
+/* The whole file, NUL-terminated (NULL and the error naming it when it can't be read); a Windows
+ * path is read as MONO_IOMAP=all reads it, with '/' for '\\' (C:\\X is the folder "C:" here). */
+static char *Plik(const char *cPlik)
+{
+	char cSciezka[1024], *c;
+	FILE *f;
+	long n;
+	snprintf(cSciezka, sizeof cSciezka, "%s", cPlik);
+	for (c = cSciezka; *c; c++) if (*c == '\\') *c = '/';
+	if (!(f = fopen(cSciezka, "rb"))) { snprintf(cBlad, sizeof cBlad, "Brak pliku: %s", cPlik); return NULL; }
+	fseek(f, 0, SEEK_END); n = ftell(f); rewind(f);
+	c = malloc(n + 1);
+	c[fread(c, 1, n, f)] = 0;
+	fclose(f);
+	return c;
+}
+
+/* A task list named by a file: the file must exist, then the card is needed. */
+static unsigned short *ZPliku(const char *cOperacja, const char *cPlik)
+{
+	char *c;
+	if (!lZainicjowany) return BrakKarty(cOperacja);
+	if (!(c = Plik(cPlik))) return Wynik(cOperacja, "FILE_NOT_FOUND", NULL);
+	free(c);
+	return BrakKarty(cOperacja);
+}
+
+/* The text of the first element whose local name is cNazwa, whatever its prefix. */
+static int Pole(const char *cXml, const char *cNazwa, char *cWynik, size_t n)
+{
+	size_t l = strlen(cNazwa);
+	const char *p, *k, *z;
+	for (p = strstr(cXml, cNazwa); p; p = strstr(p + 1, cNazwa)) {
+		if (p == cXml || (p[-1] != '<' && p[-1] != ':') || (p[l] != '>' && p[l] != ' ')) continue;
+		for (z = p; z > cXml && *z != '<'; z--) ;
+		if (z[1] == '/' || !(k = strchr(p, '>')) || !(z = strchr(++k, '<'))) continue;
+		snprintf(cWynik, n, "%.*s", (int)(z - k), k);
+		return 1;
+	}
+	return 0;
+}
+
+/* Signing time and certificate (issuer, serial number) of a XAdES signature. */
+static unsigned short *Podpis(const char *cXml)
+{
+	char cCzas[64], cWystawca[512], cNumer[128], cTresc[1024];
+	if (!lZainicjowany) { Blad("SDK nie zostało zainicjowane (initialize)."); return NULL; }
+	if (!strstr(cXml, "http://www.w3.org/2000/09/xmldsig#") || !Pole(cXml, "SignatureValue", cTresc, sizeof cTresc)
+		|| !Pole(cXml, "SigningTime", cCzas, sizeof cCzas) || !Pole(cXml, "X509IssuerName", cWystawca, sizeof cWystawca)
+		|| !Pole(cXml, "X509SerialNumber", cNumer, sizeof cNumer)) {
+		Blad("To nie jest podpis XAdES.");
+		return Wynik("getSignatureInfo", "INVALID_SIGNATURE", NULL);
+	}
+	Blad("");
+	snprintf(cTresc, sizeof cTresc, "<SignatureInfo><SigningTime>%s</SigningTime><SigningCertificate><IssuerName>%s</IssuerName>"
+		"<SerialNumber>%s</SerialNumber></SigningCertificate></SignatureInfo>", cCzas, cWystawca, cNumer);
+	return Wynik("getSignatureInfo", NULL, cTresc);
 }
 
 const char *getLastErrorMessage(void) { return cBlad; }
@@ -63,14 +133,31 @@ int finalize(void)
 }
 
 unsigned short *getTaskList(const char *x) { return BrakKarty("getTaskList"); }
-unsigned short *getTaskListFromFile(const char *x) { return BrakKarty("getTaskListFromFile"); }
-unsigned short *doTaskListFromFile(const char *x) { return BrakKarty("doTaskListFromFile"); }
+unsigned short *getTaskListFromFile(const char *x) { return ZPliku("getTaskListFromFile", x); }
+unsigned short *doTaskListFromFile(const char *x) { return ZPliku("doTaskListFromFile", x); }
 unsigned short *doTaskList(const char *x) { return BrakKarty("doTaskList"); }
 unsigned short *doTaskListNoWindow1(const char *x) { return BrakKarty("doTaskListNoWindow"); }
 unsigned short *doTaskListNoWindow2(const char *x, const char *p) { return BrakKarty("doTaskListNoWindow"); }
 unsigned short *doTaskListNoWindow3(const char *x, const char *p, const char *t) { return BrakKarty("doTaskListNoWindow"); }
-unsigned short *getSignatureInfoBuf(const unsigned char *b, int n, int e) { return BrakKarty("getSignatureInfo"); }
-unsigned short *getSignatureInfoFile(const char *f, int e) { return BrakKarty("getSignatureInfo"); }
+unsigned short *getSignatureInfoBuf(const unsigned char *b, int n, int e)
+{
+	char *c = malloc(n + 1);
+	unsigned short *w;
+	memcpy(c, b, n); c[n] = 0;
+	w = Podpis(c);
+	free(c);
+	return w;
+}
+unsigned short *getSignatureInfoFile(const char *f, int e)
+{
+	char *c;
+	unsigned short *w;
+	if (!lZainicjowany) return Podpis("");
+	if (!(c = Plik(f))) return Wynik("getSignatureInfo", "FILE_NOT_FOUND", NULL);
+	w = Podpis(c);
+	free(c);
+	return w;
+}
 
 unsigned short *listCertificates(const char *certType)
 {
