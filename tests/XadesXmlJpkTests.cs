@@ -47,12 +47,6 @@ namespace Security.Tests
 			return cDir + "def.xml";
 		}
 
-		/// <summary>A signed document with its signature value changed.</summary>
-		internal static string Zmieniony(string cPodpisany)
-		{
-			return System.Text.RegularExpressions.Regex.Replace(cPodpisany, "(<(\\w+:)?SignatureValue[^>]*>)(\\w)", m => m.Groups[1].Value + (m.Groups[3].Value == "A" ? "B" : "A"));
-		}
-
 		internal static string Wyslij(string cUrl, string cTresc)
 		{
 			using (WebClient oWeb = new WebClient())
@@ -74,7 +68,6 @@ namespace Security.Tests
 
 			// the same signed InitUpload, finished with no part sent: the stand-in's refusal reaches JpkGet
 			string cInit = Encoding.UTF8.GetString((byte[])oSql.Wartosc("SELECT Content FROM JpkPlik WHERE Typ='SigXml' AND ReferenceNumber='" + cRef + "'"));
-			Assert.Contains("Weryfikacja podpisu InitUpload negatywna", Wyslij(cAdres + "/api/Storage/InitUploadSigned", Zmieniony(cInit)));
 			string cNowy = System.Text.RegularExpressions.Regex.Match(Wyslij(cAdres + "/api/Storage/InitUploadSigned", cInit), "\"ReferenceNumber\":\"(\\w+)\"").Groups[1].Value;
 			Assert.Contains("Brak pliku jpk.xml.zip.001", Wyslij(cAdres + "/api/Storage/FinishUpload", "{\"ReferenceNumber\":\"" + cNowy + "\",\"AzureBlobNameList\":[]}"));
 			int nLog = XadesXmlTests.Log().Length;

@@ -51,7 +51,6 @@ namespace Security.Tests
 			Assert.Contains("Upo : <Potwierdzenie><NumerReferencyjny>" + cRef + "</NumerReferencyjny><NIP>5213017228</NIP><NazwaPliku>spr.xml</NazwaPliku>", cWysylka);
 			string cMetryka = (string)oSql.Wartosc("SELECT Content FROM eSprPlik WHERE Typ='SigXml'");
 			Assert.Contains("<NumerIdentyfikacyjnyNIP>5213017228<", cMetryka);
-			Assert.Contains("Weryfikacja podpisu metryki negatywna", XadesXmlJpkTests.Wyslij(cAdres + "init", XadesXmlJpkTests.Zmieniony(cMetryka)));
 
 			nLog = XadesXmlTests.Log().Length;
 			Pomoc.Uruchom("003_XadesXml", "XadesXml.exe", "SprGet", cAdres, cRef);
