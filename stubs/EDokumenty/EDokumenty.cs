@@ -16,7 +16,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Xml;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Encodings;
@@ -55,34 +54,7 @@ namespace EDokumenty
 		{
 			Klucz(AppDomain.CurrentDomain.BaseDirectory);
 			cAdres = "http://127.0.0.1:" + args[0] + "/";
-			HttpListener oSerwer = new HttpListener();
-			oSerwer.Prefixes.Add(cAdres);
-			oSerwer.Start();
-			Console.WriteLine("e-dokumenty JPK: " + cAdres);
-			while (true)
-			{
-				HttpListenerContext oCtx = oSerwer.GetContext();
-				int nKod = 200;
-				object oOdp;
-				try
-				{
-					lock (aSesje)
-						oOdp = Obsluz(oCtx, ref nKod);
-				}
-				catch (Exception e)
-				{
-					nKod = 400;
-					oOdp = Blad(e.Message);
-				}
-				oCtx.Response.StatusCode = nKod;
-				if (oOdp != null)
-				{
-					byte[] aOdp = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(oOdp));
-					oCtx.Response.ContentType = "application/json";
-					oCtx.Response.OutputStream.Write(aOdp, 0, aOdp.Length);
-				}
-				oCtx.Response.Close();
-			}
+			SerwerJson.Sluchaj(cAdres, "e-dokumenty JPK", Obsluz, Blad);
 		}
 
 		/// <summary>The service's RSA key and certificate: read from mf.key / mf.crt, or made and written there.</summary>

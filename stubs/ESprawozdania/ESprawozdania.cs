@@ -9,9 +9,8 @@ using System.IO;
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
-using System.Text;
 using System.Xml;
-using Newtonsoft.Json;
+using Zastepniki;
 
 namespace ESprawozdania
 {
@@ -29,31 +28,7 @@ namespace ESprawozdania
 		static void Main(string[] args)
 		{
 			cAdres = "http://127.0.0.1:" + args[0] + "/";
-			HttpListener oSerwer = new HttpListener();
-			oSerwer.Prefixes.Add(cAdres);
-			oSerwer.Start();
-			Console.WriteLine("e-Sprawozdania: " + cAdres);
-			while (true)
-			{
-				HttpListenerContext oCtx = oSerwer.GetContext();
-				int nKod = 200;
-				object oOdp;
-				try
-				{
-					lock (aWysylki)
-						oOdp = Obsluz(oCtx.Request, ref nKod);
-				}
-				catch (Exception e)
-				{
-					nKod = 400;
-					oOdp = Wyjatek("", e.Message);
-				}
-				byte[] aOdp = Encoding.UTF8.GetBytes(oOdp as string ?? JsonConvert.SerializeObject(oOdp));
-				oCtx.Response.StatusCode = nKod;
-				oCtx.Response.ContentType = "application/json";
-				oCtx.Response.OutputStream.Write(aOdp, 0, aOdp.Length);
-				oCtx.Response.Close();
-			}
+			SerwerJson.Sluchaj(cAdres, "e-Sprawozdania", Obsluz, cOpis => Wyjatek("", cOpis));
 		}
 
 		static object Wyjatek(string cRef, string cOpis)
@@ -61,8 +36,9 @@ namespace ESprawozdania
 			return new { ServiceCode = "ESPR", ServiceName = "e-Sprawozdania", ReferenceNumber = cRef, Timestamp = DateTime.Now.ToString("s"), Exceptions = new { Exception = new[] { new { ExceptionCode = 400, ExceptionDescription = cOpis } } } };
 		}
 
-		static object Obsluz(HttpListenerRequest oZap, ref int nKod)
+		static object Obsluz(HttpListenerContext oCtx, ref int nKod)
 		{
+			HttpListenerRequest oZap = oCtx.Request;
 			string[] aSciezka = oZap.Url.AbsolutePath.Trim('/').Split('/');
 			Wysylka oWysylka = null;
 			if (aSciezka.Length == 2)

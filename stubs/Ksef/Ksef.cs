@@ -9,7 +9,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Digests;
@@ -33,30 +32,7 @@ namespace Ksef
 			oDane = JObject.Parse(File.ReadAllText(args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Ksef.json")));
 			cCertyfikat = Convert.ToBase64String(Certyfikat.Nowy("CN=KSeF zastepnik - KsefTokenEncryption", 1, out oKlucze));
 
-			HttpListener oSerwer = new HttpListener();
-			oSerwer.Prefixes.Add("http://127.0.0.1:" + args[0] + "/");
-			oSerwer.Start();
-			Console.WriteLine("KSeF: http://127.0.0.1:" + args[0] + "/");
-			while (true)
-			{
-				HttpListenerContext oCtx = oSerwer.GetContext();
-				int nKod = 200;
-				object oOdp;
-				try
-				{
-					oOdp = Obsluz(oCtx.Request, ref nKod);
-				}
-				catch (Exception e)
-				{
-					nKod = 400;
-					oOdp = new { exception = new { exceptionDescription = e.Message } };
-				}
-				byte[] aOdp = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(oOdp));
-				oCtx.Response.StatusCode = nKod;
-				oCtx.Response.ContentType = "application/json";
-				oCtx.Response.OutputStream.Write(aOdp, 0, aOdp.Length);
-				oCtx.Response.Close();
-			}
+			SerwerJson.Sluchaj("http://127.0.0.1:" + args[0] + "/", "KSeF", Obsluz, cOpis => new { exception = new { exceptionDescription = cOpis } });
 		}
 
 		static string Token(string cRodzaj, Dictionary<string, string> aGdzie, string cNip)
@@ -66,8 +42,9 @@ namespace Ksef
 			return cToken;
 		}
 
-		static object Obsluz(HttpListenerRequest oZap, ref int nKod)
+		static object Obsluz(HttpListenerContext oCtx, ref int nKod)
 		{
+			HttpListenerRequest oZap = oCtx.Request;
 			string cSciezka = oZap.Url.AbsolutePath;
 			string cBody = new StreamReader(oZap.InputStream).ReadToEnd();
 			string cBearer = (oZap.Headers["Authorization"] ?? "").Replace("Bearer ", "");
