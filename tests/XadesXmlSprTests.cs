@@ -34,7 +34,7 @@ namespace Security.Tests
 			File.WriteAllText(cDir + "spr.xml", "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<JednostkaInna xmlns=\"urn:spr\"><Rok>2025</Rok><Kwota>" + cKwota + "</Kwota></JednostkaInna>\n");
 			File.WriteAllText(cDir + "spr.xsd", "<xs:schema xmlns:xs=\"http://www.w3.org/2001/XMLSchema\" targetNamespace=\"urn:spr\" elementFormDefault=\"qualified\"><xs:element name=\"JednostkaInna\"><xs:complexType><xs:sequence>" +
 				"<xs:element name=\"Rok\" type=\"xs:gYear\"/><xs:element name=\"Kwota\" type=\"xs:decimal\"/></xs:sequence></xs:complexType></xs:element></xs:schema>");
-			File.WriteAllText(cDir + "metryka_def.xml", "<Metryka><NumerIdentyfikacyjnyNIP>5213017228</NumerIdentyfikacyjnyNIP><NazwaPodmiotu>Gartevik</NazwaPodmiotu><DataOd>2025-01-01</DataOd><DataDo>2025-12-31</DataDo>" +
+			File.WriteAllText(cDir + "metryka_def.xml", "<Metryka><NumerIdentyfikacyjnyNIP>5213017228</NumerIdentyfikacyjnyNIP><NazwaPodmiotu>Gartevik</NazwaPodmiotu><Adres><Miejscowosc>Warszawa</Miejscowosc></Adres><DataOd>2025-01-01</DataOd><DataDo>2025-12-31</DataDo>" +
 				"<Gartevik><Host>" + cAdres + "</Host><Connect64>" + Convert.ToBase64String(Encoding.ASCII.GetBytes(oSql.cConnect)) + "</Connect64><Dir>" + cDir + "</Dir><FileXsd>" + cDir + "spr.xsd</FileXsd></Gartevik>" +
 				"<ListaPlikow><MetrykaPliku><NazwaPliku>spr.xml</NazwaPliku><TypDokumentu>SprFinJednostkaInnaWZlotych</TypDokumentu></MetrykaPliku></ListaPlikow></Metryka>");
 			return cDir + "metryka_def.xml";
@@ -51,6 +51,7 @@ namespace Security.Tests
 			Assert.Contains("Upo : <Potwierdzenie><NumerReferencyjny>" + cRef + "</NumerReferencyjny><NIP>5213017228</NIP><NazwaPliku>spr.xml</NazwaPliku>", cWysylka);
 			string cMetryka = (string)oSql.Wartosc("SELECT Content FROM eSprPlik WHERE Typ='SigXml'");
 			Assert.Contains("<NumerIdentyfikacyjnyNIP>5213017228<", cMetryka);
+			Assert.Contains("<Adres><Miejscowosc>Warszawa</Miejscowosc></Adres>", cMetryka);
 
 			nLog = XadesXmlTests.Log().Length;
 			Pomoc.Uruchom("003_XadesXml", "XadesXml.exe", "SprGet", cAdres, cRef);

@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
 using System.Threading;
 using System.Xml;
 using Xunit;
@@ -139,6 +141,8 @@ namespace Security.Tests
 			Assert.Equal("Ok", Podpis(cDir + "wynik.xml"));
 			if (cPolecenie == "SignXades")
 				Assert.Matches("X509SerialNumber>-?[0-9]+<", File.ReadAllText(cDir + "wynik.xml"));
+			if (lPlik)
+				Assert.Contains("Reference Id=\"" + (cPolecenie == "SignXades" ? "r-id-1" : "object-1") + "\"", File.ReadAllText(cDir + "wynik.xml"));
 		}
 
 		[Fact]
@@ -153,6 +157,24 @@ namespace Security.Tests
 			nLog = Log().Length;
 			Okno(() => Log().Length > nLog && Log().Substring(nLog).Contains("Podpis"), "CheckXml", cDir + "dek_zly.xml");
 			Assert.Contains("Podpis nieprawidłowy (Fail)", Log().Substring(nLog));
+			X509Certificate2 oObcy = new X509Certificate2(Path.Combine(Pomoc.Katalog("stubs/PekaoBank"), "bank.pfx"), "bank");
+			Assert.Equal("Fail", Podpis(Podpisz(cDir + "dek.xml", oObcy)));
+		}
+
+		/// <summary>The file with an enveloped signature of the certificate appended (cPlik.sig.xml).</summary>
+		private static string Podpisz(string cPlik, X509Certificate2 oCert)
+		{
+			XmlDocument oDok = new XmlDocument { PreserveWhitespace = true };
+			oDok.Load(cPlik);
+			SignedXml oPodpis = new SignedXml(oDok) { SigningKey = oCert.PrivateKey };
+			Reference oRef = new Reference("");
+			oRef.AddTransform(new XmlDsigEnvelopedSignatureTransform());
+			oPodpis.AddReference(oRef);
+			oPodpis.KeyInfo.AddClause(new KeyInfoX509Data(oCert));
+			oPodpis.ComputeSignature();
+			oDok.DocumentElement.AppendChild(oDok.ImportNode(oPodpis.GetXml(), true));
+			oDok.Save(cPlik + ".sig.xml");
+			return cPlik + ".sig.xml";
 		}
 
 		[Fact]

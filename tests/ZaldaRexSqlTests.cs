@@ -56,17 +56,19 @@ namespace Security.Tests
 			oSql.Wartosc("INSERT INTO eVatFile (Id, Lp, FileName, pData) VALUES ('F1', 3, 'plik.pdf', '2026-11-30 08:15:00')");
 			string cPdf;
 			string cPlik = ZaldaRexStartTests.Raport(out cPdf, ZaldaRexStartTests.cWzor.Replace("<delete>1</delete>", "<delete>1</delete><SqlConnect>" + oSql.cConnect + "</SqlConnect>"));
-			File.WriteAllText(Path.GetDirectoryName(cPdf) + "/faktura.lst", "{SqlC(SELECT FileName FROM eVatFile WHERE Id='F1')}\n{SqlN(SELECT Lp FROM eVatFile WHERE Id='F1')}\n{SqlD(SELECT pData FROM eVatFile WHERE Id='F1')}");
+			File.WriteAllText(Path.GetDirectoryName(cPdf) + "/faktura.lst", "{SqlC(SELECT FileName FROM eVatFile WHERE Id='F1')}\n{SqlN(SELECT Lp FROM eVatFile WHERE Id='F1')}\n{SqlD(SELECT pData FROM eVatFile WHERE Id='F1')}\n{SqlN(SELECT 3000000000)}");
 			ZaldaRexStartTests.Main("P", cPlik);
 			string[] aLinie = ZaldaRexRaportTests.Tekst(cPdf).Split('\n');
 			Assert.Equal("plik.pdf", aLinie[0]);
 			Assert.Equal("3", aLinie[1]);
 			Assert.StartsWith("11/30/2026 08:15:00", aLinie[2]);
+			Assert.Equal("3000000000", aLinie[3]);
 		}
 
 		[Theory]
 		[InlineData("PitPdf")]
 		[InlineData("")]
+		[InlineData("BrakTabeli")]
 		public void PodpisanyPdfWBazie(string cTabela)
 		{
 			string cId = "S" + Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -76,6 +78,11 @@ namespace Security.Tests
 			string cPlik = ZaldaRexStartTests.Raport(out cPdf, ZaldaRexStartTests.cWzor.Replace("<delete>1</delete>", "<delete>1</delete><signpdf>{0}podpisany.pdf</signpdf>" +
 				"<SqlConnect>" + oSql.cConnect + "</SqlConnect><PitId>" + cId + "</PitId><PitTable>" + cTabela + "</PitTable><PitTyp>PIT11</PitTyp><PitOkres>2026</PitOkres><user>jan</user>"));
 			Pomoc.ZOknami(() => ZaldaRexStartTests.Main("P", cPlik), ZaldaRexPodpisTests.WybierzCertyfikat);
+			if (cTabela == "BrakTabeli")
+			{
+				Assert.True(File.Exists(Path.GetDirectoryName(cPdf) + "/podpisany.pdf"));
+				return;
+			}
 			string cZapis = cTabela != "" ? "SELECT FileBody FROM PitPdf WHERE Num_Ewid='" + cId + "' AND Typ='PIT11' AND pUser='jan'"
 				: "SELECT FileBody FROM eVatFile WHERE Id='" + cId + "' AND Lp=2 AND Typ='Pit'";
 			File.WriteAllBytes(cPdf + ".z_bazy.pdf", (byte[])oSql.Wartosc(cZapis));

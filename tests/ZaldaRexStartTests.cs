@@ -87,6 +87,9 @@ namespace Security.Tests
 			Assert.False(File.Exists(cPlik));
 			Main("P", cPlik);
 			Assert.Contains("Brak pliku do wydruku : " + cPlik, Log(AppDomain.CurrentDomain.BaseDirectory));
+			File.WriteAllText(cPlik, "<raport><resume>");
+			Main("P", cPlik);
+			Assert.True(File.Exists(cPlik));
 		}
 
 		[Fact]

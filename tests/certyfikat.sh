@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Makes a test certificate with its key (CN=Jan Testowy) and adds it to the user's store of Mono, once;
+# Makes a test certificate with its key (CN=Jan Testowy) and adds it to the user's store of Mono, trusted, once;
 # and the bank stand-in's server certificate (CN=localhost, bank.pfx beside it, made once), which Mono is made to trust each time.
 set -eu
 b="$(dirname "$0")/../stubs/PekaoBank/bin/Release"
@@ -17,5 +17,6 @@ openssl req -x509 -newkey rsa:2048 -keyout "$d/k.pem" -out "$d/c.pem" -days 365 
 openssl pkcs12 -export -in "$d/c.pem" -inkey "$d/k.pem" -out "$d/t.pfx" -passout pass:test -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1
 openssl x509 -in "$d/c.pem" -outform DER -out "$d/c.cer"
 certmgr -add -c My "$d/c.cer" >/dev/null
+certmgr -add -c Trust "$d/c.cer" >/dev/null
 certmgr -importKey -c -p test My "$d/t.pfx" >/dev/null
 rm -rf "$d"

@@ -408,6 +408,8 @@ namespace AdChart
 			}
 
 			e.Graphics.DrawImage(oImage, oRect); 
+			oImage.Dispose();
+			stream.Dispose();
 		}
 
 		private void MapDemo()

@@ -22,9 +22,9 @@ namespace ZaldaRex
 
         public void ClientCmd(string cCmd)
         {
+            IpcClientChannel chan = new IpcClientChannel();
             try
             {
-                IpcClientChannel chan = new IpcClientChannel();
                 ChannelServices.RegisterChannel(chan, Util.lSecure);
                 MsgServer obj = (MsgServer)Activator.GetObject(typeof(MsgServer), "ipc://" + Util.GetIpcChannel() + "/LlPrint");
 
@@ -38,12 +38,13 @@ namespace ZaldaRex
                 // when the service reports no error.
                 cErr = "Error : /" + cErr;
                 nJob = obj.nJob;
-                // Unregistering is skipped when an exception is thrown, so the channel stays
-                // registered after a failure.
                 ChannelServices.UnregisterChannel(chan);
             }
             catch (Exception e)
             {
+                // A failed call leaves no channel registered.
+                if (Array.IndexOf(ChannelServices.RegisteredChannels, chan) >= 0)
+                    ChannelServices.UnregisterChannel(chan);
                 Util.SaveLog("Client error : / " + e.Message);
                 lErr = true;
                 cErr = "Client error : /" + e.Message;
@@ -57,9 +58,9 @@ namespace ZaldaRex
         {
             aMsg.Clear();
             aMsg.Add("Messages:");
+            IpcClientChannel chan = new IpcClientChannel();
             try
             {
-                IpcClientChannel chan = new IpcClientChannel();
                 ChannelServices.RegisterChannel(chan, Util.lSecure);
                 LlServer obj = (LlServer)Activator.GetObject(typeof(LlServer), "ipc://" + Util.GetIpcChannel() + "/LlPrint");
 
@@ -107,11 +108,12 @@ namespace ZaldaRex
                         aMsg.Add(obj.Message("Bye"));
                     }
                 }
-                // Reached only without an exception; a failed call leaves the channel registered.
                 ChannelServices.UnregisterChannel(chan);
             }
             catch (Exception e)
             {
+                if (Array.IndexOf(ChannelServices.RegisteredChannels, chan) >= 0)
+                    ChannelServices.UnregisterChannel(chan);
                 Util.SaveLog("Client error : / " + e.Message);
                 lErr = true;
                 cErr = "Client error : /" + e.Message;

@@ -35,8 +35,7 @@ namespace ZaldaRex
                 trayIcon.Text = "Drukuję ...";
                 obj.Cmd(cCmd);
                 Util.SaveLog("End Client - Thread terminating");
-                // Exit is requested once the command returns; when an exception is caught it is
-                // only logged and exit is not requested.
+                // Exit is requested once the command returns, and also when an exception is caught.
                 this.ExitThread();
                 Util.SaveLog("End Client - and now what ?");
                 this.ExitThreadCore();
@@ -44,6 +43,7 @@ namespace ZaldaRex
             catch (Exception e)
             {
                 Util.SaveLog("Client error : /" + e.Message);
+                this.ExitThread();
             }
         }
 

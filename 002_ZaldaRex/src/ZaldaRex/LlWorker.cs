@@ -73,11 +73,15 @@ namespace ZaldaRex {
                         } catch( Exception e ) {
                             Util.SaveLog("LlServer worker error : " + e.Message);
                         }
+                        // The command is cleared before Waiting is shown, so a command set after
+                        // that is kept.
+                        _cmd = "";
+                        _par = "";
                         oStatus = WorkStatus.Waiting;
                     }
                     // Cleared after the job, not before. A SetCommand arriving while a job runs is
-                    // overwritten here and lost, which is why ServerContext hands over a new job
-                    // only while the status reads Waiting.
+                    // overwritten and lost, which is why ServerContext hands over a new job only
+                    // while the status reads Waiting.
                     _cmd = "";
                     _par = "";
                 }
@@ -95,13 +99,14 @@ namespace ZaldaRex {
         }
 
         public void SetCommand(string cCmd) {
-            _cmd = cCmd;
             _par = "";
+            _cmd = cCmd;
         }
 
+        // The parameter is written first, so the worker never sees the command without it.
         public void SetCommand(string cCmd, string cPar) {
-            _cmd = cCmd;
             _par = cPar;
+            _cmd = cCmd;
         }
 
         public WorkStatus GetWorkStatus() {

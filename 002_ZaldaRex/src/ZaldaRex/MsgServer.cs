@@ -100,7 +100,12 @@ namespace ZaldaRex
             {
                 Message("Hello");
                 Message("Hwnd", Hwnd);
-                Message("Print", cCmd);
+                if (Message("Print", cCmd) != "Ok")
+                {
+                    lErr = true;
+                    cErr = "Serwer zajęty : " + cCmd;
+                    return;
+                }
                 System.Threading.Thread.Sleep(1000);
                 string cRes = Message("Status");
                 while (cRes == "Working")

@@ -73,8 +73,8 @@ namespace ZaldaRex
 	   // signature as an incremental update, so earlier revisions and signatures stay intact.
 	   PdfStamper stp = PdfStamper.CreateSignature(reader, os, '\0', null, true);
 
-       // Requires metadata, which only the constructors taking MetaData set.
-       stp.XmpMetadata = metadata.getStreamedMetaData(); 
+       // Metadata are written only when a constructor taking MetaData set them.
+       stp.XmpMetadata = metadata?.getStreamedMetaData(); 
     
 	   PdfSignatureAppearance sap = stp.SignatureAppearance; 
 	
@@ -105,7 +105,7 @@ namespace ZaldaRex
 
 	   PdfStamper stp = PdfStamper.CreateSignature(reader, os, '\0', null, true);
 
-       stp.XmpMetadata = metadata.getStreamedMetaData();
+       stp.XmpMetadata = metadata?.getStreamedMetaData();
 
        PdfSignatureAppearance sap = stp.SignatureAppearance;
 
@@ -131,7 +131,7 @@ namespace ZaldaRex
        try 
        {
            // SHA-256 is tried first, and SHA-1 only if that signer cannot be built. If both fail,
-           // nothing is signed, but the stamper is still closed.
+           // the output is closed and the error goes to the caller.
            absig = new X509Certificate2Signature(cert, "SHA-256");
        }
        catch (Exception ex)
@@ -149,6 +149,8 @@ namespace ZaldaRex
            {
                Util.SaveLog("Error get external signature SHA-1 : " + ex.Message);
                absig = null;
+               os.Close();
+               throw;
 
            }
        }
@@ -164,8 +166,10 @@ namespace ZaldaRex
            }
            catch (Exception ex)
            {
-               // Signing errors are only logged, and the output is still written.
+               // Signing errors are logged, the output is closed and the error goes to the caller.
                Util.SaveLog("Error Sign detached : " + ex.Message);
+               os.Close();
+               throw;
            }
 
        }
@@ -186,7 +190,7 @@ namespace ZaldaRex
 
        PdfStamper stp = PdfStamper.CreateSignature(reader, os, '\0', null, true);
 
-       stp.XmpMetadata = metadata.getStreamedMetaData();
+       stp.XmpMetadata = metadata?.getStreamedMetaData();
 
        PdfSignatureAppearance sap = stp.SignatureAppearance;
 
@@ -276,10 +280,13 @@ namespace ZaldaRex
        IExternalSignature absig = null;
        try
        {
-           absig = new X509Certificate2Signature(cert, "SHA-1");
+           absig = new X509Certificate2Signature(cert, "SHA-256");
        }
-       catch
-       { }
+       catch (Exception ex)
+       {
+           Util.SaveLog("Error get external signature SHA-256 : " + ex.Message);
+           throw;
+       }
        MakeSignature.SignDetached(sap, absig, chain, null, null, null, 0, CryptoStandard.Cms);
 
        stp.Close();

@@ -87,8 +87,9 @@ namespace ZaldaRex
 						{
 							process.Start();
 						}
-						catch
+						catch (Exception error)
 						{
+							Util.SaveLog("Bład uruchomienia serwera ZaldaRex : " + error.Message);
 						}
 						System.Threading.Thread.Sleep(3000);
 					}
@@ -119,6 +120,7 @@ namespace ZaldaRex
 				catch (Exception error)
 				{
 					Util.SaveLog("Bład uruchomienia RaportLl : " + error.Message);
+					lErr = true;
 				}
 				if (!lErr && lDel)
 				{

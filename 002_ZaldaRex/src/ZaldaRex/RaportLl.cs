@@ -341,7 +341,7 @@ namespace ZaldaRex
                                     } 
                                     else
                                     {
-                                        retVal = Convert.ToDouble(dr.GetSqlDouble(0));
+                                        retVal = Convert.ToDouble(dr.GetValue(0));
                                     }
                                 }
                                 dr.Close();
@@ -580,7 +580,7 @@ namespace ZaldaRex
                         string cVal = oVar.Val.ToString();
                         if (cVal.Contains("."))
                             cVal = cVal.Replace(".", ",");
-                        oLl.Variables.Add(oVar.Name, Convert.ToDecimal(cVal));
+                        oLl.Variables.Add(oVar.Name, Convert.ToDecimal(cVal, System.Globalization.CultureInfo.GetCultureInfo("pl-PL")));
                     }
                     else if (oVar.Typ == "D")
                     {
@@ -1136,8 +1136,8 @@ namespace ZaldaRex
                         }
                         if (!string.IsNullOrEmpty(oRaport.cConnect) && !string.IsNullOrEmpty(oRaport.PitId))
                         {
-                            SaveSql(System.IO.File.ReadAllBytes(oRaport.SignPdf));
-                            File.Delete(oRaport.SignPdf);
+                            if (SaveSql(System.IO.File.ReadAllBytes(oRaport.SignPdf)))
+                                File.Delete(oRaport.SignPdf);
                         }
                     }
                 }
@@ -1159,8 +1159,8 @@ namespace ZaldaRex
 
                         if (!string.IsNullOrEmpty(oRaport.cConnect) && !string.IsNullOrEmpty(oRaport.PitId))
                         {
-                            SaveSql(System.IO.File.ReadAllBytes(oRaport.SignPdf));
-                            File.Delete(oRaport.SignPdf);
+                            if (SaveSql(System.IO.File.ReadAllBytes(oRaport.SignPdf)))
+                                File.Delete(oRaport.SignPdf);
                         }
                     }
                     catch (Exception eT)
@@ -1172,7 +1172,7 @@ namespace ZaldaRex
 
         }
 
-        private void Execute(SqlClient.SqlConnection oCon, string cSqlCmd, params SqlClient.SqlParameter[] aPars)
+        private bool Execute(SqlClient.SqlConnection oCon, string cSqlCmd, params SqlClient.SqlParameter[] aPars)
         {
             try
             {
@@ -1181,8 +1181,13 @@ namespace ZaldaRex
                     oCmd.Parameters.AddRange(aPars);
                     oCmd.ExecuteNonQuery();
                 }
+                return true;
             }
-            catch { }
+            catch (Exception eT)
+            {
+                Util.SaveLog("Error SQL Update : " + eT.Message);
+                return false;
+            }
         }
 
         private int GetSqlInt(SqlClient.SqlConnection oCon, string cSql)
@@ -1267,8 +1272,9 @@ namespace ZaldaRex
         }
 
 
-        private void SaveSql(byte[] Content)
+        private bool SaveSql(byte[] Content)
         {
+            bool lOk = false;
             try
             {
                 using (SqlClient.SqlConnection oCon = new SqlClient.SqlConnection(oRaport.cConnect))
@@ -1297,6 +1303,7 @@ namespace ZaldaRex
                             try
                             {
                                 oCmd.ExecuteNonQuery();
+                                lOk = true;
                             }
                             catch (Exception eT)
                             {
@@ -1329,7 +1336,7 @@ namespace ZaldaRex
                             try
                             {
                                 oCmd.ExecuteNonQuery();
-                                Execute(oCon, cEvat, new SqlClient.SqlParameter("@lp", cLp), new SqlClient.SqlParameter("@id", "" + oRaport.PitId));
+                                lOk = Execute(oCon, cEvat, new SqlClient.SqlParameter("@lp", cLp), new SqlClient.SqlParameter("@id", "" + oRaport.PitId));
                             }
                             catch (Exception eT)
                             {
@@ -1344,6 +1351,7 @@ namespace ZaldaRex
             {
                 Util.SaveLog("Error SQL Save : " + eT.Message);
             }
+            return lOk;
         }
     }
 }

@@ -400,7 +400,7 @@ namespace ZaldaRex
                             decimal nValue = 0;
                             try
                             {
-                                nValue = System.Convert.ToDecimal(cValue);
+                                nValue = System.Convert.ToDecimal(cValue, System.Globalization.CultureInfo.GetCultureInfo("pl-PL"));
                             }
                             catch
                             {
@@ -442,18 +442,20 @@ namespace ZaldaRex
         //---------------------------------------------------------------------------
         public void ReadXml1( ref ListBox oList )
         {
-            XmlTextReader oReader = new XmlTextReader(cFileXml);
-            oReader.XmlResolver = null;
-            while (oReader.Read())
+            using (XmlTextReader oReader = new XmlTextReader(cFileXml))
             {
-                switch (oReader.NodeType)
+                oReader.XmlResolver = null;
+                while (oReader.Read())
                 {
-                    case XmlNodeType.Element:
-                        oList.Items.Add("Element : " + oReader.Name + " : " + oReader.LocalName);
-                        break;
-                    case XmlNodeType.Text:
-                        oList.Items.Add("Tekst : " + oReader.Value);
-                        break;
+                    switch (oReader.NodeType)
+                    {
+                        case XmlNodeType.Element:
+                            oList.Items.Add("Element : " + oReader.Name + " : " + oReader.LocalName);
+                            break;
+                        case XmlNodeType.Text:
+                            oList.Items.Add("Tekst : " + oReader.Value);
+                            break;
+                    }
                 }
             }
             oList.Update();

@@ -131,13 +131,16 @@ namespace ZaldaRex {
                     // Any other status value leaves cResponse untouched.
                     return;
                 }
-                // Print only queues the file path and answers Ok at once. The job starts on a
-                // later tick, and a second Print before that overwrites the queued path.
+                // Print queues the file path and answers Ok at once. The job starts on a later
+                // tick; while one path waits in the queue, another Print is answered Busy.
                 if( Util.cServer == "Print" ) {
-                    Util.cFileXml = Util.cSerPar;
+                    bool lWolne = Util.cFileXml == "";
+                    if( lWolne ) {
+                        Util.cFileXml = Util.cSerPar;
+                    }
                     Util.cServer = "";
                     Util.cSerPar = "";
-                    Util.cResponse = "Ok";
+                    Util.cResponse = lWolne ? "Ok" : "Busy";
                     return;
                 }
             } else {

@@ -109,7 +109,8 @@ namespace ZaldaRex {
         {
             // The index comes from DeklinacjaWalutyIndex, for example 1 gives "złoty", 22 gives
             // "złote" and 25 gives "złotych".
-            return Waluty[kodWaluty][DeklinacjaWalutyIndex(liczba)];
+            // A code outside the table is written as it is, as in the fraction format.
+            return Waluty.ContainsKey(kodWaluty) ? Waluty[kodWaluty][DeklinacjaWalutyIndex(liczba)] : kodWaluty;
         }
 
         /// <summary>
@@ -220,9 +221,13 @@ namespace ZaldaRex {
             // Convert.ToInt32 throws OverflowException for amounts at or above 2^31.
             int nZlote = Convert.ToInt32(Math.Floor(nSuma));
             // The fraction is rounded to two places before scaling, for example 12.345 gives 0.34
-            // and then 34. Because the integer part has already been floored, 12.999 rounds to
-            // 1.00 and becomes 100 grosze on top of 12, and not 13.
+            // and then 34. A fraction that rounds up to 1.00 is carried, so 12.999 is 13.
             int nGrosze = Convert.ToInt32(Math.Round(nSuma - Math.Floor(nSuma), 2) * 100);
+            if (nGrosze == 100)
+            {
+                nGrosze = 0;
+                nZlote++;
+            }
             if (lGrosze)
             {
                 // The major-unit word is declined, but with lGrosze and a currency code given, no
@@ -256,8 +261,10 @@ namespace ZaldaRex {
                 lMinu = true;
             }
             // SA is floored while the fraction uses Truncate. The two agree because the value was
-            // made non-negative above.
+            // made non-negative above. The thousands and millions text of an earlier call is cleared.
             Slownie.SA = Math.Floor(nSuma);
+            Slownie.LT3 = "";
+            Slownie.LT6 = "";
 
             Slownie.Grosze = Math.Round(nSuma - Math.Truncate(nSuma), 2);
             // A fraction that rounds up to 1.00 is carried into the whole part, so 12.999 is
@@ -457,12 +464,12 @@ namespace ZaldaRex {
                 Slownie.LB1 = Slownie.L17;
                 return;
             }
-            // 11 to 16 take stems L11 to L16 via S % 20, for example 14 gives "czter" + "naście".
+            // 11 to 16 take stems L10 to L15 via S % 20 - 1, for example 14 gives "czter" + "naście".
             // These steps run in order, so the 17-to-19 cases only get here when the value is 17
             // or more.
             if (Slownie.S % 100M <= 16M)
             {
-                Slownie.LB1 = Slownie.GetTxt("L" + Math.Truncate(Slownie.S % 20M).ToString()) + Slownie.L18;
+                Slownie.LB1 = Slownie.GetTxt("L" + Math.Truncate(Slownie.S % 20M - 1M).ToString()) + Slownie.L18;
                 return;
             }
             // 17 and 18 reuse the full digit word, for example "siedem" + "naście".

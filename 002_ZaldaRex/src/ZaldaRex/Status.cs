@@ -14,7 +14,7 @@ namespace ZaldaRex
     {
         private NotifyIcon trayIcon;
         private LlServer oServer = null;
-        private System.Threading.Timer oTimer;
+        private System.Windows.Forms.Timer oTimer;
         private WorkStatus oStatus;
         private List<string> aMsg = new List<string>();
         
@@ -39,7 +39,10 @@ namespace ZaldaRex
             oServer = new LlServer();
             oServer.Cmd("StartLl");
             oServer.Ikona = this.trayIcon;
-            oTimer = new System.Threading.Timer(this.CheckRunLl, null, 10, 10);
+            // Zegar okna: obsługa w wątku okna, jedno wywołanie naraz
+            oTimer = new System.Windows.Forms.Timer { Interval = 10 };
+            oTimer.Tick += (s, e) => CheckRunLl(null);
+            oTimer.Start();
             this.FormClosed += new FormClosedEventHandler(Status_FormClosed);
             oStatus = WorkStatus.Waiting;
             oCmd.Text = "";

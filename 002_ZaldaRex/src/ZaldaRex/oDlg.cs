@@ -95,6 +95,14 @@ namespace ZaldaRex
             catch { }
         }
 
+        private static void Odblokuj()
+        {
+            if (Close.InvokeRequired)
+                Close.Invoke((Action)Odblokuj);
+            else
+                Close.Enabled = true;
+        }
+
         private void AddText(string cTxt)
         { 
             oList.Items.Add(cTxt);
@@ -152,7 +160,7 @@ namespace ZaldaRex
                     byte[] xmlPodpisany = System.IO.File.ReadAllBytes(file.Name);
                     SoapLocal.AddTxt("Załadowano plik PDF : " + file.Name);
                     bool lOk = SaveSql(xmlPodpisany);
-                    Close.Enabled = true;
+                    Odblokuj();
                     if (lOk)
                     { 
                         CloseAfterDelay(1500);
@@ -161,7 +169,7 @@ namespace ZaldaRex
                 catch (Exception ex)
                 {
                     SoapLocal.AddError("Wystąpił błąd podczas odbioru pliku : " + ex.Message);
-                    Close.Enabled = true;
+                    Odblokuj();
                 }
             });
         }
@@ -249,8 +257,7 @@ namespace ZaldaRex
                             try
                             {
                                 insert.ExecuteNonQuery();
-                                Execute(oCon, Update, new SqlParameter("@lp", cLp), new SqlParameter("@id", oRaport.PitId));
-                                lOk = true;
+                                lOk = Execute(oCon, Update, new SqlParameter("@lp", cLp), new SqlParameter("@id", oRaport.PitId));
                             }
                             catch (Exception ex)
                             {
@@ -268,7 +275,7 @@ namespace ZaldaRex
             return lOk;
         }
 
-        private static void Execute(SqlConnection oCon, string cSqlCmd, params SqlParameter[] aParams)
+        private static bool Execute(SqlConnection oCon, string cSqlCmd, params SqlParameter[] aParams)
         {
             try
             { 
@@ -277,9 +284,12 @@ namespace ZaldaRex
                     command.Parameters.AddRange(aParams);
                     command.ExecuteNonQuery();
                 }
+                return true;
             }
-            catch 
+            catch (Exception ex)
             { 
+                Util.SaveLog("Error SQL Update : " + ex.Message);
+                return false;
             };
         }
 
@@ -386,20 +396,20 @@ namespace ZaldaRex
                     {
                         SoapLocal.AddTxt("Błąd przetwarzania danych !!!");
                         SoapLocal.AddTxt(ex.Message);
-                        Close.Enabled = true;
+                        Odblokuj();
                         return;
                     }
                 }
                 else
                 {
                     SoapLocal.AddTxt("Brak pliku do wysłania : " + fileOpenPath);
-                    Close.Enabled = true;
+                    Odblokuj();
                 }
             }
             catch (Exception ex)
             {
                 SoapLocal.AddTxt("Wystąpił błąd wysyłki : " + ex.Message);
-                Close.Enabled = true;
+                Odblokuj();
             }
         }
           
@@ -425,8 +435,8 @@ namespace ZaldaRex
                     }
                     else
                     {
-                        AddError("Nieprawidłowe wywołanie programu !");
-                        oClose.Enabled = true;
+                        SoapLocal.AddError("Nieprawidłowe wywołanie programu !");
+                        Odblokuj();
                     }
                 }
                 else
@@ -437,9 +447,9 @@ namespace ZaldaRex
                     }
                     else
                     {
-                        AddError("Kanał RDP nie jest dostępny.. Program powinien byc uruchomionyna serwerze terminali");
+                        SoapLocal.AddError("Kanał RDP nie jest dostępny.. Program powinien byc uruchomionyna serwerze terminali");
                         lRdp = false;
-                        oClose.Enabled = true;
+                        Odblokuj();
                     }
                 }
             });
@@ -506,7 +516,7 @@ namespace ZaldaRex
                             if (file.NameLength <= 0 || file.NameLength > file.Buffer.Length)
                             {
                                 SoapLocal.AddError("Nieprawidłowa długość nazwy pliku : " + file.NameLength.ToString());
-                                Close.Enabled = true;
+                                Odblokuj();
                                 break;
                             }
                             file.State = FileDownloadStatus.Name;
@@ -575,7 +585,7 @@ namespace ZaldaRex
                     e.Graphics.DrawString(itemToDisplay.Message,
                                       oList.Font,
                                       new SolidBrush(itemToDisplay.ItemColor),
-                                      0, e.Index * oList.ItemHeight);
+                                      e.Bounds.X, e.Bounds.Y);
                 }
                 else
                 {
@@ -584,7 +594,7 @@ namespace ZaldaRex
                     e.Graphics.DrawString(itemText,
                                       oList.Font,
                                       new SolidBrush((e.Index == indexOfSelectedItem) ? Color.Blue : Color.Black),
-                                      0, e.Index * oList.ItemHeight);
+                                      e.Bounds.X, e.Bounds.Y);
                 }
             }
         }
@@ -609,6 +619,11 @@ namespace ZaldaRex
 
         public static void AddTxt(string cText)
         {
+            if (List.InvokeRequired)
+            {
+                List.Invoke((Action)(() => AddTxt(cText)));
+                return;
+            }
             List.Items.Add(cText); 
             
             List.Update();
@@ -617,6 +632,11 @@ namespace ZaldaRex
 
         public static void AddError(string cText)
         {
+            if (List.InvokeRequired)
+            {
+                List.Invoke((Action)(() => AddError(cText)));
+                return;
+            }
             if (List.DrawMode == DrawMode.OwnerDrawFixed)
             {
                 List.Items.Add(new MyListBoxItem(Color.Red, cText));

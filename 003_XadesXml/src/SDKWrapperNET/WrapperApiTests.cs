@@ -212,6 +212,9 @@ namespace SDKWrapperNET
             String CERT_LIST_START_STR = "<CertificateList>";
             String CERT_LIST_END_STR = "</CertificateList>";
             String CERT_END_STR = "</Certificate>";
+            // A list without its opening tag (an empty <CertificateList/>, or no result) has no certificates.
+            if (certListStr == null || certListStr.IndexOf(CERT_LIST_START_STR) < 0)
+                return new String[0];
 
             // This is the index just past the opening list tag. The closing tag is searched for
             // from there, so only the text between the two tags is kept.

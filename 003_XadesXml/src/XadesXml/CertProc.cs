@@ -68,6 +68,7 @@ namespace XadesXml
                 // With no registry key or no value under cKey, serialNum stays empty and idx stays
                 // 0, so the first listed certificate is selected.
                 serialNum = (string)ar.GetValue(cKey, "");
+                ar.Close();
             }
 
             try

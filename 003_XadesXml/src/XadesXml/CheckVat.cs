@@ -115,7 +115,7 @@ namespace XadesXml
             BackGround sndr = (BackGround)sender;
 
             //Czyścimy
-            Soap.oCert.Items.Clear();
+            Soap.ClearCert();
 
             if (File.Exists(Soap.cAdresHtml))
             {

@@ -426,12 +426,11 @@ namespace XadesXml
                     JpkLog.SaveLog("set:" + cKey + " -> " + request.Headers.Get(cKey) + ".");
                 }
             }
-            Stream dataStream = request.GetRequestStream();
-            
-            dataStream.Write(byteArray, 0, byteArray.Length);
-            dataStream.Close();
             try
             {
+                Stream dataStream = request.GetRequestStream();
+                dataStream.Write(byteArray, 0, byteArray.Length);
+                dataStream.Close();
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 LastResponse = (int)response.StatusCode;
                 if (response.StatusCode == HttpStatusCode.OK)
@@ -447,6 +446,11 @@ namespace XadesXml
             }
             catch (WebException ex)
             {
+                if (ex.Response == null)
+                {
+                    LastResponse = 500;
+                    return "ErrorWeb:" + ex.Message;
+                }
                 LastResponse = (int)((HttpWebResponse)ex.Response).StatusCode;
                 using (WebResponse response = ex.Response)
                 {
@@ -489,7 +493,7 @@ namespace XadesXml
             Soap.IgnoreBadCertificates();
             LastResponse = 0;
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(destinationUrl);
-            byte[] byteArray = Encoding.ASCII.GetBytes(requestData);
+            byte[] byteArray = Encoding.UTF8.GetBytes(requestData);
             if (format == PostFormat.Xml)
             {
                 request.ContentType = "text/xml; encoding='utf-8'";
@@ -500,11 +504,11 @@ namespace XadesXml
 
             request.ContentLength = byteArray.Length;
             request.Method = "POST";
-            Stream dataStream = request.GetRequestStream();
-            dataStream.Write(byteArray, 0, byteArray.Length);
-            dataStream.Close();
             try
             {
+                Stream dataStream = request.GetRequestStream();
+                dataStream.Write(byteArray, 0, byteArray.Length);
+                dataStream.Close();
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
@@ -515,6 +519,11 @@ namespace XadesXml
             }
             catch (WebException ex)
             {
+                if (ex.Response == null)
+                {
+                    LastResponse = 500;
+                    return "ErrorWeb:" + ex.Message;
+                }
                 LastResponse = (int)((HttpWebResponse)ex.Response).StatusCode;
 
                 using (WebResponse response = ex.Response)

@@ -115,6 +115,7 @@ namespace XadesXml
                     }
                     catch (Exception me)
                     {
+                        Error = me.Message;
                         JpkLog.SaveLog("Error response:" + me.Message);
                         JpkLog.SaveLog("Error response:" + me.StackTrace);
                     }

@@ -165,6 +165,7 @@ namespace XadesXml
 
                         lErr = false;
                         var schemas = new XmlSchemaSet();
+                        schemas.Add(null, cPathXsd);
 
                         var lSettings = LoadOptions.SetLineInfo;
                         StringBuilder cContent = new StringBuilder();
@@ -229,7 +230,9 @@ namespace XadesXml
                         // Errors while reading the schema are listed in ValidateTab through
                         // OnSchemaValidate but are not counted in ValidateCount, so on their own
                         // they do not fail validation.
-                        var schema = XmlSchema.Read(new FileStream(cPathXsd, FileMode.Open), OnSchemaValidate);
+                        XmlSchema schema;
+                        using (FileStream oStream = new FileStream(cPathXsd, FileMode.Open))
+                            schema = XmlSchema.Read(oStream, OnSchemaValidate);
                         Document.Schemas.Add(schema);
 
                         Document.Validate(OnValidate);

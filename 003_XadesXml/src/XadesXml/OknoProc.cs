@@ -144,7 +144,7 @@ namespace XadesXml
         public static void GetJpkUpoCmd()
         {
             Program.nRetCode = 5;
-            Soap.oCert.Items.Clear();
+            Soap.ClearCert();
             Soap.AddTxt("Wysyłanie komunikatu REST API");
 
             var jpk = new Jpk("");

@@ -22,7 +22,7 @@ namespace XadesXml
         private static bool UserUsb;
         public static void oValidatekWorker(object sender, DoWorkEventArgs e)
         {
-            Soap.oCert.Items.Clear();
+            Soap.ClearCert();
             Soap.AddTxt("Sprawdzam poprawność pliku Xml");
             string FileName = @"D:\TEMP\Jpk_Vat_2016-06-15.Xml";
             // Error is static and ValidationCallBack appends to it, so it is reset here before
@@ -148,7 +148,7 @@ namespace XadesXml
                 else
                 {
                     OknoProc.SaveCert(certUsb);
-                    Soap.oCert.Items.Clear();
+                    Soap.ClearCert();
                     Soap.AddTxt("Ustalony certyfikat : " + certUsb.SubjectCN);
                     Soap.AddTxt("Wydawca certyfikatu : " + certUsb.IssuerCN);
                     Util.SaveLog("Ustalony certyfikat (USB) : " + certUsb.SubjectCN);
@@ -159,7 +159,7 @@ namespace XadesXml
                 // SelectedItem must be set, or ToString throws here, before any file check.
                 cert = CertProc.GetCertificate(Soap.oCert.SelectedItem.ToString());
                 OknoProc.SaveCert(cert);
-                Soap.oCert.Items.Clear();
+                Soap.ClearCert();
                 Soap.AddTxt("Ustalony certyfikat : " + cert.Subject);
                 Soap.AddTxt("Wydawca certyfikatu : " + cert.IssuerName.Name);
                 // sIssuer is filled only on the stored-certificate path and picks the signing
@@ -277,6 +277,12 @@ namespace XadesXml
                             signedDocument = SignEmb.signXadesBes(Jpk.Dokument.GetXmlDok(), cert, SignEmb.XadesFormat.XadesBes);
                         }
                     }
+                    if (signedDocument == null)
+                    {
+                        OknoProc.AddError("Błąd podpisu pliku Xml : " + Jpk.Def.FileXml);
+                        wrk.WorkerError = true;
+                        return;
+                    }
                     Jpk.Sql.AddFile("SigXml", Jpk.Def.FileXml, signedDocument.OuterXml);
                     if (Soap.SaveSignedXml)
                     {
@@ -331,9 +337,8 @@ namespace XadesXml
                     Jpk.Dokument.EraseCodedFiles();
                     if (Jpk.OkStatus())
                     {
-                        // SingleOrDefault throws InvalidOperationException if more than one part
-                        // is unsent; the catch below then handles it.
-                        JpkBlobFile BFile = Jpk.Response.Blob.SingleOrDefault(b => !b.Send);
+                        // The first unsent part is reported; each part keeps its own error.
+                        JpkBlobFile BFile = Jpk.Response.Blob.FirstOrDefault(b => !b.Send);
                         if (BFile != null) { 
                             Soap.AddError("Błąd przesyłania pliku : " + BFile.FileName + " : " + BFile.Error);
                             wrk.WorkerError = true;
@@ -435,7 +440,7 @@ namespace XadesXml
         public static void oCheckJpkWorker(object sender, DoWorkEventArgs e)
         {
             BackGround wrk = (BackGround)sender;
-            Soap.oCert.Items.Clear();
+            Soap.ClearCert();
             if (File.Exists(Soap.cAdresHtml))
             {
                 Soap.AddTxt("Przetwarzanie pliku do weryfikacji : " + Soap.cAdresHtml);
@@ -474,7 +479,7 @@ namespace XadesXml
         public static void oCheckXmlWorker(object sender, DoWorkEventArgs e)
         {
             BackGround wrk = (BackGround)sender;
-            Soap.oCert.Items.Clear();
+            Soap.ClearCert();
             if (File.Exists(Soap.cAdresHtml))
             {
                 Soap.AddTxt("Przetwarzanie pliku do weryfikacji : " + Soap.cAdresHtml);
@@ -490,7 +495,7 @@ namespace XadesXml
         public static void oCheckXsdWorker(object sender, DoWorkEventArgs e)
         {
             BackGround wrk = (BackGround)sender;
-            Soap.oCert.Items.Clear();
+            Soap.ClearCert();
             if (File.Exists(Soap.cAdresHtml))
             {
                 Soap.AddTxt("Przetwarzanie pliku do weryfikacji : " + Soap.cAdresHtml);

@@ -10,7 +10,7 @@ namespace XadesXml
             //Selekcja użytego certyfikatu
             System.Security.Cryptography.X509Certificates.X509Certificate2 xCert = CertProc.GetCertificate(Soap.oCert.SelectedItem.ToString());
             OknoProc.SaveCert(xCert);
-            Soap.oCert.Items.Clear();
+            Soap.ClearCert();
             Soap.AddTxt("Ustalony certyfikat : " + xCert.Subject.Replace("%20", " "));
 
             //Wysyłanie e-PIT
@@ -32,16 +32,16 @@ namespace XadesXml
                         try
                         {
                             soapResp = Soap.SendSoapTxt(cSigned);
+                            if (soapResp.Kod == "101")
+                            {
+                                OknoProc.AddTekst("Błąd serwisu ! Ponowne wysyłanie dokumentu");
+                                soapResp = Soap.SendSoapTxt(cSigned);
+                            }
                         }
                         catch (Exception ex)
                         {
                             OknoProc.AddTekst("Blad wysylki : " + ex.Message);
                             soapResp.Kod = "199";
-                        }
-                        if (soapResp.Kod == "101")
-                        {
-                            OknoProc.AddTekst("Błąd serwisu ! Ponowne wysyłanie dokumentu");
-                            soapResp = Soap.SendSoapTxt(cSigned);
                         }
 
                         if (soapResp.Kod == "100" || soapResp.Kod == "101" || soapResp.Kod == "199")

@@ -28,7 +28,7 @@ namespace XadesXml
             var cert = CertProc.GetCertificate( Soap.oCert.SelectedItem.ToString());
             // A selected certificate is required, or SelectedItem is null and the call throws. The
             // list is emptied right after, so it has to be refilled before the next signing.
-            Soap.oCert.Items.Clear();
+            Soap.ClearCert();
 
             Soap.AddTxt("Ustalony certyfikat : " + cert.Subject);
 
@@ -140,7 +140,7 @@ namespace XadesXml
             doc1.AppendChild(docnode);
             doc1.PreserveWhitespace = true;
 
-            // On failure, cOut is only the declaration, yet the method still returns true.
+            // On failure, cOut is only the declaration and the method returns false.
             if (cDataN != "")
             {
                 doc1.LoadXml(cDataN);
@@ -148,7 +148,7 @@ namespace XadesXml
 
             cOut = doc1.OuterXml;
 
-            return true;
+            return cDataN != "";
 
         }
 
@@ -159,7 +159,7 @@ namespace XadesXml
             
 
             var cert = CertProc.GetCertificate( Soap.oCert.SelectedItem.ToString());
-            Soap.oCert.Items.Clear();
+            Soap.ClearCert();
 
             Soap.AddTxt("Ustalony certyfikat : " + cert.Subject);
             Soap.AddTxt("Podpisywanie pliku");
@@ -167,6 +167,8 @@ namespace XadesXml
             
             // Returns "" on failure, in which case nothing is saved to cFileOut.
             var cDataN=signfile(cFile, cert,false);
+            if (cDataN == "")
+                return false;
 
             Soap.AddTxt("Zapisywanie pliku wynikowego");
 
@@ -206,7 +208,7 @@ namespace XadesXml
         public static bool SignFileOut(string cFile, string cFileOut)
         {
             var cert = CertProc.GetCertificate( Soap.oCert.SelectedItem.ToString());
-            Soap.oCert.Items.Clear();
+            Soap.ClearCert();
 
             Soap.AddTxt("Ustalony certyfikat : " + cert.Subject);
 
@@ -494,7 +496,11 @@ namespace XadesXml
                 doc.PreserveWhitespace = false;
                 doc.LoadXml(xml);
 
-                var signedXml = new XadesSignedXml();
+                var signedXml = new XadesSignedXml(doc);
+                // Cały dokument bez podpisu (przekształcenie enveloped)
+                var reference = new System.Security.Cryptography.Xml.Reference("");
+                reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
+                signedXml.AddReference(reference);
 
 
                 //Kopia z nowymi sladami formatowania
@@ -538,8 +544,7 @@ namespace XadesXml
                 signedXml.AddXadesObject(xadesObject);
 
 
-                // No Reference is added in this method, so the signature covers only what
-                // XadesSignedXml itself adds.
+                // The signature covers the whole document and what XadesSignedXml itself adds.
                 signedXml.ComputeSignature();
 
 
@@ -737,7 +742,7 @@ namespace XadesXml
 
 
             var cert = CertProc.GetCertificate(Soap.oCert.SelectedItem.ToString());
-            Soap.oCert.Items.Clear();
+            Soap.ClearCert();
 
             Soap.AddTxt("Ustalony certyfikat : " + cert.Subject);
 
@@ -864,7 +869,7 @@ namespace XadesXml
         public static XmlElement SignEmb(string cXml, X509Certificate2 cert)
         {
             var doc = new XmlDocument();
-            doc.PreserveWhitespace = false;
+            doc.PreserveWhitespace = true;
             doc.LoadXml(cXml);
 
             // Create a SignedXml object.

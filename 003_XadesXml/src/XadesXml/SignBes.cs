@@ -41,6 +41,8 @@ namespace XadesXml
 
             //Podpis dla danych wskazanych w referencji
             reference.Uri = cReference;
+            // Id wskazywany przez DataObjectFormat (#r-id-1)
+            reference.Id = "r-id-1";
 
             // Add a transform to remove whitespace and comments.
             XmlDsigC14NTransform transform = new XmlDsigC14NTransform();
@@ -133,6 +135,8 @@ namespace XadesXml
             // The enveloped-signature transform added below removes the Signature element appended
             // at the end from the digest, so the signature can sit inside the document it signs.
             document.Signature.Id = reference.Uri = "";
+            // Id wskazywany przez DataObjectFormat (#r-id-1)
+            reference.Id = "r-id-1";
 
             // Add a transform to remove whitespace and comments.
             XmlDsigC14NTransform transform = new XmlDsigC14NTransform();
@@ -150,6 +154,15 @@ namespace XadesXml
                     // URI set below can be resolved. This must happen before ComputeSignature, and
                     // the registration applies to the whole process.
                     CryptoConfig.AddAlgorithm(typeof(RSAPKCS1SHA256SignatureDescription), "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256");
+                    // A key held by a provider without SHA-256 is reopened through provider type
+                    // 24; where that container cannot be reopened, the key stays as it is.
+                    try
+                    {
+                        key = UpgradeCsp(key);
+                    }
+                    catch (CryptographicException)
+                    {
+                    }
                 }
                 document.SigningKey = key;
                 if (lSha256)

@@ -96,7 +96,7 @@ public static class SignDss
                 reference.Id = "object-1";
                 // Excludes the Signature element from the digest, so appending it after signing
                 // keeps the digest valid.
-                reference.AddTransform(CreateXPathTransform("not(ancestor-or-self::Signature)"));
+                reference.AddTransform(CreateXPathTransformNs("not(ancestor-or-self::ds:Signature)", true));
                 var xadesTransform = new XmlDsigExcC14NTransform();
                 reference.AddTransform(xadesTransform);
 
@@ -133,6 +133,7 @@ public static class SignDss
                 // The enveloped-signature transform drops the signature from the digest in the
                 // default branch.
                 reference.AddTransform(transform2);
+                reference.Id = "object-1";
             }
 
             if (format == XadesFormat.XadesDsig256 || format == XadesFormat.XadesSpr)
@@ -241,7 +242,7 @@ public static class SignDss
             {
                 reference.Type = "";
                 reference.Id = "object-1";
-                reference.AddTransform(CreateXPathTransform("not(ancestor-or-self::Signature)"));
+                reference.AddTransform(CreateXPathTransformNs("not(ancestor-or-self::ds:Signature)", true));
                 var xadesTransform = new XmlDsigExcC14NTransform();
                 reference.AddTransform(xadesTransform);
 
@@ -270,6 +271,7 @@ public static class SignDss
                 // Używane w trybie SOAP
                 var transform2 = new XmlDsigEnvelopedSignatureTransform();
                 reference.AddTransform(transform2);
+                reference.Id = "object-1";
             }
 
             if((format == XadesFormat.XadesDsig256 || format == XadesFormat.XadesSpr) && lSha256)
@@ -412,7 +414,7 @@ public static class SignDss
                 dataObjectFormat.MimeType = "text/plain";
             }
 
-            // Points at the reference Id "object-1" set for XadesDsig256 and XadesSpr.
+            // Points at the reference Id "object-1" set for every format.
             dataObjectFormat.ObjectReferenceAttribute = "#object-1";
             signedDataObjectProperties.DataObjectFormatCollection.Add(dataObjectFormat);
         }

@@ -282,8 +282,10 @@ namespace XadesXml
                 XmlDocument _Doc = new XmlDocument();
                 _Doc.PreserveWhitespace = true;
                 _Doc.Load(FileName);
-                // ChildNodes takes every top-level node of the loaded document, including the XML
-                // declaration and comments.
+                // The XML declaration cannot stand inside ds:Object, so it is left out.
+                if (_Doc.FirstChild is XmlDeclaration) _Doc.RemoveChild(_Doc.FirstChild);
+                // ChildNodes takes every other top-level node of the loaded document, comments
+                // included.
                 dataObject.Data = _Doc.ChildNodes;
                 dataObject.Id = "ObjectId-1";
                 SignedXml.AddObject(dataObject);
@@ -365,6 +367,7 @@ namespace XadesXml
                 XmlDocument _DocIn = new XmlDocument();
                 _DocIn.PreserveWhitespace = true;
                 _DocIn.LoadXml(cXml);
+                if (_DocIn.FirstChild is XmlDeclaration) _DocIn.RemoveChild(_DocIn.FirstChild);
                 dataObject.Data = _DocIn.ChildNodes;
                 dataObject.Id = "ObjectId-1";
                 SignedXml.AddObject(dataObject);
@@ -441,6 +444,7 @@ namespace XadesXml
                 XmlDocument _Doc = new XmlDocument();
                 _Doc.PreserveWhitespace = true;
                 _Doc.LoadXml(cXml);
+                if (_Doc.FirstChild is XmlDeclaration) _Doc.RemoveChild(_Doc.FirstChild);
                 dataObject.Data = _Doc.ChildNodes;
                 dataObject.Id = "ObjectId-1";
                 SignedXml.AddObject(dataObject);
@@ -505,6 +509,7 @@ namespace XadesXml
                 XmlDocument _DocIn = new XmlDocument();
                 _DocIn.PreserveWhitespace = true;
                 _DocIn.LoadXml(cXml);
+                if (_DocIn.FirstChild is XmlDeclaration) _DocIn.RemoveChild(_DocIn.FirstChild);
                 dataObject.Data = _DocIn.ChildNodes;
                 dataObject.Id = "ObjectId-1";
                 SignedXml.AddObject(dataObject);
@@ -561,7 +566,8 @@ namespace XadesXml
             mXmlDoc.PreserveWhitespace = true;
             // Setting XmlResolver to null stops the reader from fetching external DTDs or entities
             // while the file is loaded.
-            mXmlDoc.Load(new XmlTextReader(FileName) { XmlResolver = null });                  //wczytanie formatki
+            using (XmlTextReader oReader = new XmlTextReader(FileName) { XmlResolver = null })
+                mXmlDoc.Load(oReader);                                  //wczytanie formatki
 
             var signedXml = new XadesSignedXml(mXmlDoc);                //instancja obiektu Xades podpisu elektronicznego
             signedXml.Signature.Id = "SignatureId";                     //definicje parametrów podpisu

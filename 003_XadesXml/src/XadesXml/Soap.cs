@@ -62,6 +62,14 @@ namespace XadesXml
             Dodaj(oList, "!!! " + cText);
         }
 
+        public static void ClearCert()
+        {
+            if (oCert.InvokeRequired)
+                oCert.Invoke((Action)ClearCert);
+            else
+                oCert.Items.Clear();
+        }
+
         public static void AddTabTxt(string cText)
         {
             Dodaj(oCert, cText);

@@ -18,7 +18,7 @@ namespace XadesXml
         static readonly char[] hexValues = new char[] { '0', '1', '2', '3', '4', '5', '6', '7', '8', '9', 'A', 'B', 'C', 'D', 'E', 'F' };
 
 
-        static public SignStat SignOk(XmlDocument xmlDoc, string cNs = null)
+        static public SignStat SignOk(XmlDocument xmlDoc, string cNs = SignedXml.XmlDsigNamespaceUrl)
         {
             SignStat lRet = SignStat.UnKnown;
             try
@@ -41,7 +41,9 @@ namespace XadesXml
                                     {
                                         signedXml.LoadXml(node);
 
-                                        lRet = signedXml.CheckSignature(xcert, true) ? SignStat.Ok : SignStat.Fail;
+                                        // Podpis i łańcuch certyfikatu do zaufanego urzędu; pierwszy błędny podpis przesądza o wyniku
+                                        lRet = signedXml.CheckSignature(xcert, false) ? SignStat.Ok : SignStat.Fail;
+                                        if (lRet != SignStat.Ok) break;
                                     }
 
                                 }

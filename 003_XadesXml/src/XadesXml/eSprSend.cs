@@ -67,7 +67,7 @@ namespace XadesXml
             OknoProc.SaveCert(oCert);
 
             //Czyścimy
-            Soap.oCert.Items.Clear();
+            Soap.ClearCert();
 
             Soap.AddTxt("Ustalony certyfikat : " + oCert.Subject);
             Soap.AddTxt("Wydawca certyfikatu : " + oCert.IssuerName.Name);

@@ -51,6 +51,7 @@ namespace XadesXml.Pekao
                 else
                 {
                     Soap.AddTxt("Nie można pobrać zawartości pliku do podpisu");
+                    return false;
                 }
             }
             else

@@ -157,8 +157,8 @@ namespace XadesXml.Pekao
             {
                 settings.Schemas.Add(TargetNameSpace(file.FullName), file.FullName);
             }
-            XmlReader reader = XmlReader.Create(@"D:\TEMP\PkoTest.Xml", settings);
-            while (reader.Read()) ;
+            using (XmlReader reader = XmlReader.Create(@"D:\TEMP\PkoTest.Xml", settings))
+                while (reader.Read()) ;
         }
 
         /// <summary>

@@ -67,9 +67,9 @@ namespace XadesXml.eSprawozdanie
                     Response.TimeStamp = rss.GetValue("Timestamp").ToString();
                     JObject rss1 = (JObject)rss.GetValue("Exceptions");
                     JArray ja = (JArray)rss1.GetValue("Exception");
-                    // A non-empty ReferenceNumber counts as success even when an Exceptions block
-                    // is present. Only the first listed exception is kept.
-                    if (!string.IsNullOrEmpty(Response.ReferenceNumber))
+                    // A non-empty ReferenceNumber counts as success only when no exception is
+                    // listed. Only the first listed exception is kept.
+                    if (!string.IsNullOrEmpty(Response.ReferenceNumber) && ja.Count == 0)
                     {
                         okResponse = true;
                     }
@@ -298,7 +298,7 @@ namespace XadesXml.eSprawozdanie
             {
                 try
                 {
-                    File.WriteAllText(@"D:\TEMP\" + "Status_" + Guid.NewGuid().ToString("N") + ".Json", responseStr);
+                    File.WriteAllText(Def.WorkingDir + "Status_" + Guid.NewGuid().ToString("N") + ".Json", responseStr);
                 }
                 catch (Exception)
                 {
@@ -336,9 +336,8 @@ namespace XadesXml.eSprawozdanie
 
         public string SendInit(string cFileName)
         {
-            // This overload uses "Init" with a capital letter, unlike the other, and always writes
-            // InitUpload.Xml.
-            string endPoint = "Init";
+            // This overload always writes InitUpload.Xml.
+            string endPoint = "init";
             string responseStr = "";
 
             XmlDocument xml = new XmlDocument();
@@ -424,11 +423,11 @@ namespace XadesXml.eSprawozdanie
             // ContentLength is the UTF-8 byte count, not the string length.
             request.ContentLength = Data.Length;
             request.Method = "POST";
-            Stream mystream = request.GetRequestStream();
-            mystream.Write(Data, 0, Data.Length);
-            mystream.Close();
             try
             {
+                Stream mystream = request.GetRequestStream();
+                mystream.Write(Data, 0, Data.Length);
+                mystream.Close();
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
@@ -479,11 +478,11 @@ namespace XadesXml.eSprawozdanie
             request.ProtocolVersion = HttpVersion.Version10;
             request.ContentLength = putdata.Length;
             request.Method = "PUT";
-            Stream mystream = request.GetRequestStream();
-            mystream.Write(putdata, 0, putdata.Length);
-            mystream.Close();
             try
             {
+                Stream mystream = request.GetRequestStream();
+                mystream.Write(putdata, 0, putdata.Length);
+                mystream.Close();
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 // Returns the enum name, such as "OK" for 200, not the body. LastResponse is left
                 // at 0 on success.

@@ -167,6 +167,8 @@ namespace XadesXml.eSprawozdanie
             skrót.AppendChild(CreateXml(out_doc, "NumerIdentyfikacyjnyNIP", this.Nip));
             skrót.AppendChild(CreateXml(out_doc, "NumerIdentyfikacyjnyREGON", this.Regon));
             skrót.AppendChild(CreateXml(out_doc, "NazwaPodmiotu", this.Nazwa));
+            if (this.Adres != null)
+                skrót.AppendChild(out_doc.ImportNode(this.Adres, true));
             skrót.AppendChild(CreateXml(out_doc, "DataSporzadzenia", this.DataS));
             skrót.AppendChild(CreateXml(out_doc, "DataWyslania", this.DataW));
             skrót.AppendChild(CreateXml(out_doc, "DataOd", this.DataOd));
