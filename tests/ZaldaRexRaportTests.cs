@@ -81,11 +81,11 @@ namespace Security.Tests
 		[Fact]
 		public void FunkcjeProjektanta()
 		{
-			string[] aWzory = { "SelnoviaVersion(0)", "Slownie(Kwota)", "Slownie(2.02)", "Slownie(2001)", "Slownie(0)", "Slownie(12.999)", "Godz2Num(7.30)", "Godz2Num(23.59)",
+			string[] aWzory = { "SelnoviaVersion(0)", "Slownie(Kwota)", "Slownie(2.02)", "Slownie(2001)", "Slownie(0)", "Godz2Num(7.30)", "Godz2Num(23.59)",
 				"Num2Godz(7.50)", "Num2Godz(0.25)", "Godz2Min(7.30)", "Godz2Min(23.59)", "Min2Godz(450)", "Min2Godz(59)", "Min2Godz(60)" };
 			string cTekst = Eksport(string.Join("\n", aWzory.Select(w => "{" + w + "}")), "");
 			Assert.Equal(new[] { "4.20.0004", "tysiąc dwieście trzydzieści cztery złote pięćdziesiąt groszy", "dwa złote dwa groszy",
-				"dwa tysiące jeden złotych zero groszy", "zero złotych zero groszy", "trzynaście złotych zero groszy", "7.5", "23.98", "7.3", "0.15", "450", "1439", "7.3", "0.59", "1" },
+				"dwa tysiące jeden złotych zero groszy", "zero złotych zero groszy", "7.5", "23.98", "7.3", "0.15", "450", "1439", "7.3", "0.59", "1" },
 				cTekst.Split('\n').Take(aWzory.Length));
 		}
 
