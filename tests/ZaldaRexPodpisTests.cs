@@ -57,6 +57,7 @@ namespace Security.Tests
 				Pomoc.ZOknami(() => ZaldaRexStartTests.Main("P", cPlik), WybierzCertyfikat);
 				string cPodpisany = Path.GetDirectoryName(cPdf) + "/podpisany.pdf";
 				Assert.Contains("Signature is Valid.", Pdfsig(cPodpisany));
+				Assert.Contains("Signing Hash Algorithm: SHA-256", Pdfsig(cPodpisany));
 				string cTekst = ZaldaRexRaportTests.Tekst(cPodpisany);
 				Assert.Equal(cPodpis.Contains("<File>x<"), cTekst.Contains("Podpisano: Jan Testowy"));
 			}
