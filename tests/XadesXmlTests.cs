@@ -159,6 +159,9 @@ namespace Security.Tests
 			Assert.Contains("Podpis nieprawidłowy (Fail)", Log().Substring(nLog));
 			X509Certificate2 oObcy = new X509Certificate2(Path.Combine(Pomoc.Katalog("stubs/PekaoBank"), "bank.pfx"), "bank");
 			Assert.Equal("Fail", Podpis(Podpisz(cDir + "dek.xml", oObcy)));
+			X509Store oMagazyn = new X509Store("My", StoreLocation.CurrentUser);
+			oMagazyn.Open(OpenFlags.ReadOnly);
+			Assert.Equal("Fail", Podpis(Podpisz(cDir + "dek_zly.xml", oMagazyn.Certificates.Find(X509FindType.FindBySubjectName, "Jan Testowy", false)[0])));
 		}
 
 		/// <summary>The file with an enveloped signature of the certificate appended (cPlik.sig.xml).</summary>

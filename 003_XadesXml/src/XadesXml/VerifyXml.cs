@@ -120,7 +120,7 @@ namespace XadesXml
                             break;
 
                         case CertUsageType.Decryption:
-                            X509IssuerSerial issuerSerial;
+                            X509IssuerSerial issuerSerial = new X509IssuerSerial();
                             issuerSerial.IssuerName = certificate.IssuerName.Name;
                             issuerSerial.SerialNumber = certificate.SerialNumber;
                             issuerSerials.Add(issuerSerial);
