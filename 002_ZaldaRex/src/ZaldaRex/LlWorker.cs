@@ -73,17 +73,14 @@ namespace ZaldaRex {
                         } catch( Exception e ) {
                             Util.SaveLog("LlServer worker error : " + e.Message);
                         }
-                        // The command is cleared before Waiting is shown, so a command set after
-                        // that is kept.
-                        _cmd = "";
-                        _par = "";
-                        oStatus = WorkStatus.Waiting;
                     }
                     // Cleared after the job, not before. A SetCommand arriving while a job runs is
                     // overwritten and lost, which is why ServerContext hands over a new job only
-                    // while the status reads Waiting.
+                    // while the status reads Waiting; Waiting is shown only after the clear, so a
+                    // command set then is kept.
                     _cmd = "";
                     _par = "";
+                    oStatus = WorkStatus.Waiting;
                 }
                 System.Threading.Thread.Sleep(150);
             }
