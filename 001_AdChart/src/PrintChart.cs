@@ -38,13 +38,13 @@ namespace AdChart
             // Wider than the margins keeps full width and shrinks height, e.g. an 800x400 image in
             // 650x900 margins prints 650x325; otherwise height is kept. The top-left stays at the
             // margin corner.
-            if (((double)oImageToPrint.Width / (double)oImageToPrint.Height)> ((double)oPrintRect.Width / (double)oPrintRect.Height))
+            if (((double)oImageToPrint.Width / oImageToPrint.Height)> ((double)oPrintRect.Width / oPrintRect.Height))
             {
-                oPrintRect.Height = (int)((double)oImageToPrint.Height / (double)oImageToPrint.Width * (double)oPrintRect.Width);
+                oPrintRect.Height = (int)((double)oImageToPrint.Height / oImageToPrint.Width * oPrintRect.Width);
             }
             else
             {
-                oPrintRect.Width = (int)((double)oImageToPrint.Width / (double)oImageToPrint.Height * (double)oPrintRect.Height);
+                oPrintRect.Width = (int)((double)oImageToPrint.Width / oImageToPrint.Height * oPrintRect.Height);
             }
 
             e.Graphics.DrawImage(oImageToPrint, oPrintRect);

@@ -139,23 +139,23 @@ namespace AdChart
 
 		private void MenuClick(object sender, EventArgs e)
 		{
-			MenuItem oMenu = (MenuItem)sender;
-			if (oMenu == null) return;
+			MenuItem oItem = (MenuItem)sender;
+			if (oItem == null) return;
 			
 			// Menu items are told apart by their text, so these substrings must stay in the labels
 			// built in InitMenu.
-			if (oMenu.Text.Contains("2D/3D"))
+			if (oItem.Text.Contains("2D/3D"))
 			{
-				foreach (ChartArea areas in oChart.ChartAreas)
+				foreach (ChartArea oArea in oChart.ChartAreas)
 				{
 					// Each area flips its own flag, so areas that start out different stay out of
 					// step.
-					areas.Area3DStyle.Enable3D = !areas.Area3DStyle.Enable3D;
+					oArea.Area3DStyle.Enable3D = !oArea.Area3DStyle.Enable3D;
 				}
 				return;
 			}
 
-			if (oMenu.Text.Contains("Legenda"))
+			if (oItem.Text.Contains("Legenda"))
 			{
 				foreach (Series oLegs in oChart.Series)
 				{
@@ -169,9 +169,9 @@ namespace AdChart
 			// This takes the text after the first colon, trimmed: "Typ wykresu : StackedBar100"
 			// gives "StackedBar100". The matches below are exact, so a menu label and its branch
 			// must be spelled the same. A label with no branch falls back to Column.
-			if (oMenu.Text.Contains(":"))
+			if (oItem.Text.Contains(":"))
 			{
-				string cText = oMenu.Text.Substring(oMenu.Text.IndexOf(":") + 1).Trim();
+				string cText = oItem.Text.Substring(oItem.Text.IndexOf(":") + 1).Trim();
 				SeriesChartType stChart = SeriesChartType.Column;
 				
 				if (cText == "Area") stChart = SeriesChartType.Area;
@@ -396,15 +396,15 @@ namespace AdChart
 			Rectangle oRect = e.MarginBounds;
 			
 			// Fit to drawarea but keep aspect
-			if (((double)oImage.Width / (double)oImage.Height) > ((double)oRect.Width / (double)oRect.Height))
+			if (((double)oImage.Width / oImage.Height) > ((double)oRect.Width / oRect.Height))
 			{
 				// Calculate height
-				oRect.Height = (int)((double)oImage.Height / (double)oImage.Width * (double)oRect.Width);
+				oRect.Height = (int)((double)oImage.Height / oImage.Width * oRect.Width);
 			}
 			else
 			{
 				// Calculate width
-				oRect.Width = (int)((double)oImage.Width / (double)oImage.Height * (double)oRect.Height);
+				oRect.Width = (int)((double)oImage.Width / oImage.Height * oRect.Height);
 			}
 
 			e.Graphics.DrawImage(oImage, oRect); 
