@@ -26,18 +26,18 @@ namespace ZaldaRex
             try
             {
                 ChannelServices.RegisterChannel(chan, Util.lSecure);
-                MsgServer obj = (MsgServer)Activator.GetObject(typeof(MsgServer), "ipc://" + Util.GetIpcChannel() + "/LlPrint");
+                MsgServer oServer = (MsgServer)Activator.GetObject(typeof(MsgServer), "ipc://" + Util.GetIpcChannel() + "/LlPrint");
 
                 Util.SaveLog("Client sendcmd : " + Util.cMode + ":" + Util.cParam);
-                obj.Hwnd = Hwnd;
-                obj.lDesigner = lDesigner;
-                obj.Cmd(cCmd);
-                lErr = obj.lErr;
-                cErr = obj.cErr;
+                oServer.Hwnd = Hwnd;
+                oServer.lDesigner = lDesigner;
+                oServer.Cmd(cCmd);
+                lErr = oServer.lErr;
+                cErr = oServer.cErr;
                 // The prefix is always added, so cErr is never empty after a successful call, even
                 // when the service reports no error.
                 cErr = "Error : /" + cErr;
-                nJob = obj.nJob;
+                nJob = oServer.nJob;
                 ChannelServices.UnregisterChannel(chan);
             }
             catch (Exception e)
@@ -62,11 +62,11 @@ namespace ZaldaRex
             try
             {
                 ChannelServices.RegisterChannel(chan, Util.lSecure);
-                LlServer obj = (LlServer)Activator.GetObject(typeof(LlServer), "ipc://" + Util.GetIpcChannel() + "/LlPrint");
+                LlServer oServer = (LlServer)Activator.GetObject(typeof(LlServer), "ipc://" + Util.GetIpcChannel() + "/LlPrint");
 
                 Util.SaveLog("Client sendcmd #2 : " + Util.cMode + ":" + Util.cParam);
                 aMsg.Add("Status");
-                string xCmd = obj.Message("Status");
+                string xCmd = oServer.Message("Status");
                 // The service is driven only when it reports "Waiting"; any other status leaves
                 // aMsg with just the header and "Status".
                 if (xCmd == "Waiting")
@@ -74,7 +74,7 @@ namespace ZaldaRex
                     if (cCmd == "Stop")
                     {
                         aMsg.Add("Stop");
-                        aMsg.Add(obj.Message("Stop"));
+                        aMsg.Add(oServer.Message("Stop"));
 
                     }
                     else
@@ -82,19 +82,19 @@ namespace ZaldaRex
                         aMsg.Add(xCmd);
 
                         aMsg.Add("SetHwnd:" + Hwnd);
-                        aMsg.Add(obj.Message("Hwnd", Hwnd));
+                        aMsg.Add(oServer.Message("Hwnd", Hwnd));
 
                         aMsg.Add("Print:" + cCmd);
 
-                        aMsg.Add(obj.Message("Print", cCmd));
+                        aMsg.Add(oServer.Message("Print", cCmd));
 
-                        string xStatus = obj.Message("Status");
+                        string xStatus = oServer.Message("Status");
                         // Polls once a second with no upper limit, so this blocks for as long as
                         // the service keeps answering "Working".
                         while (xStatus == "Working")
                         {
                             System.Threading.Thread.Sleep(1000);
-                            xStatus = obj.Message("Status");
+                            xStatus = oServer.Message("Status");
                             if (xStatus != "Working")
                             {
                                 aMsg.Add("Not working ....");
@@ -105,7 +105,7 @@ namespace ZaldaRex
 
                         // "Bye" is sent only after the status has left "Working".
                         aMsg.Add("Bye");
-                        aMsg.Add(obj.Message("Bye"));
+                        aMsg.Add(oServer.Message("Bye"));
                     }
                 }
                 ChannelServices.UnregisterChannel(chan);

@@ -27,13 +27,13 @@ namespace ZaldaRex
                 // After this registration, new LlServer() returns a proxy to the service rather
                 // than a local object.
                 RemotingConfiguration.RegisterWellKnownClientType(typeof(LlServer), "ipc://" + Util.GetIpcChannel() + "/LlPrint");
-                LlServer obj = new LlServer();
+                LlServer oServer = new LlServer();
 
                 Util.SaveLog("Client sendcmd #3 : " + Util.cMode + ":" + Util.cParam);
                 trayIcon.Icon = ZaldaRex.Properties.Resources.client_print;
                 // The tooltip switches to the printing text only while the command runs.
                 trayIcon.Text = "Drukuję ...";
-                obj.Cmd(cCmd);
+                oServer.Cmd(cCmd);
                 Util.SaveLog("End Client - Thread terminating");
                 // Exit is requested once the command returns, and also when an exception is caught.
                 this.ExitThread();

@@ -47,7 +47,7 @@ namespace ZaldaRex
             public byte[] Buffer = new byte[1600];
         }
 
-        private static Button Close;
+        private static Button oCloseButton;
         private IntPtr handle = IntPtr.Zero;
 
          public oDlg(string cCmd, string cFileName, RapPitDef raport)
@@ -63,7 +63,7 @@ namespace ZaldaRex
             FileName = cFileName;
 
             oClose.Enabled = false;
-            Close = oClose;
+            oCloseButton = oClose;
             oForm = this;
         }
 
@@ -97,10 +97,10 @@ namespace ZaldaRex
 
         private static void Odblokuj()
         {
-            if (Close.InvokeRequired)
-                Close.Invoke((Action)Odblokuj);
+            if (oCloseButton.InvokeRequired)
+                oCloseButton.Invoke((Action)Odblokuj);
             else
-                Close.Enabled = true;
+                oCloseButton.Enabled = true;
         }
 
         private void AddText(string cTxt)

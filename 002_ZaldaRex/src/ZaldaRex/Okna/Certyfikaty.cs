@@ -56,7 +56,7 @@ namespace ZaldaRex.Okna
         private void LoadCert()
         {
             string cCert = "";
-            int num = 0;
+            int nWybrany = 0;
             this.nActPoz = 0;
             RegistryKey Reg = null;
             try
@@ -74,16 +74,14 @@ namespace ZaldaRex.Okna
             {
                 X509Store x509Store = new X509Store("My", StoreLocation.CurrentUser);
                 x509Store.Open(OpenFlags.OpenExistingOnly);
-                X509Certificate2Enumerator enumerator = x509Store.Certificates.GetEnumerator();
-                while (enumerator.MoveNext())
+                foreach (X509Certificate2 oCert in x509Store.Certificates)
                 {
-                    X509Certificate2 current = enumerator.Current;
-                    if (current.NotBefore <= DateTime.Now && current.NotAfter >= DateTime.Now)
+                    if (oCert.NotBefore <= DateTime.Now && oCert.NotAfter >= DateTime.Now)
                     {
-                        this.oList.Items.Add(this.CertName(current));
-                        if (this.GetSerialNum(current) == cCert)
-                            num = this.nActPoz;
-                        this.certyfikaty.Add(new Certyfikat(current));
+                        this.oList.Items.Add(this.CertName(oCert));
+                        if (this.GetSerialNum(oCert) == cCert)
+                            nWybrany = this.nActPoz;
+                        this.certyfikaty.Add(new Certyfikat(oCert));
                         ++this.nActPoz;
                     }
                 }
@@ -99,7 +97,7 @@ namespace ZaldaRex.Okna
                 {
                     this.oList.Items.Add(this.CertName(cert));
                     if (this.GetSerialNum(cert) == cCert)
-                        num = this.nActPoz;
+                        nWybrany = this.nActPoz;
                     this.certyfikaty.Add(new Certyfikat(true));
                     ++this.nActPoz;
                 }
@@ -109,65 +107,65 @@ namespace ZaldaRex.Okna
             {
             }
             if (this.nActPoz > 0)
-                this.oList.SelectedIndex = num;
+                this.oList.SelectedIndex = nWybrany;
         }
 
         private string GetSerialNum(X509Certificate2 cert)
         {
-            string str = "";
+            string cRet = "";
             try
             {
-                str = cert.SerialNumber;
+                cRet = cert.SerialNumber;
             }
             catch
             {
-                str = "";
+                cRet = "";
             }
-            return str;
+            return cRet;
         }
 
         private string GetSerialNum(Chilkat.Cert cert)
         {
-            string str = "";
+            string cRet = "";
             try
             {
-                str = "(USB)" + cert.SerialNumber;
+                cRet = "(USB)" + cert.SerialNumber;
             }
             catch
             {
-                str = "";
+                cRet = "";
             }
-            return str;
+            return cRet;
         }
 
         private string CertName(X509Certificate2 cert)
         {
-            string str = "";
+            string cRet = "";
             try
             {
-                str = cert.Subject.Replace("%20", " ") + " " + cert.NotBefore.ToShortDateString() + " - " + cert.NotAfter.ToShortDateString();
+                cRet = cert.Subject.Replace("%20", " ") + " " + cert.NotBefore.ToShortDateString() + " - " + cert.NotAfter.ToShortDateString();
             }
             catch
             {
-                str = "Nieprawidłowe dane certyfikatu !";
+                cRet = "Nieprawidłowe dane certyfikatu !";
             }
-            return str;
+            return cRet;
         }
 
         private string CertName(Chilkat.Cert cert)
         {
-            string str1 = "";
-            string format1 = "yyyy-MM-dd";
+            string cRet = "";
+            string cFormat = "yyyy-MM-dd";
             try
             {
-                str1 = cert.SubjectDN + " serial=" + cert.SerialNumber + ", valid:" + cert.GetValidFromDt().GetAsDateTime(true).ToString(format1) + " - " + cert.GetValidToDt().GetAsDateTime(true).ToString(format1);
-                str1 += " (SmartCard USB)";
+                cRet = cert.SubjectDN + " serial=" + cert.SerialNumber + ", valid:" + cert.GetValidFromDt().GetAsDateTime(true).ToString(cFormat) + " - " + cert.GetValidToDt().GetAsDateTime(true).ToString(cFormat);
+                cRet += " (SmartCard USB)";
             }
             catch
             {
-                str1 = "Nieprawidłowe dane certyfikatu !";
+                cRet = "Nieprawidłowe dane certyfikatu !";
             }
-            return str1;
+            return cRet;
         }
 
         private X509Certificate2 GetCertificate(string cName)
@@ -177,13 +175,11 @@ namespace ZaldaRex.Okna
             try
             {
                 x509Store.Open(OpenFlags.OpenExistingOnly);
-                X509Certificate2Enumerator enumerator = x509Store.Certificates.GetEnumerator();
-                while (enumerator.MoveNext())
+                foreach (X509Certificate2 oCert in x509Store.Certificates)
                 {
-                    X509Certificate2 current = enumerator.Current;
-                    if (this.CertName(current) == cName)
+                    if (this.CertName(oCert) == cName)
                     {
-                        x509Certificate2 = current;
+                        x509Certificate2 = oCert;
                         break;
                     }
                 }
