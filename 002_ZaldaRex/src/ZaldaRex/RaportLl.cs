@@ -104,11 +104,11 @@ namespace ZaldaRex
             df.Parameter1.Type = LlParamType.Double;
             df.Parameter1.Description = "Kwota/Liczba";
             df.ResultType = LlParamType.Double;
-            df.EvaluateFunction += SelnoviaSlowG2N_EvaluateFunction;
+            df.EvaluateFunction += SelnoviaG2N_EvaluateFunction;
             oLl.DesignerFunctions.Add(df);
         }
 
-        private void SelnoviaSlowG2N_EvaluateFunction(object sender, EvaluateFunctionEventArgs e)
+        private void SelnoviaG2N_EvaluateFunction(object sender, EvaluateFunctionEventArgs e)
         {
             decimal n = 0;
             try
@@ -136,11 +136,11 @@ namespace ZaldaRex
             df.Parameter1.Type = LlParamType.Double;
             df.Parameter1.Description = "Kwota/Liczba";
             df.ResultType = LlParamType.Double;
-            df.EvaluateFunction += SelnoviaSlowN2G_EvaluateFunction;
+            df.EvaluateFunction += SelnoviaN2G_EvaluateFunction;
             oLl.DesignerFunctions.Add(df);
         }
 
-        private void SelnoviaSlowN2G_EvaluateFunction(object sender, EvaluateFunctionEventArgs e)
+        private void SelnoviaN2G_EvaluateFunction(object sender, EvaluateFunctionEventArgs e)
         {
             decimal n = 0;
             try
@@ -168,11 +168,11 @@ namespace ZaldaRex
             df.Parameter1.Type = LlParamType.Double;
             df.Parameter1.Description = "Kwota/Liczba";
             df.ResultType = LlParamType.Double;
-            df.EvaluateFunction += SelnoviaSlowG2M_EvaluateFunction;
+            df.EvaluateFunction += SelnoviaGodz2Min_EvaluateFunction;
             oLl.DesignerFunctions.Add(df);
         }
 
-        private void SelnoviaSlowG2M_EvaluateFunction(object sender, EvaluateFunctionEventArgs e)
+        private void SelnoviaGodz2Min_EvaluateFunction(object sender, EvaluateFunctionEventArgs e)
         {
             decimal n = 0;
             try
@@ -206,11 +206,11 @@ namespace ZaldaRex
             df.Parameter1.Type = LlParamType.Double;
             df.Parameter1.Description = "Kwota/Liczba";
             df.ResultType = LlParamType.Double;
-            df.EvaluateFunction += SelnoviaSlowM2G_EvaluateFunction;
+            df.EvaluateFunction += SelnoviaMin2Godz_EvaluateFunction;
             oLl.DesignerFunctions.Add(df);
         }
 
-        private void SelnoviaSlowM2G_EvaluateFunction(object sender, EvaluateFunctionEventArgs e)
+        private void SelnoviaMin2Godz_EvaluateFunction(object sender, EvaluateFunctionEventArgs e)
         {
             decimal n = 0;
             try
@@ -227,9 +227,7 @@ namespace ZaldaRex
 
         public decimal ConvMIn2G(decimal nPar)
         {
-            decimal n;
-            n = 0;
-            n = nPar;
+            decimal n = nPar;
             int ihour = 0;
             while (n >= 60)
             {
@@ -529,10 +527,10 @@ namespace ZaldaRex
                         f.SetProgress(i, nCnt, null);
                         Application.DoEvents();
                         var oComs = new List<Commands>();
-                        foreach (var oCom in oCmd) oComs.Add((Commands)oCom);
+                        foreach (var oCom in oCmd) oComs.Add(oCom);
                         oRaport.PitId = oGrp.Id;
                         oRaport.SignPdf = oRaport.cPdfDir + "Pit_ZaldaRex_" + oGrp.Id + ".Pdf";
-                        foreach (var oCom in oGrp.Commands) oComs.Add((Commands)oCom);
+                        foreach (var oCom in oGrp.Commands) oComs.Add(oCom);
                         DoItCmd(lSetDef, oComs, "");
                     }
                     f.SetProgress(i, nCnt, "Gotowe.");
@@ -557,12 +555,10 @@ namespace ZaldaRex
             try
             {
                 nhWnd = Convert.ToInt32(oRaport.cHwnd);
-                IntPtr oParent = new IntPtr(nhWnd);
             }
             catch
             {
                 nhWnd = 0;
-                IntPtr oParent = IntPtr.Zero;
             }
 
             try
@@ -767,8 +763,7 @@ namespace ZaldaRex
                                 }
                             }
                             lPdf = nMode == LlPrintMode.Export;
-                            LlBoxType nBox;
-                            nBox = LlBoxType.BridgeWait;
+                            LlBoxType nBox = LlBoxType.BridgeWait;
                             oLl.Core.LlPrintWithBoxStart(nProject, oRaport.cFileLst, nMode, nBox,
                                 nhWndI > 0 ? nhWnd : IntPtr.Zero, cWork);
                             lVar = true;
@@ -1257,8 +1252,7 @@ namespace ZaldaRex
         private string CertName(Chilkat.Cert cert)
         {
             string cRetVal = "";
-            string cForm = "dd.MM.yyyy";
-            cForm = "yyyy-MM-dd";
+            string cForm = "yyyy-MM-dd";
             try
             {
                 cRetVal = cert.SubjectDN + " serial=" + cert.SerialNumber + ", valid:" + cert.GetValidFromDt().GetAsDateTime(true).ToString(cForm) + " - " + cert.GetValidToDt().GetAsDateTime(true).ToString(cForm);

@@ -16,7 +16,7 @@ namespace ZaldaRex {
     public class ServerContext : ApplicationContext {
         private NotifyIcon trayIcon;
         /// <summary>
-        /// aMsg, oServer and SomMethod are never assigned or called in the shown code, so every
+        /// aMsg, oServer and SomMethod are never assigned or called, so every
         /// oServer != null branch below falls through to the worker.
         /// </summary>
         private List<string> aMsg = new List<string>();
@@ -214,7 +214,7 @@ namespace ZaldaRex {
 
         /// <summary>
         /// Same shutdown sequence as ServerContext_ThreadExit, followed by Application.Exit. It is
-        /// not attached to any menu or event in the shown code.
+        /// not attached to any menu or event.
         /// </summary>
         private void Exit(object sender, EventArgs e) {
             if (workerObject != null)

@@ -47,9 +47,9 @@ namespace ZaldaRex {
         private static string L31 = " milionów ";
         #endregion
         /// <summary>
-        /// Scratch state shared by the Old* routines through static fields. It is not reset on
-        /// entry and not synchronized, so concurrent calls, or a call after a large amount, can mix
-        /// in fragments left by an earlier call.
+        /// Scratch state shared by the Old* routines through static fields. Only LT3 and LT6 are
+        /// reset on entry, and nothing is synchronized, so concurrent calls can mix in fragments
+        /// of each other.
         /// </summary>
         private static string LK = "";
         private static string LT3 = "";
@@ -88,8 +88,7 @@ namespace ZaldaRex {
   };
 
         /// <summary>
-        /// Only these three codes are known. WalutaSlownie throws KeyNotFoundException for any
-        /// other code.
+        /// Only these three codes are declined. WalutaSlownie writes any other code as it is.
         /// </summary>
         private static Dictionary<string, string[]> Waluty = new Dictionary<string, string[]>
 {
