@@ -77,7 +77,7 @@ namespace ZaldaRex
 			// Note that we choose the  certificate that has a key associated.
 			foreach (string al in store.Aliases)
 			{
-				alias = al.ToString();
+				alias = al;
 
 				if (store.IsKeyEntry(alias)) break;
 
