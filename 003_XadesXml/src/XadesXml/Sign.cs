@@ -668,14 +668,14 @@ namespace XadesXml
 
             var xSigningTime = doc.CreateElement("xades", "SigningTime", xadesNS);
 
-            var t1 = TimeZone.CurrentTimeZone;
-            var t2 = DateTime.Now;
+            var oStrefa = TimeZone.CurrentTimeZone;
+            var dTeraz = DateTime.Now;
             // Local time is converted to UTC and then written with a literal Z suffix. For
             // example, 14:30:05.123 local at UTC+1 is written as ...T13:30:05.12Z, with two
             // fractional digits.
-            var t3 = t1.ToUniversalTime(t2);
+            var dUtc = oStrefa.ToUniversalTime(dTeraz);
 
-            xSigningTime.InnerText = t3.ToString("yyyy-MM-ddTHH:mm:ss.ffZ");
+            xSigningTime.InnerText = dUtc.ToString("yyyy-MM-ddTHH:mm:ss.ffZ");
 
 
             xSignedSignatureProps.AppendChild(xSigningTime);

@@ -362,8 +362,8 @@ public static class SignDss
                 while(iterator.MoveNext())
                 {
                     XmlNode znode = ((IHasXmlNode)iterator.Current).GetNode();
-                    bool zz = (bool)iterator.Current.Evaluate(oExpr);
-                    if(zz) {
+                    bool lPasuje = (bool)iterator.Current.Evaluate(oExpr);
+                    if(lPasuje) {
                         LibLog.SaveLogSys("readNode : "+znode.Name);
                     }
                 }

@@ -208,19 +208,19 @@ namespace XadesXml.eSprawozdanie
             // Declares the types namespace on the root although no element here uses it, so the
             // prefix is present in the sent XML.
             docu.DocumentElement.SetAttribute("xmlns:" + prefixSvc, nsServ);
-            var a1 = CreateXml(docu, prefixSvcFin, "ReferenceNumber", this.Response.ReferenceNumber);
-            INIT.AppendChild(a1);
+            var oReferenceNumber = CreateXml(docu, prefixSvcFin, "ReferenceNumber", this.Response.ReferenceNumber);
+            INIT.AppendChild(oReferenceNumber);
 
-            XmlNode a2 = CreateXmlNode(docu, prefixSvcFin, "PackageSignature");
-            XmlElement a3 = CreateXml(docu, prefixSvcFin, "PackageName", this.Document.FileZip);
-            a2.AppendChild(a3);
-            XmlNode a4 = CreateXmlNode(docu, prefixSvcFin, "FileSignatureList");
-            XmlNode a5 = CreateXmlNode(docu, prefixSvcFin, "FileSignature");
-            XmlElement a6 = CreateXml(docu, prefixSvcFin, "FileName", this.Document.FileAes);
-            a5.AppendChild(a6);
-            a4.AppendChild(a5);
-            a2.AppendChild(a4);
-            INIT.AppendChild(a2);
+            XmlNode oPackageSignature = CreateXmlNode(docu, prefixSvcFin, "PackageSignature");
+            XmlElement oPackageName = CreateXml(docu, prefixSvcFin, "PackageName", this.Document.FileZip);
+            oPackageSignature.AppendChild(oPackageName);
+            XmlNode oFileSignatureList = CreateXmlNode(docu, prefixSvcFin, "FileSignatureList");
+            XmlNode oFileSignature = CreateXmlNode(docu, prefixSvcFin, "FileSignature");
+            XmlElement oFileName = CreateXml(docu, prefixSvcFin, "FileName", this.Document.FileAes);
+            oFileSignature.AppendChild(oFileName);
+            oFileSignatureList.AppendChild(oFileSignature);
+            oPackageSignature.AppendChild(oFileSignatureList);
+            INIT.AppendChild(oPackageSignature);
 
 
             // Def.Host is joined directly with the endpoint, so it must end with '/'.

@@ -36,10 +36,8 @@ namespace XadesXml.eSprawozdanie
                 orepMetryki.Load(cFileDef);
                 // Only direct children of the root Metryka are scanned here. Unknown tags are
                 // ignored, and a repeated tag keeps its last value.
-                var c = orepMetryki.SelectNodes("/Metryka");
-                foreach (var item in c)
+                foreach (XmlNode x in orepMetryki.SelectNodes("/Metryka"))
                 {
-                    var x = (XmlNode)item;
                     foreach (XmlNode o in x.ChildNodes)
                     {
                         if (o.Name == "NumerIdentyfikacyjnyNIP")
@@ -78,10 +76,8 @@ namespace XadesXml.eSprawozdanie
                 }
                 // Gateway and local settings sit under Metryka/Gartevik. A missing section leaves
                 // those fields empty.
-                var d = orepMetryki.SelectNodes("/Metryka/Gartevik");
-                foreach (var item in d)
+                foreach (XmlNode x in orepMetryki.SelectNodes("/Metryka/Gartevik"))
                 {
-                    var x = (XmlNode)item;
                     foreach (XmlNode o in x.ChildNodes)
                     {
                         if (o.Name == "Host")
@@ -122,10 +118,8 @@ namespace XadesXml.eSprawozdanie
                 }
                 // If several MetrykaPliku entries exist, the last one wins, so only one file name
                 // and type survive.
-                var w = orepMetryki.SelectNodes("/Metryka/ListaPlikow/MetrykaPliku");
-                foreach (var item in w)
+                foreach (XmlNode x in orepMetryki.SelectNodes("/Metryka/ListaPlikow/MetrykaPliku"))
                 {
-                    var x = (XmlNode)item;
                     foreach (XmlNode o in x.ChildNodes)
                     {
                         if (o.Name == "NazwaPliku")
@@ -162,29 +156,29 @@ namespace XadesXml.eSprawozdanie
             XmlElement root = out_doc.DocumentElement;
             out_doc.InsertBefore(dc, root);
 
-            var skrót = out_doc.CreateElement("Metryka");
-            out_doc.AppendChild(skrót);
-            skrót.AppendChild(CreateXml(out_doc, "NumerIdentyfikacyjnyNIP", this.Nip));
-            skrót.AppendChild(CreateXml(out_doc, "NumerIdentyfikacyjnyREGON", this.Regon));
-            skrót.AppendChild(CreateXml(out_doc, "NazwaPodmiotu", this.Nazwa));
+            var metryka = out_doc.CreateElement("Metryka");
+            out_doc.AppendChild(metryka);
+            metryka.AppendChild(CreateXml(out_doc, "NumerIdentyfikacyjnyNIP", this.Nip));
+            metryka.AppendChild(CreateXml(out_doc, "NumerIdentyfikacyjnyREGON", this.Regon));
+            metryka.AppendChild(CreateXml(out_doc, "NazwaPodmiotu", this.Nazwa));
             if (this.Adres != null)
-                skrót.AppendChild(out_doc.ImportNode(this.Adres, true));
-            skrót.AppendChild(CreateXml(out_doc, "DataSporzadzenia", this.DataS));
-            skrót.AppendChild(CreateXml(out_doc, "DataWyslania", this.DataW));
-            skrót.AppendChild(CreateXml(out_doc, "DataOd", this.DataOd));
-            skrót.AppendChild(CreateXml(out_doc, "DataDo", this.DataDo));
-            var part1 = CreateXmlNode(out_doc, "ListaPlikow");
-            var part2 = CreateXmlNode(out_doc, "MetrykaPliku");
-            part2.AppendChild(CreateXml(out_doc, "NazwaPliku", FileXml));
+                metryka.AppendChild(out_doc.ImportNode(this.Adres, true));
+            metryka.AppendChild(CreateXml(out_doc, "DataSporzadzenia", this.DataS));
+            metryka.AppendChild(CreateXml(out_doc, "DataWyslania", this.DataW));
+            metryka.AppendChild(CreateXml(out_doc, "DataOd", this.DataOd));
+            metryka.AppendChild(CreateXml(out_doc, "DataDo", this.DataDo));
+            var listaPlikow = CreateXmlNode(out_doc, "ListaPlikow");
+            var metrykaPliku = CreateXmlNode(out_doc, "MetrykaPliku");
+            metrykaPliku.AppendChild(CreateXml(out_doc, "NazwaPliku", FileXml));
             List<XmlAttr> atList = new List<XmlAttr>();
             atList.Add(new XmlAttr() { Name = "algorithm", Value = "MD5" });
             atList.Add(new XmlAttr() { Name = "encoding", Value = "Base64" });
             // SkrotPliku carries the MD5 digest of the package file, Base64-encoded; the
             // attributes name both steps so the receiver can verify it.
-            part2.AppendChild(CreateXml(out_doc, "SkrotPliku", System.Convert.ToBase64String(oEncrypt.GetMd5(WorkingDir + FileXml)), atList));
-            part2.AppendChild(CreateXml(out_doc, "TypDokumentu", TypDok));
-            part1.AppendChild(part2);
-            skrót.AppendChild(part1);
+            metrykaPliku.AppendChild(CreateXml(out_doc, "SkrotPliku", System.Convert.ToBase64String(oEncrypt.GetMd5(WorkingDir + FileXml)), atList));
+            metrykaPliku.AppendChild(CreateXml(out_doc, "TypDokumentu", TypDok));
+            listaPlikow.AppendChild(metrykaPliku);
+            metryka.AppendChild(listaPlikow);
             out_doc.Save(cFile);
         }
 
