@@ -128,7 +128,7 @@ namespace XadesXml
                 }
 
                 bool lMsg = false;
-                int p = 0;
+                int nLp = 0;
 
                 if (oVatXml.aNip.Count > 0)
                 {
@@ -155,7 +155,7 @@ namespace XadesXml
                         {
                             if (cItem.Length == 10)
                             {
-                                if (lMsg) Soap.SetTxt("Kontrola NIP : (" + (p = p + 1) + "/" + oVatXml.aNip.Count + ") " + cItem);
+                                if (lMsg) Soap.SetTxt("Kontrola NIP : (" + (nLp = nLp + 1) + "/" + oVatXml.aNip.Count + ") " + cItem);
                                 reqInfo.NIP = cItem;
                                 rspBalance = wsProvider.SprawdzNIP(reqInfo);
 

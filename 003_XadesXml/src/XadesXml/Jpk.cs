@@ -335,17 +335,17 @@ namespace XadesXml
         public String SendFinish(String cReference, List<JpkBlobFile> aBlob)
         {
             String cTestEnvironment = "/api/Storage/FinishUpload";
-            JObject cFinish = new JObject();
-            cFinish.Add("ReferenceNumber", cReference);
+            JObject oFinish = new JObject();
+            oFinish.Add("ReferenceNumber", cReference);
             JArray jBlobList = new JArray();
             foreach (JpkBlobFile b in aBlob)
             {
                 jBlobList.Add(b.BlobName);
             }
 
-            cFinish.Add("AzureBlobNameList", jBlobList);
+            oFinish.Add("AzureBlobNameList", jBlobList);
 
-            return (HttpPostData(Def.Host + cTestEnvironment, cFinish.ToString(), PostFormat.Json));
+            return (HttpPostData(Def.Host + cTestEnvironment, oFinish.ToString(), PostFormat.Json));
         }
 
         public String PutBlob(JpkBlobFile oBlob)

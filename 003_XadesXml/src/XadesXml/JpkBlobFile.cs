@@ -46,15 +46,15 @@ namespace XadesXml
         // Odczyt nagłówków
         public string GetBlobHeader(string cName)
         {
-            string lc = "";
+            string cValue = "";
             // Keys are compared ignoring case. SingleOrDefault throws if two headers share a key,
             // so Header must hold each key at most once.
             JpkBlobHeader h = Header.SingleOrDefault(p => p.Key.ToUpper() == cName.ToUpper());
             if (h != null)
             {
-                lc = h.Value;
+                cValue = h.Value;
             }
-            return lc;
+            return cValue;
         }
         //.............................................................
         // Obsługa odpowiedzi

@@ -460,13 +460,13 @@ namespace XadesXml
 
             // Only the RSA-encrypted form of the AES key goes into the manifest. The attributes
             // describe how the receiver has to decrypt it.
-            XmlElement huk = CreateXml(oXml, "EncryptionKey", oDok.RSA_EncryptString(cVector, cCrtFile, true));
-            huk.SetAttribute("algorithm", "RSA");
-            huk.SetAttribute("mode", "ECB");
-            huk.SetAttribute("padding", "PKCS#1");
-            huk.SetAttribute("encoding", "Base64");
+            XmlElement oEncryptionKey = CreateXml(oXml, "EncryptionKey", oDok.RSA_EncryptString(cVector, cCrtFile, true));
+            oEncryptionKey.SetAttribute("algorithm", "RSA");
+            oEncryptionKey.SetAttribute("mode", "ECB");
+            oEncryptionKey.SetAttribute("padding", "PKCS#1");
+            oEncryptionKey.SetAttribute("encoding", "Base64");
 
-            oInit.AppendChild(huk);
+            oInit.AppendChild(oEncryptionKey);
 
             var oList = CreateXmlNode(oXml, "DocumentList");
             oInit.AppendChild(oList);
