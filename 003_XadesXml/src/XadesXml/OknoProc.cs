@@ -56,12 +56,11 @@ namespace XadesXml
 
         /// <summary>
         /// On error the window stays open and the button turns into a close button. On success the
-        /// app closes after nStandardTimeOut seconds, so the starting value of n is never used.
+        /// app closes after nStandardTimeOut seconds.
         /// </summary>
         public static void RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            int n = 4;
-            n = OknoProc.nStandardTimeOut;
+            int n = OknoProc.nStandardTimeOut;
 
             if (((BackGround)sender).WorkerError)
             {

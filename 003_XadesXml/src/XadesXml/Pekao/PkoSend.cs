@@ -190,7 +190,7 @@ namespace XadesXml.Pekao
                             string cNazwaPlikPdf = "";
                             string cTrescPdf = "";
 
-                            string wPdf = oRptDtls.InnerXml;
+                            string cRptDtls = oRptDtls.InnerXml;
 
                             // Children are matched by their literal prefixed names, ns17 or ns19.
                             // The same elements under any other prefix are skipped. If a name
@@ -262,7 +262,7 @@ namespace XadesXml.Pekao
                                     Soap.AddTxt("Brak zawartości pliku");
                                     // Written to the working directory under a fixed name, so each
                                     // failure overwrites the previous dump.
-                                    File.WriteAllText("ErrorPdf.Xml", wPdf);
+                                    File.WriteAllText("ErrorPdf.Xml", cRptDtls);
                                 }
 
                             }
@@ -377,14 +377,14 @@ namespace XadesXml.Pekao
         private string TargetNameSpace(string cFile)
         {
             string cTargetNameSpce = "";
-            string c = File.ReadAllText(cFile);
+            string cSchemat = File.ReadAllText(cFile);
             // < xs:schema targetNamespace = "urn:control-net"
 
-            int nPoz = c.IndexOf("targetNamespace", 0);
+            int nPoz = cSchemat.IndexOf("targetNamespace", 0);
             // Returns "" when the attribute is missing or found at position 0.
             if (nPoz > 0)
             {
-                cTargetNameSpce = c.Substring(nPoz+ 15+2);
+                cTargetNameSpce = cSchemat.Substring(nPoz+ 15+2);
                 nPoz = cTargetNameSpce.IndexOf(" ");
                 if (nPoz > 0)
                 {
