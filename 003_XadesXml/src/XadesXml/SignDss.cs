@@ -87,13 +87,13 @@ public static class SignDss
             Reference reference = new Reference();
             // An empty Uri references the whole document that holds the signature.
             reference.Uri = "";
+            // This Id must match "#object-1" set as ObjectReferenceAttribute in
+            // AddSignedSignatureProper, for every format.
+            reference.Id = "object-1";
 
             if (format == XadesFormat.XadesDsig256)     // Standard podpisu e-Faktura
             {
                 reference.Type = "";
-                // This Id must match "#object-1" set as ObjectReferenceAttribute in
-                // AddSignedSignatureProper.
-                reference.Id = "object-1";
                 // Excludes the Signature element from the digest, so appending it after signing
                 // keeps the digest valid.
                 reference.AddTransform(CreateXPathTransformNs("not(ancestor-or-self::ds:Signature)", true));
@@ -113,7 +113,6 @@ public static class SignDss
                 CryptoConfig.AddAlgorithm(typeof(MyXmlDsigC14NTransform), "http://www.w3.org/TR/2001/REC-xml-c14n-20010315");
                 // The registration above is process-wide and stays in force, so later lookups of
                 // that URI in this process resolve to MyXmlDsigC14NTransform.
-                reference.Id = "object-1";
                 // The ds prefix resolves only because CreateXPathTransformNs declares it on the
                 // XPath element.
                 reference.AddTransform(CreateXPathTransformNs("not(ancestor-or-self::ds:Signature)", true));
@@ -133,7 +132,6 @@ public static class SignDss
                 // The enveloped-signature transform drops the signature from the digest in the
                 // default branch.
                 reference.AddTransform(transform2);
-                reference.Id = "object-1";
             }
 
             if (format == XadesFormat.XadesDsig256 || format == XadesFormat.XadesSpr)
@@ -237,11 +235,11 @@ public static class SignDss
             XadesSignedXml signedXml = new XadesSignedXml(document);
             Reference reference = new Reference();
             reference.Uri = "";
+            reference.Id = "object-1";
 
             if (format == XadesFormat.XadesDsig256)     // Standard podpisu e-Faktura
             {
                 reference.Type = "";
-                reference.Id = "object-1";
                 reference.AddTransform(CreateXPathTransformNs("not(ancestor-or-self::ds:Signature)", true));
                 var xadesTransform = new XmlDsigExcC14NTransform();
                 reference.AddTransform(xadesTransform);
@@ -255,7 +253,6 @@ public static class SignDss
                 // --- Dodję również trasformację XmlDsigExcC14NTransformm mającą na celu opakowanie otaczającej transformacji
                 //     w formę XML co jest wymagane przy podpisie XADeS
                 CryptoConfig.AddAlgorithm(typeof(MyXmlDsigC14NTransform), "http://www.w3.org/TR/2001/REC-xml-c14n-20010315");
-                reference.Id = "object-1";
                 reference.AddTransform(CreateXPathTransformNs("not(ancestor-or-self::ds:Signature)", true));
                 var xadesTransform = new XmlDsigExcC14NTransform();
                 reference.AddTransform(xadesTransform);
@@ -271,7 +268,6 @@ public static class SignDss
                 // Używane w trybie SOAP
                 var transform2 = new XmlDsigEnvelopedSignatureTransform();
                 reference.AddTransform(transform2);
-                reference.Id = "object-1";
             }
 
             if((format == XadesFormat.XadesDsig256 || format == XadesFormat.XadesSpr) && lSha256)
