@@ -38,16 +38,18 @@ namespace ZaldaRex
                 // when the service reports no error.
                 cErr = "Error : /" + cErr;
                 nJob = oServer.nJob;
-                ChannelServices.UnregisterChannel(chan);
             }
             catch (Exception e)
             {
-                // A failed call leaves no channel registered.
-                if (Array.IndexOf(ChannelServices.RegisteredChannels, chan) >= 0)
-                    ChannelServices.UnregisterChannel(chan);
                 Util.SaveLog("Client error : / " + e.Message);
                 lErr = true;
                 cErr = "Client error : /" + e.Message;
+            }
+            finally
+            {
+                // Whether the call succeeded or failed, no channel stays registered.
+                if (Array.IndexOf(ChannelServices.RegisteredChannels, chan) >= 0)
+                    ChannelServices.UnregisterChannel(chan);
             }
         }
 
@@ -108,15 +110,17 @@ namespace ZaldaRex
                         aMsg.Add(oServer.Message("Bye"));
                     }
                 }
-                ChannelServices.UnregisterChannel(chan);
             }
             catch (Exception e)
             {
-                if (Array.IndexOf(ChannelServices.RegisteredChannels, chan) >= 0)
-                    ChannelServices.UnregisterChannel(chan);
                 Util.SaveLog("Client error : / " + e.Message);
                 lErr = true;
                 cErr = "Client error : /" + e.Message;
+            }
+            finally
+            {
+                if (Array.IndexOf(ChannelServices.RegisteredChannels, chan) >= 0)
+                    ChannelServices.UnregisterChannel(chan);
             }
         }
     }
