@@ -148,7 +148,6 @@ namespace ZaldaRex
            catch (Exception ex)
            {
                Util.SaveLog("Error get external signature SHA-1 : " + ex.Message);
-               absig = null;
                os.Close();
                throw;
 
